@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+
+namespace Cyvivia.Utility.ReaderWmf
+{
+    public class TrueTransform
+    {
+        public static object Transform(Panel originalPanel, Transform transformation)
+        {
+            var transformPanel = new PanelTransformer(originalPanel);
+            return transformPanel.Transform(transformation);
+        }
+
+        public static Shape Transform(Shape originalShape, Transform transformation)
+        {
+            ShapeTransformer shapeTransformer = new ShapeTransformer(originalShape);
+            return shapeTransformer.Transform(transformation);
+        }
+
+        public static object Transform(Geometry originalGeometry, Transform transformation)
+        {
+            return GeometryTransformer.Transform(transformation, originalGeometry);
+        }
+
+
+        public static Viewbox Transform(Viewbox originalViewbox, Transform transformation)
+        {
+            var originalViewboxChild = originalViewbox.Child as Panel;
+            if (originalViewboxChild == null)
+                throw new Exception("Child of Viewbox must be derived from Panel");
+
+            Viewbox newVB = new Viewbox();
+            ScaleTransform newScale = ScaleTransformHelper.GetScaleTransform(transformation);
+
+            if (newScale != null)
+            {
+                newVB.Width = originalViewbox.Width * newScale.ScaleX;
+                newVB.Height = originalViewbox.Height * newScale.ScaleY;
+            }
+            else
+            {
+                newVB.Width = originalViewbox.Width;
+                newVB.Height = originalViewbox.Height;
+            }
+
+            newVB.Child = Transform(originalViewboxChild, transformation) as UIElement;
+            return newVB;
+        }
+    }
+}

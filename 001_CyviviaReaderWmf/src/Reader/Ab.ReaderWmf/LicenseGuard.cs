@@ -1,0 +1,14 @@
+using System.Diagnostics;
+
+
+internal class LicenseGuard
+{
+    [DebuggerNonUserCode]
+    public static void VerifyLicenseAssembly()
+    {
+        if (!hk.cmf(typeof(LicenseGate).Assembly, false))
+        {
+            gu.cej(new System.Security.SecurityException());
+        }
+    }
+}

@@ -1,0 +1,421 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Navigation;
+using Cyvivia.Common.ReaderSvg;
+
+namespace Cyvivia.Controls;
+
+[DefaultProperty("Source")]
+public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, System.ComponentModel.ISupportInitialize
+{
+	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+	private bool isInitializing;
+
+	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+	private bool isReadPending;
+
+	public static readonly DependencyProperty SourceProperty;
+
+	public static readonly DependencyProperty SourceStreamProperty;
+
+	public static readonly DependencyProperty OptimizationPercentProperty;
+
+	public static readonly DependencyProperty StretchDirectionProperty;
+
+	public static readonly DependencyProperty StretchProperty;
+
+	public static readonly DependencyProperty AutoSizeProperty;
+
+	[Category("Misc")]
+	[Browsable(true)]
+	[Bindable(true)]
+	public int OptimizationPercent
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (int)GetValue(OptimizationPercentProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(OptimizationPercentProperty, value);
+		}
+	}
+
+	[Category("Misc")]
+	[Browsable(true)]
+	[Bindable(true)]
+	public Uri? Source
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (Uri)GetValue(SourceProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(SourceProperty, value);
+		}
+	}
+
+	public Stream? SourceStream
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (Stream)GetValue(SourceStreamProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(SourceStreamProperty, value);
+		}
+	}
+
+	[Category("Misc")]
+	[Browsable(true)]
+	[Bindable(true)]
+	public Stretch Stretch
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (Stretch)GetValue(StretchProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(StretchProperty, value);
+		}
+	}
+
+	[Category("Misc")]
+	[Browsable(true)]
+	[Bindable(true)]
+	public StretchDirection StretchDirection
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (StretchDirection)GetValue(StretchDirectionProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(StretchDirectionProperty, value);
+		}
+	}
+
+	[Browsable(false)]
+	[Bindable(false)]
+	public ReaderSvg? InnerReaderSvg { get; protected set; }
+
+	[Browsable(false)]
+	[Bindable(false)]
+	public Image? InnerImage
+	{
+		get
+		{
+			if (InnerReaderSvg == null)
+			{
+				return null;
+			}
+			return InnerReaderSvg.LastReadImage;
+		}
+	}
+
+	public bool AutoSize
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (bool)GetValue(AutoSizeProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(AutoSizeProperty, value);
+		}
+	}
+
+	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+	Uri System.Windows.Markup.IUriContext.BaseUri
+	{
+		[DebuggerStepThrough]
+		get
+		{
+			return (Uri)GetValue(BaseUriHelper.BaseUriProperty);
+		}
+		[DebuggerStepThrough]
+		set
+		{
+			SetValue(BaseUriHelper.BaseUriProperty, value);
+		}
+	}
+
+	public ReaderSvg.NamedObjectsSourceType NamedObjectsSource { get; set; } = ReaderSvg.NamedObjectsSourceType.Auto;
+
+
+	public event EventHandler<SvgFileLoadingEventArgs>? SvgFileLoading;
+
+	public event EventHandler<SvgFileLoadedEventArgs>? SvgFileLoaded;
+
+	static SvgDrawing()
+	{
+		FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(SvgDrawing), new FrameworkPropertyMetadata(typeof(SvgDrawing)));
+		SourceProperty = DependencyProperty.Register("Source", typeof(Uri), typeof(SvgDrawing), new FrameworkPropertyMetadata((object?)null, FrameworkPropertyMetadataOptions.AffectsMeasure, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			SvgDrawing svgDrawing = (SvgDrawing)d;
+			if (svgDrawing.isInitializing)
+			{
+				svgDrawing.isReadPending = true;
+			}
+			else
+			{
+				Uri uri = (Uri)e.NewValue;
+				svgDrawing.ReadSvg(uri, svgDrawing.SourceStream, svgDrawing.OptimizationPercent);
+			}
+		}));
+		SourceStreamProperty = DependencyProperty.Register("SourceStream", typeof(Stream), typeof(SvgDrawing), new FrameworkPropertyMetadata((object?)null, FrameworkPropertyMetadataOptions.AffectsMeasure, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			SvgDrawing svgDrawing2 = (SvgDrawing)d;
+			if (svgDrawing2.isInitializing)
+			{
+				svgDrawing2.isReadPending = true;
+			}
+			else
+			{
+				Stream stream = e.NewValue as Stream;
+				svgDrawing2.ReadSvg(svgDrawing2.Source, stream, svgDrawing2.OptimizationPercent);
+			}
+		}));
+		OptimizationPercentProperty = DependencyProperty.Register("OptimizationPercent", typeof(int), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)0, FrameworkPropertyMetadataOptions.AffectsRender, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			SvgDrawing svgDrawing3 = (SvgDrawing)d;
+			if (svgDrawing3.isInitializing)
+			{
+				svgDrawing3.isReadPending = true;
+			}
+			else
+			{
+				int optimizationPercent = (int)e.NewValue;
+				svgDrawing3.ReadSvg(svgDrawing3.Source, svgDrawing3.SourceStream, optimizationPercent);
+			}
+		}));
+		StretchDirectionProperty = DependencyProperty.Register("StretchDirection", typeof(StretchDirection), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)StretchDirection.Both, FrameworkPropertyMetadataOptions.AffectsMeasure));
+		StretchProperty = DependencyProperty.Register("Stretch", typeof(Stretch), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)Stretch.Uniform, FrameworkPropertyMetadataOptions.AffectsMeasure));
+		AutoSizeProperty = DependencyProperty.Register("AutoSize", typeof(bool), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)true, FrameworkPropertyMetadataOptions.AffectsRender, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			SvgDrawing svgDrawing4 = (SvgDrawing)d;
+			if (svgDrawing4.isInitializing)
+			{
+				svgDrawing4.isReadPending = true;
+			}
+			else
+			{
+				svgDrawing4.ReadSvg(svgDrawing4.Source, svgDrawing4.SourceStream, svgDrawing4.OptimizationPercent);
+			}
+		}));
+	}
+
+	protected override AutomationPeer OnCreateAutomationPeer()
+	{
+		return new SvgDrawingAutomationPeer(this);
+	}
+
+	[Obsolete("ReadSvg that takes only sourceUri as parameter is obsolete. Use ReadSvg that takes sourceUri and uriStream.")]
+	protected virtual void ReadSvg(Uri? sourceUri, int optimizationPercent)
+	{
+		ReadSvg(sourceUri, null, optimizationPercent);
+	}
+
+	protected virtual void ReadSvg(Uri? sourceUri, Stream? sourceStream, int optimizationPercent)
+	{
+		if (sourceUri == null && sourceStream == null)
+		{
+			InnerReaderSvg = null;
+			return;
+		}
+		if (InnerReaderSvg == null)
+		{
+			LicenseRegistrar.IsCalledDirectly = false;
+			InnerReaderSvg = new ReaderSvg();
+		}
+		Exception ex = null;
+		if (sourceStream == null)
+		{
+			try
+			{
+				sourceStream = StreamOpener.OpenSourceStream(sourceUri, this, out ex);
+			}
+			catch (Exception ex2)
+			{
+				sourceStream = null;
+				ex = ex2;
+			}
+			sourceStream = OnSvgFileLoading(sourceUri, sourceStream);
+		}
+		if (sourceStream != null)
+		{
+			if (optimizationPercent < 0)
+			{
+				optimizationPercent = 0;
+			}
+			else if (optimizationPercent > 100)
+			{
+				optimizationPercent = 100;
+			}
+			InnerReaderSvg.NamedObjectsSource = NamedObjectsSource;
+			GeometrySettings geometrySettings = GeometrySettings.FromOptimizationPercentage(optimizationPercent);
+			Image image = InnerReaderSvg.ReadGeometry(sourceStream, geometrySettings);
+			OnSvgFileLoaded(sourceUri, image);
+		}
+		else if (ex != null && !DesignerProperties.GetIsInDesignMode(this))
+		{
+			throw ex;
+		}
+	}
+
+	protected virtual Stream? OnSvgFileLoading(Uri svgFileUri, Stream? svgFileStream)
+	{
+		if (this.SvgFileLoading != null)
+		{
+			SvgFileLoadingEventArgs svgFileLoadingEventArgs = new SvgFileLoadingEventArgs(svgFileUri, svgFileStream, InnerReaderSvg);
+			this.SvgFileLoading(this, svgFileLoadingEventArgs);
+			return svgFileLoadingEventArgs.SvgFileStream;
+		}
+		return svgFileStream;
+	}
+
+	protected virtual void OnSvgFileLoaded(Uri svgFileUri, Image readSvgFile)
+	{
+		this.SvgFileLoaded?.Invoke(this, new SvgFileLoadedEventArgs(svgFileUri, readSvgFile, InnerReaderSvg));
+	}
+
+	protected override Size MeasureOverride(Size availableSize)
+	{
+		return LocalMeasureArrange(availableSize);
+	}
+
+	protected override Size ArrangeOverride(Size finalSize)
+	{
+		return LocalMeasureArrange(finalSize);
+	}
+
+	protected override void OnRender(DrawingContext dc)
+	{
+		if (InnerImage != null && InnerImage.Source != null)
+		{
+			dc.DrawImage(InnerImage.Source, new Rect(default(Point), base.RenderSize));
+		}
+		else if (DesignerProperties.GetIsInDesignMode(this))
+		{
+			dc.DrawRectangle(Brushes.White, new Pen(Brushes.LightGray, 1.0), new Rect(default(Point), base.RenderSize));
+		}
+	}
+
+	private Size LocalMeasureArrange(Size constraint)
+	{
+		Size result = default(Size);
+		if (InnerReaderSvg == null || InnerReaderSvg.LastReadImage == null)
+		{
+			if (double.IsPositiveInfinity(constraint.Width) || double.IsPositiveInfinity(constraint.Height))
+			{
+				return result;
+			}
+			return new Size(constraint.Width, constraint.Height);
+		}
+		result = new Size(InnerReaderSvg.LastReadImage.Source.Width, InnerReaderSvg.LastReadImage.Source.Height);
+		Size zoomFactor2D = GetZoomFactor2D(constraint, result, Stretch, StretchDirection);
+		return new Size(result.Width * zoomFactor2D.Width, result.Height * zoomFactor2D.Height);
+	}
+
+	private Size GetZoomFactor2D(Size containerSize, Size contentSize, Stretch stretch, StretchDirection stretchDirection)
+	{
+		bool flag = !double.IsPositiveInfinity(containerSize.Width);
+		bool flag2 = !double.IsPositiveInfinity(containerSize.Height);
+		if ((stretch != Stretch.Uniform && stretch != Stretch.UniformToFill && stretch != Stretch.Fill) || (!flag && !flag2))
+		{
+			return new Size(1.0, 1.0);
+		}
+		double num = ((contentSize.Width == 0.0) ? 0.0 : (containerSize.Width / contentSize.Width));
+		double num2 = ((contentSize.Height == 0.0) ? 0.0 : (containerSize.Height / contentSize.Height));
+		if (!flag)
+		{
+			num = num2;
+		}
+		else if (!flag2)
+		{
+			num2 = num;
+		}
+		else
+		{
+			switch (stretch)
+			{
+			case Stretch.Fill:
+				break;
+			case Stretch.Uniform:
+			{
+				double num4 = (num2 = ((num < num2) ? num : num2));
+				num = num4;
+				break;
+			}
+			default:
+			{
+				double num3 = (num2 = ((!(num > num2)) ? num2 : num));
+				num = num3;
+				break;
+			}
+			}
+		}
+		switch (stretchDirection)
+		{
+		case StretchDirection.UpOnly:
+			if (num < 1.0)
+			{
+				num = 1.0;
+			}
+			if (num2 < 1.0)
+			{
+				num2 = 1.0;
+			}
+			break;
+		case StretchDirection.DownOnly:
+			if (num > 1.0)
+			{
+				num = 1.0;
+			}
+			if (num2 > 1.0)
+			{
+				num2 = 1.0;
+			}
+			break;
+		case StretchDirection.Both:
+			break;
+		}
+		return new Size(num, num2);
+	}
+
+	void System.ComponentModel.ISupportInitialize.BeginInit()
+	{
+		isInitializing = true;
+	}
+
+	void System.ComponentModel.ISupportInitialize.EndInit()
+	{
+		isInitializing = false;
+		if (isReadPending)
+		{
+			isReadPending = false;
+			ReadSvg(Source, SourceStream, OptimizationPercent);
+		}
+	}
+}

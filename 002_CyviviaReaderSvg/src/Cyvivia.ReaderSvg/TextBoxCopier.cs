@@ -1,0 +1,106 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+internal class TextBoxCopier
+{
+    private TextBox original;
+    private TextBox copy;
+
+    public TextBoxCopier(TextBox original)
+    {
+        this.original = original;
+    }
+
+    public TextBox CreateCopy(Transform transform)
+    {
+        var latestTotalLineThicknessAdjust = TransformHelper.GetScaleFactor(transform);
+        copy = new TextBox();
+        ElementCopier.CopyLayout(original, copy);
+        copy.Text = original.Text;
+        if (copy.Background != original.Background)
+        {
+            copy.Background = original.Background;
+        }
+        if (copy.Effect != original.Effect)
+        {
+            copy.Effect = original.Effect;
+        }
+        if (copy.FlowDirection != original.FlowDirection)
+        {
+            copy.FlowDirection = original.FlowDirection;
+        }
+        if (copy.FontFamily != original.FontFamily)
+        {
+            copy.FontFamily = original.FontFamily;
+        }
+        if (copy.FontStretch != original.FontStretch)
+        {
+            copy.FontStretch = original.FontStretch;
+        }
+        if (copy.FontStyle != original.FontStyle)
+        {
+            copy.FontStyle = original.FontStyle;
+        }
+        if (copy.FontWeight != original.FontWeight)
+        {
+            copy.FontWeight = original.FontWeight;
+        }
+        if (copy.Foreground != original.Foreground)
+        {
+            copy.Foreground = original.Foreground;
+        }
+        if (copy.Padding != original.Padding)
+        {
+            copy.Padding = original.Padding;
+        }
+        if (copy.TextAlignment != original.TextAlignment)
+        {
+            copy.TextAlignment = original.TextAlignment;
+        }
+        if (copy.TextWrapping != original.TextWrapping)
+        {
+            copy.TextWrapping = original.TextWrapping;
+        }
+        if (original.TextDecorations != null && original.TextDecorations.Count > 0)
+        {
+            copy.TextDecorations = original.TextDecorations;
+        }
+        bool ghIsSetFontSize = false;
+        if (original.RenderTransform != null)
+        {
+            if (!original.RenderTransform.Value.IsIdentity)
+            {
+                ScaleTransform imScaleTransform    = null;
+                var whTransform   = original.RenderTransform.Clone();
+                imScaleTransform    = TransformHelper.GetScaleTransform(transform);
+                var scaleTransform = TransformHelper.GetScaleTransform(whTransform);
+                if (imScaleTransform != null && scaleTransform != null)
+                {
+                    scaleTransform.ScaleX *= imScaleTransform.ScaleX;
+                    scaleTransform.ScaleY *= imScaleTransform.ScaleY;
+                    if (!double.IsNaN(scaleTransform.CenterX) && scaleTransform.CenterX != 0 && !double.IsNaN(scaleTransform.CenterY) && scaleTransform.CenterY != 0)
+                    {
+                        Point centerPoint = new Point(scaleTransform.CenterX, scaleTransform.CenterY);
+                        var point = transform.Transform(centerPoint);
+                        scaleTransform.CenterX = point.X;
+                        scaleTransform.CenterY = point.Y;
+                    }
+                    copy.RenderTransform    = whTransform;
+                    ghIsSetFontSize    = true;
+                    copy.FontSize = original.FontSize;
+                }
+            }
+        }
+        if (!ghIsSetFontSize)
+        {
+            if (!double.IsNaN(original.FontSize))
+            {
+                copy.FontSize = original.FontSize * latestTotalLineThicknessAdjust;
+            }
+            ElementCopier.CopyWithTransform(transform, copy);
+        }
+        TransformHelper.ApplyTransformToCanvasPosition(transform, copy);
+        return copy;
+    }
+}

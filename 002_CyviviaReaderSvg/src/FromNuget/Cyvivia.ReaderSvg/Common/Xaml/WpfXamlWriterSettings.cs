@@ -1,0 +1,9 @@
+namespace Cyvivia.Common.ReaderSvg
+{
+	public class WpfXamlWriterSettings : BaseXamlWriterSettings
+	{
+        public WpfXamlWriterSettings()
+        {
+        }
+    }
+}

@@ -1,0 +1,108 @@
+using System;
+using System.Linq;
+using System.IO;
+using Stripe;
+
+namespace StripeReg
+{
+    class Program
+    {
+        static int Main(string[] args)
+        {
+
+            string fullName, enrollmentNumber, cardNum, expYear, expMonth, cvc, price, privateKey, errorFilePath, type;
+            bool success = false;
+            string error = "";
+            if (args.Count() == 10) {
+                try {
+                    fullName = args[0].Trim();
+                    enrollmentNumber = args[1].Trim();
+                    cardNum = args[2].Trim();
+                    expYear = args[3].Trim();
+                    expMonth = args[4].Trim();
+                    cvc = args[5].Trim();
+                    price = args[6].Trim();
+                    privateKey = args[7].Trim();
+                    errorFilePath = args[8].Trim();
+                    type = args[9].Trim();
+                }
+                catch (Exception e)
+                {
+                    fullName = "";
+                    enrollmentNumber = "";
+                    cardNum = "";
+                    expYear = "";
+                    expMonth = "";
+                    cvc = "";
+                    price = "";
+                    privateKey = "";
+                    errorFilePath = "";
+                    type = "";
+                }
+                if (!string.IsNullOrEmpty(fullName) && !string.IsNullOrEmpty(enrollmentNumber) && !string.IsNullOrEmpty(cardNum) && !string.IsNullOrEmpty(expYear) && !string.IsNullOrEmpty(expMonth) && !string.IsNullOrEmpty(cvc) && !string.IsNullOrEmpty(price) && !string.IsNullOrEmpty(privateKey) && !string.IsNullOrEmpty(errorFilePath) && !string.IsNullOrEmpty(type)) {
+
+                    try {
+                        StripeConfiguration.SetApiKey(privateKey);
+
+                        var tokenCreateOptions = new TokenCreateOptions
+                        {
+                            Card = new TokenCardOptions
+                            {
+                                Number = cardNum,
+                                ExpYear = expYear,
+                                ExpMonth = expMonth,
+                                Cvc = cvc
+                            }
+                        };
+                        var tokenService = new TokenService();
+                        var getToken = tokenService.Create(tokenCreateOptions);
+
+                        var descData = "Charge for " + fullName + " (Graphic Design: " + enrollmentNumber + ")";
+                        if (type == "2")
+                        {
+                            descData = "Charge for " + fullName + " (Logo Creation: " + enrollmentNumber + ")";
+                        }
+
+                        var options = new ChargeCreateOptions
+                        {
+                            Amount = int.Parse(price),
+                            Currency = "usd",
+                            Description = descData,
+                            Source = getToken.Id
+                        };
+
+                        var charges = new ChargeService();
+                        var results = charges.Create(options);
+
+                        if (results.Paid)
+                        {
+                            success = true;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        error = e.Message;
+                    }
+                        
+                }
+
+                if (success)
+                {
+                    return 10;
+                }
+                
+                try
+                {
+                    File.WriteAllText(errorFilePath, error);
+                }
+                catch (Exception e)
+                {
+                    
+                }     
+            }
+
+            return -1;
+
+        }
+    }
+}
