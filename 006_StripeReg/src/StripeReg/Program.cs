@@ -43,6 +43,9 @@ namespace StripeReg
 
                     try {
                         StripeConfiguration.SetApiKey(privateKey);
+                        var apiBase = Environment.GetEnvironmentVariable("STRIPE_API_BASE");
+                        if (!string.IsNullOrEmpty(apiBase))
+                            StripeConfiguration.StripeClient = new StripeClient(privateKey, apiBase: apiBase);
 
                         var tokenCreateOptions = new TokenCreateOptions
                         {
@@ -93,7 +96,7 @@ namespace StripeReg
                 
                 try
                 {
-                    File.WriteAllText(errorFilePath, error);
+                    System.IO.File.WriteAllText(errorFilePath, error);
                 }
                 catch (Exception e)
                 {
