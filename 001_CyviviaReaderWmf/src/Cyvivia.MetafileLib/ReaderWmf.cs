@@ -11,6 +11,7 @@ using Ab.Common.Licensing;
 using System.Runtime.InteropServices;
 using Cyvivia.Utility.ReaderWmf;
 using Cyvivia.Common.ReaderWmf;
+using Cyvivia.Common.ReaderSvg;
 
 namespace Cyvivia
 {
@@ -744,12 +745,12 @@ namespace Cyvivia
                     throw new Exception("Not supported XamlWriter!");
 
                 if (_drawingConverter.Settings.ResourcesCountLimit > 0)
-                    contentWriter.WriteResourcesFromDictionaries(_drawingConverter.ColorUsageCounts, _drawingConverter.PenUsageCounts, true);   
+                    contentWriter.SetResourceUsageCounts(_drawingConverter.ColorUsageCounts, _drawingConverter.PenUsageCounts, true);   
 
                 if (settings.RootObject == "Image")
                     settings.RootObject = "";
                 
-                resultXaml = contentWriter.GetObjectCode(LastReadImage);
+                resultXaml = contentWriter.Format(LastReadImage);
             }
             else // LastReadViewbox != null
             {
@@ -774,7 +775,7 @@ namespace Cyvivia
                     canvas = LastReadViewbox;
                 }
 
-                resultXaml = contentWriter.GetObjectCode(canvas);                
+                resultXaml = contentWriter.Format(canvas);                
             }
             
             settings.RootObject = originalRootObject;

@@ -280,7 +280,7 @@ internal class PageRenderer
                 }
                 else if (curChildObj is System.Windows.Controls.TextBlock) // Convert to Geomtry and add it
                 {
-                    if (_geometrySettings.GeometryTextExport != GeometryTextExportType.NoExport)
+                    if (_geometrySettings.GeometryTextExport != GeometryTextExportType.RemoveText)
                     {
                         AddSvgTextBlock(curChildObj as System.Windows.Controls.TextBlock, drawingGroup);
                     }

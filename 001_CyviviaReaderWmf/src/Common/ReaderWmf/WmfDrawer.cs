@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Cyvivia.Common.ReaderWmf;
+using Cyvivia.Common.ReaderSvg;
 using Brushes = System.Windows.Media.Brushes;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
@@ -236,7 +236,7 @@ class DrawingConverter
                 }
                 else if (element is TextBlock)
                 {
-                    if (Settings.GeometryTextExport != GeometryTextExportType.None)
+                    if (Settings.GeometryTextExport != GeometryTextExportType.RemoveText)
                     {
                         CreateText(element as TextBlock, mainDrawing);
                     }

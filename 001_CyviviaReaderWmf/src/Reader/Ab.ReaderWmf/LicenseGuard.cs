@@ -1,7 +1,7 @@
 using System.Diagnostics;
 
 
-internal class LicenseGuard
+internal partial class LicenseGuard
 {
     [DebuggerNonUserCode]
     public static void VerifyLicenseAssembly()

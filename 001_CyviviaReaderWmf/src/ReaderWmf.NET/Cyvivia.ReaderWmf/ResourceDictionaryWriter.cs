@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Cyvivia.Common.ReaderWmf;
+using Cyvivia.Common.ReaderSvg;
 using Cyvivia.Utility.ReaderWmf;
 
 namespace Cyvivia.Utility.ReaderWmf
@@ -20,7 +20,7 @@ namespace Cyvivia.Utility.ReaderWmf
         private DrawingConverter _converter;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ResourceXamlWriter _xamlWriter;
+        private WpfXamlWriter _xamlWriter;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private List<string> _lastReadList;
@@ -110,17 +110,17 @@ namespace Cyvivia.Utility.ReaderWmf
             InitializeXamlWriterSettings();
 
             // _xamlWriter writes the Xaml for any object
-            if (XamlWriterSettings is Cyvivia.Common.ReaderWmf.SilverlightXamlWriterSettings)
-                _xamlWriter = new SilverlightWriter(XamlWriterSettings as Cyvivia.Common.ReaderWmf.SilverlightXamlWriterSettings);
+            if (XamlWriterSettings is Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings)
+                _xamlWriter = new SilverlightWriter(XamlWriterSettings as Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings);
             else
-                _xamlWriter = new WpfXamlWriter(XamlWriterSettings as Cyvivia.Common.ReaderWmf.WpfXamlWriterSettings);
+                _xamlWriter = new WpfXamlWriter(XamlWriterSettings as Cyvivia.Common.ReaderSvg.WpfXamlWriterSettings);
         }
 
         /// <summary>
         /// CreateXamlWriterSettings can be overridden to use different XamlWriter settings.
         /// </summary>
         /// <returns></returns>
-        protected virtual Cyvivia.Common.ReaderWmf.BaseXamlWriterSettings CreateXamlWriterSettings()
+        protected virtual Cyvivia.Common.ReaderSvg.BaseXamlWriterSettings CreateXamlWriterSettings()
         {
             return new WpfXamlWriterSettings();
         }
@@ -162,7 +162,7 @@ namespace Cyvivia.Utility.ReaderWmf
             if (GeometrySettings != null)
             {
                 if (_wpfXamlWriter != null)
-                    _wpfXamlWriter.geometrySettings = GeometrySettings;
+                    _wpfXamlWriter.ResourceSettings = GeometrySettings;
 
                 if (_converter == null)
                 {
@@ -196,7 +196,7 @@ namespace Cyvivia.Utility.ReaderWmf
 
             // Clear internal variables in WpfXamlWriter class
             if (_wpfXamlWriter != null)
-                _wpfXamlWriter.Reset();
+                _wpfXamlWriter.ResetResources();
         }
 
         //
@@ -350,10 +350,10 @@ namespace Cyvivia.Utility.ReaderWmf
             {
                 if (_allColors.Count > 0 || _boundToAccessResources.Count > 0)
                 {
-                    _wpfXamlWriter.SetAllowedColorsAndOpacities(_allColors, _boundToAccessResources, true);
+                    _wpfXamlWriter.SetResourceUsageCounts(_allColors, _boundToAccessResources, true);
 
                     // Start writing Color resources
-                    _wpfXamlWriter.ColorAndPenResourcesStarted("ResourceDictionary", sb);
+                    _wpfXamlWriter.WriteResources("ResourceDictionary", sb);
                 }
             }
 
@@ -398,7 +398,7 @@ namespace Cyvivia.Utility.ReaderWmf
 
                     geometryImage = _converter.ConvertViewbox(topLevelElement, false);
 
-                    _wpfXamlWriter.SetAllowedColorsAndOpacities(_allColors, _boundToAccessResources, false);
+                    _wpfXamlWriter.SetResourceUsageCounts(_allColors, _boundToAccessResources, false);
 
                     object geometrySource = null;
                     
@@ -416,7 +416,7 @@ namespace Cyvivia.Utility.ReaderWmf
                     XamlWriterSettings.RootElementKeyValue = GetRootResourceKey(geometrySource, _inputFileName, _rootResourceIndex);
                     _rootResourceIndex++;
 
-                    xamlText = _xamlWriter.Serialize(geometrySource);
+                    xamlText = _xamlWriter.Format(geometrySource);
 
                     elementToReturn = geometryImage;
                 }
@@ -426,10 +426,10 @@ namespace Cyvivia.Utility.ReaderWmf
                     WriteColorsFromCanvas(topLevelElement.Child as Canvas);
 
                     // Write Color and Pen resources
-                    _wpfXamlWriter.SetAllowedColorsAndOpacities(_allColors, _boundToAccessResources, false);
+                    _wpfXamlWriter.SetResourceUsageCounts(_allColors, _boundToAccessResources, false);
 
 
-                    _wpfXamlWriter.geometrySettings = GeometrySettings;
+                    _wpfXamlWriter.ResourceSettings = GeometrySettings;
 
 
                     object xamlOutputElement;
@@ -442,7 +442,7 @@ namespace Cyvivia.Utility.ReaderWmf
                     XamlWriterSettings.RootElementKeyValue = GetRootResourceKey(xamlOutputElement, _inputFileName, _rootResourceIndex);
                     _rootResourceIndex++;
 
-                    xamlText = _xamlWriter.Serialize(xamlOutputElement);
+                    xamlText = _xamlWriter.Format(xamlOutputElement);
 
                     elementToReturn = topLevelElement;
                 }

@@ -7,12 +7,12 @@ using System.Windows.Markup.Primitives;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using Cyvivia.Common.ReaderWmf;
+using Cyvivia.Common.ReaderSvg;
 
 /// <summary>
 /// XmlEscaper escapes text so that it can be written into Xaml.
 /// </summary>
-internal class XmlEscaper
+internal partial class XmlEscaper
 {
     /// <summary>
     /// EvaluationFirewallViewbox element does not contain any content and could be used in Xaml templates as a firewall
@@ -67,7 +67,7 @@ internal class SilverlightWriter : WpfXamlWriter
     /// <summary>
     /// Initializes a new instance of the SilverlightWriter class.
     /// </summary>
-    public SilverlightWriter(Cyvivia.Common.ReaderWmf.SilverlightXamlWriterSettings settings)
+    public SilverlightWriter(Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings settings)
         : base(settings)
     {
         InitializePartiallySupportedProperties(settings);
@@ -76,17 +76,17 @@ internal class SilverlightWriter : WpfXamlWriter
     /// <summary>
     /// Initializes a new instance of the SilverlightWriter class.
     /// </summary>
-    public SilverlightWriter(Cyvivia.Common.ReaderWmf.SilverlightXamlWriterSettings settings, Cyvivia.Common.ReaderWmf.GeometrySettings geometrySettings)
+    public SilverlightWriter(Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings settings, Cyvivia.Common.ReaderSvg.GeometrySettings geometrySettings)
         : base(settings, geometrySettings)
     {
         InitializePartiallySupportedProperties(settings);
     }
 
-    private void InitializePartiallySupportedProperties(Cyvivia.Common.ReaderWmf.SilverlightXamlWriterSettings settings)
+    private void InitializePartiallySupportedProperties(Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings settings)
     {
         _isSizeSetToPathElement = settings.IsSizeSetToPathElement;
 
-        _partiallySupported_GroupOpacityMask = true;
+        AllowFreeze = true;
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ internal class SilverlightWriter : WpfXamlWriter
     /// <param name="value">Value that is written</param>
     /// <param name="resultStringBuilder">StringBuilder where result can be appended</param>
     /// <param name="isNested">Flag that is passed to the base WriteValue</param>
-    protected override void WriteValue(object parent,
+    protected override void WriteObjectCore(object parent,
                                        object value,
                                        StringBuilder resultStringBuilder,
                                        bool isNested)
@@ -150,23 +150,23 @@ internal class SilverlightWriter : WpfXamlWriter
                  (value is DrawingBrush))
         {
             // Silverlight does not support VisualBrush and DrawingBrush
-            value = ((SilverlightXamlWriterSettings)XamlWriterSettings).FallbackBrush;
+            value = ((SilverlightXamlWriterSettings)Settings).FallbackBrush;
         }
         else if (value is ImageBrush)
         {
             // In SL 5 ImageBrush.ImageSource was changed from Uri member to BitmapImage - this should be handled.
             var imageBrushValue = (ImageBrush)value;
-            resultStringBuilder.Append(this.IndentString).Append("<ImageBrush>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<ImageBrush>").AppendLine();
+            IncreaseIndent();
 
-            resultStringBuilder.Append(this.IndentString).Append("<ImageBrush.ImageSource>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<ImageBrush.ImageSource>").AppendLine();
+            IncreaseIndent();
             WriteBitmapImage(imageBrushValue.ImageSource as BitmapImage, null, resultStringBuilder);
-            Outdent();
-            resultStringBuilder.Append(this.IndentString).Append("</ImageBrush.ImageSource>").AppendLine();
+            DecreaseIndent();
+            resultStringBuilder.Append(this.Indent).Append("</ImageBrush.ImageSource>").AppendLine();
 
-            Outdent();
-            resultStringBuilder.Append(this.IndentString).Append("</ImageBrush>").AppendLine();
+            DecreaseIndent();
+            resultStringBuilder.Append(this.Indent).Append("</ImageBrush>").AppendLine();
 
             return;
         }
@@ -178,25 +178,25 @@ internal class SilverlightWriter : WpfXamlWriter
         {
             // Silverlight does not support CompositeGeomety nor GeometryGroup.
             var pathGeometry = (PathGeometry)value;
-            resultStringBuilder.Append(this.IndentString).Append("<PathGeometry>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<PathGeometry>").AppendLine();
+            IncreaseIndent();
 
-            resultStringBuilder.Append(this.IndentString).Append("<PathGeometry.Figures>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<PathGeometry.Figures>").AppendLine();
+            IncreaseIndent();
 
             foreach (PathFigure pathFigure in pathGeometry.Figures)
-                WriteValue(null, pathFigure, resultStringBuilder, false);
+                WriteObjectCore(null, pathFigure, resultStringBuilder, false);
 
-            Outdent();
-            resultStringBuilder.Append(this.IndentString).Append("</PathGeometry.Figures>").AppendLine();
-            Outdent();
+            DecreaseIndent();
+            resultStringBuilder.Append(this.Indent).Append("</PathGeometry.Figures>").AppendLine();
+            DecreaseIndent();
 
-            resultStringBuilder.Append(this.IndentString).Append("</PathGeometry>").AppendLine();
+            resultStringBuilder.Append(this.Indent).Append("</PathGeometry>").AppendLine();
 
             return;
         }
 
-        base.WriteValue(parent, value, resultStringBuilder, isNested);
+        base.WriteObjectCore(parent, value, resultStringBuilder, isNested);
 
         if (isWidthAndHeightSet)
         {
@@ -221,18 +221,18 @@ internal class SilverlightWriter : WpfXamlWriter
 
         if (string.IsNullOrEmpty(imageFileName))
         {
-            if (XamlWriterSettings.ResolveImagePath != null)
+            if (Settings.ResolveImagePath != null)
             {
-                imageFileName = XamlWriterSettings.ResolveImagePath(bitmapImage);
+                imageFileName = Settings.ResolveImagePath(bitmapImage);
             }
             else
             {
-                imageFileName = string.Format(XamlWriterSettings.DefaultImageUriFormatString, _indexForBitmapWithNoName, "png");
-                _indexForBitmapWithNoName++;
+                imageFileName = string.Format(Settings.DefaultImageUriFormatString, imageIndex, "png");
+                imageIndex++;
             }
         }
 
-        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.IndentString, imageFileName, Environment.NewLine));
+        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.Indent, imageFileName, Environment.NewLine));
     }
 }
 
@@ -246,20 +246,20 @@ internal class WinRtWriter : WpfXamlWriter
     /// <summary>
     /// Initializes a new instance of the WinRtWriter class.
     /// </summary>
-    public WinRtWriter(Cyvivia.Common.ReaderWmf.WinRtXamlWriterSettings settings)
+    public WinRtWriter(Cyvivia.Common.ReaderSvg.WinRtXamlWriterSettings settings)
         : base(settings)
     {
         InitializePartiallySupportedProperties(settings);
     }
 
-    private void InitializePartiallySupportedProperties(Cyvivia.Common.ReaderWmf.WinRtXamlWriterSettings settings)
+    private void InitializePartiallySupportedProperties(Cyvivia.Common.ReaderSvg.WinRtXamlWriterSettings settings)
     {
         _isSizeSetToPathElement = settings.IsSizeSetToPathElement;
 
-        _partiallySupported_GroupOpacityMask = true;
+        AllowFreeze = true;
     }
 
-    protected override void WriteValue(object parent,
+    protected override void WriteObjectCore(object parent,
                                        object value,
                                        StringBuilder resultStringBuilder,
                                        bool isNested)
@@ -312,22 +312,22 @@ internal class WinRtWriter : WpfXamlWriter
                  (value is RadialGradientBrush))
         {
             // VisualBrush, DrawingBrush and RadialGradientBrush are replaced by the fallback brush
-            value = ((SilverlightXamlWriterSettings)XamlWriterSettings).FallbackBrush;
+            value = ((SilverlightXamlWriterSettings)Settings).FallbackBrush;
         }
         else if (value is ImageBrush)
         {
             var imageBrushValue = (ImageBrush)value;
-            resultStringBuilder.Append(this.IndentString).Append("<ImageBrush>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<ImageBrush>").AppendLine();
+            IncreaseIndent();
 
-            resultStringBuilder.Append(this.IndentString).Append("<ImageBrush.ImageSource>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<ImageBrush.ImageSource>").AppendLine();
+            IncreaseIndent();
             WriteBitmapImage(imageBrushValue.ImageSource as BitmapImage, null, resultStringBuilder);
-            Outdent();
-            resultStringBuilder.Append(this.IndentString).Append("</ImageBrush.ImageSource>").AppendLine();
+            DecreaseIndent();
+            resultStringBuilder.Append(this.Indent).Append("</ImageBrush.ImageSource>").AppendLine();
 
-            Outdent();
-            resultStringBuilder.Append(this.IndentString).Append("</ImageBrush>").AppendLine();
+            DecreaseIndent();
+            resultStringBuilder.Append(this.Indent).Append("</ImageBrush>").AppendLine();
 
             return;
         }
@@ -339,24 +339,24 @@ internal class WinRtWriter : WpfXamlWriter
         {
             // CompositeGeomety and GeometryGroup are not supported.
             var pathGeometry = (PathGeometry)value;
-            resultStringBuilder.Append(this.IndentString).Append("<PathGeometry>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<PathGeometry>").AppendLine();
+            IncreaseIndent();
 
-            resultStringBuilder.Append(this.IndentString).Append("<PathGeometry.Figures>").AppendLine();
-            Indent();
+            resultStringBuilder.Append(this.Indent).Append("<PathGeometry.Figures>").AppendLine();
+            IncreaseIndent();
 
             foreach (PathFigure pathFigure in pathGeometry.Figures)
-                WriteValue(null, pathFigure, resultStringBuilder, false);
+                WriteObjectCore(null, pathFigure, resultStringBuilder, false);
 
-            Outdent();
-            resultStringBuilder.Append(this.IndentString).Append("</PathGeometry.Figures>").AppendLine();
-            Outdent();
+            DecreaseIndent();
+            resultStringBuilder.Append(this.Indent).Append("</PathGeometry.Figures>").AppendLine();
+            DecreaseIndent();
 
-            resultStringBuilder.Append(this.IndentString).Append("</PathGeometry>").AppendLine();
+            resultStringBuilder.Append(this.Indent).Append("</PathGeometry>").AppendLine();
             return;
         }
 
-        base.WriteValue(parent, value, resultStringBuilder, isNested);
+        base.WriteObjectCore(parent, value, resultStringBuilder, isNested);
 
         if (isWidthAndHeightSet)
         {
@@ -367,20 +367,20 @@ internal class WinRtWriter : WpfXamlWriter
         }
     }
     
-    protected override void WriteClip(string info, StringBuilder resultStringBuilder, MarkupProperty property)
+    protected override void WriteClipProperty(string info, StringBuilder resultStringBuilder, MarkupProperty property)
     {
         bool isPartialySupported = !(property.Value is System.Windows.Media.RectangleGeometry);
 
         if (isPartialySupported)
-            resultStringBuilder.Append(this.IndentString)
+            resultStringBuilder.Append(this.Indent)
                                .Append("<!-- Only Rectangle clipping is supported in Windows Runtime -->\r\n")
-                               .Append(this.IndentString)
+                               .Append(this.Indent)
                                .Append("<!-- \r\n");
 
-        WriteClipValue(info, resultStringBuilder, property);
+        WriteProperty(info, resultStringBuilder, property);
 
         if (isPartialySupported)
-            resultStringBuilder.Append(this.IndentString)
+            resultStringBuilder.Append(this.Indent)
                                .Append(" -->\r\n");
     }
 
@@ -391,17 +391,17 @@ internal class WinRtWriter : WpfXamlWriter
 
         if (string.IsNullOrEmpty(imageFileName))
         {
-            if (XamlWriterSettings.ResolveImagePath != null)
+            if (Settings.ResolveImagePath != null)
             {
-                imageFileName = XamlWriterSettings.ResolveImagePath(bitmapImage);
+                imageFileName = Settings.ResolveImagePath(bitmapImage);
             }
             else
             {
-                imageFileName = string.Format(XamlWriterSettings.DefaultImageUriFormatString, _indexForBitmapWithNoName, "png");
-                _indexForBitmapWithNoName++;
+                imageFileName = string.Format(Settings.DefaultImageUriFormatString, imageIndex, "png");
+                imageIndex++;
             }
         }
 
-        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.IndentString, imageFileName, Environment.NewLine));
+        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.Indent, imageFileName, Environment.NewLine));
     }
 }

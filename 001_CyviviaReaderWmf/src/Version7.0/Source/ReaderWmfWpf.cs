@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 
 using Cyvivia.Common.ReaderWmf;
+using Cyvivia.Common.ReaderSvg;
 
 namespace Cyvivia.Controls
 {
@@ -265,7 +266,7 @@ namespace Cyvivia.Controls
             Stream metafileStream;
             try
             {
-                metafileStream = MetafileStreamLoader.OpenStream(sourceUri, this, out curException);
+                metafileStream = StreamOpener.OpenSourceStream(sourceUri, this, out curException);
             }
             catch (Exception ex)
             {

@@ -155,7 +155,7 @@ namespace Cyvivia.Controls
             Stream metafileStream;
             try
             {
-                metafileStream = MetafileStreamLoader.OpenStream(sourceUri, this, out curException);
+                metafileStream = StreamOpener.OpenSourceStream(sourceUri, this, out curException);
             }
             catch (Exception ex)
             {

@@ -217,7 +217,7 @@ using Geom = System.Windows.Media.Geometry;
    return isValid;
   }
  }
- internal class GeometryConverter
+ internal partial class GeometryConverter
  {
   public static Geom ToGeometry(PathFigureCollection figures)
   {

@@ -1,6 +1,6 @@
 using System.Text;
 
-internal class XmlEscaper
+internal partial class XmlEscaper
 {
     public const string ViewboxName = "EvaluationFirewallViewbox";
     public const string ImageName = "EvaluationFirewallImage";

@@ -12,19 +12,19 @@ namespace Cyvivia.Utility.ReaderWmf
     {
         public static object Transform(Panel originalPanel, Transform transformation)
         {
-            var transformPanel = new PanelTransformer(originalPanel);
-            return transformPanel.Transform(transformation);
+            var transformPanel = new PanelCopier(originalPanel);
+            return transformPanel.CreateCopy(transformation);
         }
 
         public static Shape Transform(Shape originalShape, Transform transformation)
         {
-            ShapeTransformer shapeTransformer = new ShapeTransformer(originalShape);
-            return shapeTransformer.Transform(transformation);
+            ShapeCopier shapeTransformer = new ShapeCopier(originalShape);
+            return shapeTransformer.CreateCopy(transformation);
         }
 
         public static object Transform(Geometry originalGeometry, Transform transformation)
         {
-            return GeometryTransformer.Transform(transformation, originalGeometry);
+            return GeometryTransformer.TransformGeometry(transformation, originalGeometry);
         }
 
 
@@ -35,7 +35,7 @@ namespace Cyvivia.Utility.ReaderWmf
                 throw new Exception("Child of Viewbox must be derived from Panel");
 
             Viewbox newVB = new Viewbox();
-            ScaleTransform newScale = ScaleTransformHelper.GetScaleTransform(transformation);
+            ScaleTransform newScale = TransformHelper.GetScaleTransform(transformation);
 
             if (newScale != null)
             {

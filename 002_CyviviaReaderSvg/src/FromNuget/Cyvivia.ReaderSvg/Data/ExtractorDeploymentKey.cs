@@ -1,4 +1,4 @@
-internal class LicenseGuard
+internal partial class LicenseGuard
 {
     [System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [System.Security.SecuritySafeCriticalAttribute()]

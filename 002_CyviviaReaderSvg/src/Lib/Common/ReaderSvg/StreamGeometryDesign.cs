@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 
 
-class GeometryConverter
+internal partial class GeometryConverter
 {
     public static StreamGeometry ToStreamGeometry(Geometry geo)
     {

@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 using Cyvivia.Common.ReaderWmf;
-using Cyvivia.ReaderWmf;
+using static Cyvivia.ReaderWmf;
 
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
