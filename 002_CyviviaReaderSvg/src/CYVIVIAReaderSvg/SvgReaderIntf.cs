@@ -893,9 +893,9 @@ enum Alignment2 : int
 }
 interface IError
 {
-	string Message { get; }
-	object Data { get; }
-	bool IsFatal { get; }
+	string Name { get; }
+	object Value { get; }
+	bool IsValid { get; }
 }
 interface IFormatter
 {
