@@ -246,7 +246,7 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 		}
 		if (InnerReaderSvg == null)
 		{
-			LicenseRegistrar.IsCalledDirectly = false;
+			LicenseGate.EvaluationOverride = false;
 			InnerReaderSvg = new ReaderSvg();
 		}
 		Exception ex = null;

@@ -460,7 +460,7 @@ namespace Cyvivia
 
 			LicenseGuard.EnsureLicensed(this);
 
-			if (IsProVersionActive(false) || LicenseRegistrar.IsStandAloneLicensed())
+			if (IsProVersionActive(false) || LicenseGate.IsStandAloneLicensed())
 			{
 				_isProVersion = true;
 				_standAlone = true;
@@ -646,10 +646,10 @@ namespace Cyvivia
 		/// <returns>String of XAML</returns>
 		public string GetXaml(BaseXamlWriterSettings settings)
 		{
-			if (LicenseRegistrar.LicenseInfo == null)
+			if (LicenseGate.AdvancedLicenseInfo == null)
 				return null;
 
-			if (!LicenseRegistrar.IsStandAloneLicensed())
+			if (!LicenseGate.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			if (_innerImage == null && _innerViewbox == null)
@@ -977,7 +977,7 @@ namespace Cyvivia
 		/// </summary>
 		public List<string> GetLayerNames()
 		{
-			if (!LicenseRegistrar.IsStandAloneLicensed())
+			if (!LicenseGate.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			if (_layerManager == null)
@@ -994,7 +994,7 @@ namespace Cyvivia
 		/// <returns></returns>
 		public List<UIElement> GetElementsForLayerName(string layerName)
 		{
-			if (!LicenseRegistrar.IsStandAloneLicensed())
+			if (!LicenseGate.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			if (_layerManager == null)
@@ -1024,7 +1024,7 @@ namespace Cyvivia
 		/// <returns>Returns a Dictionary with custom properties or null if the properties cannot be found.</returns>
 		public Dictionary<string, object> GetCustomProperties(object objectWithCustomProperties)
 		{
-			if (!LicenseRegistrar.IsStandAloneLicensed())
+			if (!LicenseGate.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			Dictionary<string, object> props;
@@ -1062,7 +1062,7 @@ namespace Cyvivia
 		/// <returns></returns>
 		public DataTable GetCustomPropertiesDataTable()
 		{
-			if (!LicenseRegistrar.IsStandAloneLicensed())
+			if (!LicenseGate.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			makeObjectToNameDictionary();
@@ -1075,7 +1075,7 @@ namespace Cyvivia
 		{
 			bool result;
 
-			if ((LicenseRegistrar.LicenseInfo != null) && (LicenseRegistrar.LicenseInfo.IsProVersion))
+			if ((LicenseGate.AdvancedLicenseInfo != null) && (LicenseGate.AdvancedLicenseInfo.IsProVersion))
 			{
 				result = true;
 			}
@@ -1097,8 +1097,8 @@ namespace Cyvivia
 		{
 			get
 			{
-				if ((_licenseInfo == null) && (LicenseRegistrar.LicenseInfo != null))
-					_licenseInfo = (AbAdvancedLicenseInfo)LicenseRegistrar.LicenseInfo.Clone();
+				if ((_licenseInfo == null) && (LicenseGate.AdvancedLicenseInfo != null))
+					_licenseInfo = (AbAdvancedLicenseInfo)LicenseGate.AdvancedLicenseInfo.Clone();
 
 				return _licenseInfo;
 			}
@@ -2165,7 +2165,7 @@ namespace Cyvivia
 
 		private void processSvgAsViewbox()
 		{
-			if (LicenseRegistrar.LicenseInfo == null)
+			if (LicenseGate.AdvancedLicenseInfo == null)
 				return;
 
 			if (_readerSvgBasePageXml.RootElement != null && _readerSvgBasePageXml.RootElement is SvgSvgElement)

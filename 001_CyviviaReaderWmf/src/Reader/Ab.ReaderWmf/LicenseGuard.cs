@@ -8,7 +8,7 @@ internal partial class LicenseGuard
     {
         if (!hk.cmf(typeof(LicenseGate).Assembly, false))
         {
-            gu.cej(new System.Security.SecurityException());
+            ExceptionDispatcher.DispatchException(new System.Security.SecurityException());
         }
     }
 }

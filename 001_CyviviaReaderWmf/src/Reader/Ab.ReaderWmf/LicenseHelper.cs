@@ -635,7 +635,7 @@ internal static class LicenseHelper
 
     public static byte[] Decode(string text, gt encoding)
     {
-        gt current = CurrentEncoding;
+        gt current = encoding;
         if (current == gt.Base32)
         {
             return FromBase32String(text);

@@ -8,7 +8,7 @@ using Ab.Common.Licensing;
 internal class LicenseGate
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    public static readonly string AssemblyIdentity = hk.cly(typeof(gy).Assembly);
+    public static readonly string AssemblyIdentity = hk.cly(typeof(LicenseBase).Assembly);
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private const string LicenseParameters =
@@ -45,7 +45,7 @@ internal class LicenseGate
         {
             gx.cfu(LicenseParameters);
             object license = new gx().cga(licenseKey, LicenseManager.CurrentContext, type);
-            return new AbAdvancedLicenseInfo((gy)license);
+            return new AbAdvancedLicenseInfo((LicenseBase)license);
         }
         catch
         {
@@ -69,10 +69,10 @@ internal class LicenseGate
             gx.cfu(LicenseParameters);
             var provider = new gx();
             currentLicense = provider.cft(LicenseManager.CurrentContext, type, instance, licenseKey);
-            if (currentLicense is gw)
-                advancedLicenseInfo = new AbAdvancedLicenseInfo((gy)(currentLicense as gw));
-            else if (currentLicense is gy)
-                advancedLicenseInfo = new AbAdvancedLicenseInfo(currentLicense as gy);
+            if (currentLicense is ExtendedLicense)
+                advancedLicenseInfo = new AbAdvancedLicenseInfo((LicenseBase)(currentLicense as ExtendedLicense));
+            else if (currentLicense is LicenseBase)
+                advancedLicenseInfo = new AbAdvancedLicenseInfo(currentLicense as LicenseBase);
             else
             {
                 currentLicense = null;
@@ -83,7 +83,7 @@ internal class LicenseGate
                 string denied = hh.clh();
                 if (!string.IsNullOrEmpty(denied))
                 {
-                    gu.cej(new
+                    ExceptionDispatcher.DispatchException(new
                         System.Security.SecurityException(
                             "Denied - " + denied));
                 }
@@ -108,7 +108,7 @@ internal class LicenseGate
 
             if (error is LicenseException)
             {
-                gu.cej(error);
+                ExceptionDispatcher.DispatchException(error);
                 return;
             }
 
@@ -136,10 +136,10 @@ internal class LicenseGate
             provider.cfo = assembly;
             currentLicense = provider.GetLicense(LicenseManager.CurrentContext, type, instance,
                 false);
-            if (currentLicense is gw)
-                advancedLicenseInfo = new AbAdvancedLicenseInfo((gy)(currentLicense as gw));
-            else if (currentLicense is gy)
-                advancedLicenseInfo = new AbAdvancedLicenseInfo(currentLicense as gy);
+            if (currentLicense is ExtendedLicense)
+                advancedLicenseInfo = new AbAdvancedLicenseInfo((LicenseBase)(currentLicense as ExtendedLicense));
+            else if (currentLicense is LicenseBase)
+                advancedLicenseInfo = new AbAdvancedLicenseInfo(currentLicense as LicenseBase);
             else
             {
                 currentLicense = null;
@@ -150,7 +150,7 @@ internal class LicenseGate
                 string denied = hh.clh();
                 if (!string.IsNullOrEmpty(denied))
                 {
-                    gu.cej(new
+                    ExceptionDispatcher.DispatchException(new
                         System.Security.SecurityException(
                             "Denied - " + denied));
                 }
@@ -175,7 +175,7 @@ internal class LicenseGate
 
             if (error is LicenseException)
             {
-                gu.cej(error);
+                ExceptionDispatcher.DispatchException(error);
                 return;
             }
 
@@ -219,8 +219,14 @@ internal class LicenseGate
                 error = new LicenseException(type);
             }
 
-            gu.cej(error);
+            ExceptionDispatcher.DispatchException(error);
         }
+    }
+
+    [DebuggerNonUserCode]
+    public static bool IsStandAloneLicensed()
+    {
+        return advancedLicenseInfo != null && advancedLicenseInfo.IsStandAlone;
     }
 
     [DebuggerNonUserCode]

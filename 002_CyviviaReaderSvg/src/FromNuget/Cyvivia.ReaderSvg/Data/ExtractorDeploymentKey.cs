@@ -12,11 +12,11 @@ internal partial class LicenseGuard
                 {
                     if (Cyvivia.Licensing.ReaderSvg.LicenseHelper.ApplicationLicenseKey != null)
                     {
-                        LicenseRegistrar.ExtractAppKey(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.ApplicationLicenseKey);
+                        LicenseGate.ValidateLicense(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.ApplicationLicenseKey);
                     }
                     else
                     {
-                        LicenseRegistrar.ExtractAssemblyKey(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.EmbeddedLicenseAssembly);
+                        LicenseGate.ValidateLicenseFromAssembly(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.EmbeddedLicenseAssembly);
                     }
 
                     _keypairChecked = true;
