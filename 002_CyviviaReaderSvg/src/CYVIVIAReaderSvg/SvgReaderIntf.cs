@@ -501,12 +501,26 @@ enum ColorKind : int
 	Gray = 8,
 	Transparent = 9,
 	Custom = 10,
+	// length unit types
+	Number = White,
+	Percentage = Red,
+	Ems = Green,
+	Exs = Blue,
+	Pixels = Yellow,
+	Centimeters = Cyan,
+	Millimeters = Magenta,
+	Inches = Gray,
+	Points = Transparent,
+	Picas = Custom,
 }
 enum Direction : int
 {
 	Up = 0,
 	Down = 1,
 	Both = 2,
+	// meetOrSlice of preserveAspectRatio
+	Meet = Down,
+	Slice = Both,
 }
 enum Orientation : int
 {
@@ -527,6 +541,8 @@ enum Unit : int
 	Degree = 8,
 	Radian = 9,
 	Auto = 10,
+	// align of preserveAspectRatio
+	None = Point,
 }
 enum Visibility2 : int
 {
@@ -578,12 +594,18 @@ enum ImageQuality : int
 	Low = 0,
 	Medium = 1,
 	High = 2,
+	// direction of a length
+	Horizontal = Low,
+	Vertical = Medium,
+	Other = High,
 }
 enum RenderMode : int
 {
 	Default = 0,
 	Fast = 1,
 	Precise = 2,
+	// a length read from an attribute of its element
+	Length = 3,
 }
 interface IPolylinePoints
 {
@@ -890,6 +912,9 @@ enum Alignment2 : int
 	Start = 0,
 	Middle = 1,
 	End = 2,
+	// lengthAdjust
+	Spacing = Middle,
+	SpacingAndGlyphs = End,
 }
 interface IError
 {
@@ -915,4 +940,25 @@ interface IErrorLogger
 {
 	void LogError(string message, System.Exception exception);
 	void LogMessage(string message);
+}
+interface du
+{
+}
+interface dz
+{
+}
+interface cz
+{
+}
+interface kt
+{
+}
+interface bd
+{
+}
+interface IResourceBase
+{
+}
+interface IResourceLookup
+{
 }

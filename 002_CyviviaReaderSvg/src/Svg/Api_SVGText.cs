@@ -69,24 +69,24 @@ internal class TextStyle
             return;
         }
 
-        FontSize = SvgPropertyHelper.vb(obj);
-        Family = SvgPropertyHelper.vf(obj);
+        FontSize = SvgPropertyHelper.GetFontSize(obj);
+        Family = SvgPropertyHelper.GetFontFamily(obj);
 
         Rect rect = new Rect();
-        FillBrush = SvgPaintFactory.xs(docShape, rect, false, null);
-        StrokeBrush = SvgPaintFactory.xt(docShape, rect, false, null);
+        FillBrush = SvgPaintFactory.CreateFill(docShape, rect, false, null);
+        StrokeBrush = SvgPaintFactory.CreateStrokeBrush(docShape, rect, false, null);
 
-        string stroke_width = docShape.aoe("").afg("stroke-width");
+        string stroke_width = docShape.GetStyle("").GetValue("stroke-width");
         if (!string.IsNullOrEmpty(stroke_width))
         {
             SvgLength svgLen = new SvgLength(docShape, "stroke-width", ImageQuality.Other, stroke_width);
-            if (svgLen.ebu)
+            if (svgLen.IsValid)
             {
-                StrokeWidth = svgLen.ebx;
+                StrokeWidth = svgLen.Value;
             }
         }
 
-        System.Drawing.StringAlignment alignment = SvgPropertyHelper.vd(obj).Alignment;
+        System.Drawing.StringAlignment alignment = SvgPropertyHelper.GetStringFormat(obj).Alignment;
         switch (alignment)
         {
             case System.Drawing.StringAlignment.Near:
@@ -103,24 +103,24 @@ internal class TextStyle
                 break;
         }
 
-        TextAnchor = docShape.btg("text-anchor");
+        TextAnchor = docShape.GetPropertyValue("text-anchor");
 
-        Decorations = SvgPropertyHelper.vi(obj);
+        Decorations = SvgPropertyHelper.GetTextDecorations(obj);
 
-        Weight = SvgPropertyHelper.vg(obj);
+        Weight = SvgPropertyHelper.GetFontWeight(obj);
 
         // Superscript and subscript are defined by the baseline shift
         SvgTextElement svgTSpan = obj as SvgTextElement;
         if (svgTSpan != null)
         {
-            BaselineShift = svgTSpan.ccu(FontSize);
+            BaselineShift = svgTSpan.GetBaselineShift(FontSize);
         }
         else
         {
             BaselineShift = 0;
         }
 
-        string fontStyle = docShape.btg("font-style");
+        string fontStyle = docShape.GetPropertyValue("font-style");
         if (fontStyle == "italic" || fontStyle == "oblique")
         {
             Style = FontStyles.Italic;
@@ -144,7 +144,7 @@ internal class TextStyle
         TextStyle result = new TextStyle();
 
         TextStyle ti = new TextStyle(inTSpan);
-        if (docShape.btg("font-size") != "")
+        if (docShape.GetPropertyValue("font-size") != "")
         {
             result.FontSize = ti.FontSize;
         }
@@ -152,7 +152,7 @@ internal class TextStyle
         {
             result.FontSize = parentStyle.FontSize;
         }
-        if (docShape.btg("font-family") != "")
+        if (docShape.GetPropertyValue("font-family") != "")
         {
             result.Family = ti.Family;
         }
@@ -160,7 +160,7 @@ internal class TextStyle
         {
             result.Family = parentStyle.Family;
         }
-        if (docShape.btg("fill") != "")
+        if (docShape.GetPropertyValue("fill") != "")
         {
             result.FillBrush = ti.FillBrush;
         }
@@ -168,7 +168,7 @@ internal class TextStyle
         {
             result.FillBrush = parentStyle.FillBrush;
         }
-        if (docShape.btg("stroke") != "" && docShape.btg("stroke") != "none")
+        if (docShape.GetPropertyValue("stroke") != "" && docShape.GetPropertyValue("stroke") != "none")
         {
             result.StrokeBrush = ti.StrokeBrush;
         }
@@ -176,7 +176,7 @@ internal class TextStyle
         {
             result.StrokeBrush = parentStyle.StrokeBrush;
         }
-        if (docShape.btg("stroke-width") != "")
+        if (docShape.GetPropertyValue("stroke-width") != "")
         {
             result.StrokeWidth = ti.StrokeWidth;
         }
@@ -184,7 +184,7 @@ internal class TextStyle
         {
             result.StrokeWidth = parentStyle.StrokeWidth;
         }
-        if (docShape.btg("text-anchor") != "")
+        if (docShape.GetPropertyValue("text-anchor") != "")
         {
             result.Alignment = ti.Alignment;
         }
@@ -200,7 +200,7 @@ internal class TextStyle
         {
             result.TextAnchor = parentStyle.TextAnchor;
         }
-        if (docShape.btg("font-weight") != "")
+        if (docShape.GetPropertyValue("font-weight") != "")
         {
             result.Weight = ti.Weight;
         }
@@ -208,7 +208,7 @@ internal class TextStyle
         {
             result.Weight = parentStyle.Weight;
         }
-        if (docShape.btg("font-style") != "")
+        if (docShape.GetPropertyValue("font-style") != "")
         {
             result.Style = ti.Style;
         }
@@ -216,7 +216,7 @@ internal class TextStyle
         {
             result.Style = parentStyle.Style;
         }
-        if (docShape.btg("baseline-shift") != "")
+        if (docShape.GetPropertyValue("baseline-shift") != "")
         {
             result.BaselineShift = ti.BaselineShift;
         }
@@ -232,7 +232,7 @@ internal class TextStyle
                 ted.Add(code);
             }
         }
-        SvgPropertyHelper.vh(inTSpan, ted);
+        SvgPropertyHelper.AddTextDecorations(inTSpan, ted);
         if (ted.Count == 0)
         {
             ted = null;
