@@ -7,7 +7,7 @@ using System.Windows.Shapes;
 /// <summary>
 /// Class that offers several method that manipulate with Matrices.
 /// </summary>
-internal class TransformHelper
+internal partial class TransformHelper
 {
     #region HasNonIdentityTransform
     public static bool HasNonIdentityTransform(Transform transform)
