@@ -662,7 +662,7 @@ internal class SvgTextElement : SvgElement
     /// <summary>
     /// xml:space of the element or of its nearest ancestor that sets it ("default" or "preserve").
     /// </summary>
-    public new string XmlSpace
+    public string XmlSpace
     {
         get
         {
