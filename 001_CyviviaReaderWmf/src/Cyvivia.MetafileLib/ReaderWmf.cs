@@ -756,6 +756,8 @@ namespace Cyvivia
             {
                 if (settings is SilverlightXamlWriterSettings)
                     contentWriter = new SilverlightWriter((SilverlightXamlWriterSettings)settings);
+                else if (settings is WinRtXamlWriterSettings)
+                    contentWriter = new WinRtWriter((WinRtXamlWriterSettings)settings);
                 else if (settings is WpfXamlWriterSettings)
                     contentWriter = new WpfXamlWriter((WpfXamlWriterSettings)settings);
                 else
@@ -1026,7 +1028,7 @@ namespace Cyvivia
                 {
                     for (int i = 0; i < _metafileImages.Count; i++)
                     {
-                        var image = LastReadViewbox.FindName("Image_" + i) as Image;
+                        var image = LastReadViewbox.FindName("Image_" + (i + 1)) as Image;
 
                         if (image != null)
                             image.Source = _metafileImages[i];
@@ -1524,6 +1526,7 @@ namespace Cyvivia
             _bytesLeft = InteropHelper.ToInt64Safe(InteropHelper.AddLongOffset(pEmfRecord, emfRecord.Size));
             _recordEngine.RecordStreamOffset += emfRecord.Size;
             _objectsCount++;
+            OnProgressChanged();
                         
             return 1;
         }

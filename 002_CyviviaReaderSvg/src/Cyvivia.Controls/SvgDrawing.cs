@@ -274,6 +274,7 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 				optimizationPercent = 100;
 			}
 			InnerReaderSvg.NamedObjectsSource = NamedObjectsSource;
+			InnerReaderSvg.AutoSize = AutoSize;
 			GeometrySettings geometrySettings = GeometrySettings.FromOptimizationPercentage(optimizationPercent);
 			Image image = InnerReaderSvg.ReadGeometry(sourceStream, geometrySettings);
 			OnSvgFileLoaded(sourceUri, image);

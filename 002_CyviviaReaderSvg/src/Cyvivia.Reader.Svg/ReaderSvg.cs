@@ -688,6 +688,8 @@ namespace Cyvivia
 			{
 				if (settings is SilverlightXamlWriterSettings)
 					baseXamlWriter = new SilverlightXamlWriter((SilverlightXamlWriterSettings)settings);
+				else if (settings is WinRtXamlWriterSettings)
+					baseXamlWriter = new WinRtXamlWriter((WinRtXamlWriterSettings)settings);
 				else if (settings is WpfXamlWriterSettings)
 					baseXamlWriter = new WpfXamlWriter((WpfXamlWriterSettings)settings);
 				else
@@ -1013,7 +1015,8 @@ namespace Cyvivia
 		{
 			makeObjectToNameDictionary();
 
-			return GetCustomProperties(_namedObjects[objectName]);
+			object namedObject;
+			return _namedObjects.TryGetValue(objectName, out namedObject) ? GetCustomProperties(namedObject) : null;
 		}
 
 		/// <summary>
@@ -3169,8 +3172,10 @@ namespace Cyvivia
 				{
 					var span = (SvgTextPositioning)childNode;
 
-					offsetX += span.Dx.Value;
-					offsetY += span.Dy.Value;
+					if (span.Dx.HasValue)
+						offsetX += span.Dx.Value;
+					if (span.Dy.HasValue)
+						offsetY += span.Dy.Value;
 
 					previousStyle = textStyle;
 					textStyle = TextStyle.Inherit(textStyle, span);

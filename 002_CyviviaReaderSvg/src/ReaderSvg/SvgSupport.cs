@@ -841,7 +841,7 @@ internal class PageRenderer
 
         if (allowTranslatePathDataToGeometryCorners) // Applying only for lines, polylines, polygon -> if _allowTranslatePathDataToGeometryCorners is true, the position is applied to the Points and X1,Y1, and X2,Y2 values and we do not need to translate shapes
         {
-            if (xPos > 0 || yPos > 0)
+            if (xPos != 0 || yPos != 0)
             {
                 matrixTransform = new Matrix(matrixTransform.M11, matrixTransform.M12,
                                              matrixTransform.M21, matrixTransform.M22,

@@ -83,7 +83,23 @@ class DrawingConverter
 
         var refCanvas = viewbox.Child as Canvas;
 
+        ShapeNames = new Dictionary<object, string>();
+        CollectShapeNames(refCanvas);
+
         return ConvertCanvas(refCanvas, ignoreCanvasSize);
+    }
+
+    // Names of the named shapes, so that their drawings keep the names
+    private void CollectShapeNames(Panel panel)
+    {
+        foreach (UIElement child in panel.Children)
+        {
+            var shape = child as Shape;
+            if (shape != null && !string.IsNullOrEmpty(shape.Name))
+                ShapeNames[shape] = shape.Name;
+            else if (child is Panel)
+                CollectShapeNames((Panel)child);
+        }
     }
 
     public Image ConvertCanvas(Canvas canvas, bool ignoreCanvasSize)

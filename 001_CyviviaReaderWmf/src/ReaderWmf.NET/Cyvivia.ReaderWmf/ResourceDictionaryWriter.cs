@@ -112,6 +112,8 @@ namespace Cyvivia.Utility.ReaderWmf
             // _xamlWriter writes the Xaml for any object
             if (XamlWriterSettings is Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings)
                 _xamlWriter = new SilverlightWriter(XamlWriterSettings as Cyvivia.Common.ReaderSvg.SilverlightXamlWriterSettings);
+            else if (XamlWriterSettings is Cyvivia.Common.ReaderSvg.WinRtXamlWriterSettings)
+                _xamlWriter = new WinRtWriter(XamlWriterSettings as Cyvivia.Common.ReaderSvg.WinRtXamlWriterSettings);
             else
                 _xamlWriter = new WpfXamlWriter(XamlWriterSettings as Cyvivia.Common.ReaderSvg.WpfXamlWriterSettings);
         }
@@ -216,7 +218,7 @@ namespace Cyvivia.Utility.ReaderWmf
             _inputFileName = fileName;
 
             // Read the file with the Cyvivia.ReaderWmf
-            Viewbox viewbox = UsedReaderWmf.Read(fileName);
+            Viewbox viewbox = ReadMetafile(fileName);
 
             AddResult(viewbox, false);
 
@@ -243,7 +245,7 @@ namespace Cyvivia.Utility.ReaderWmf
             _inputFileName = null;
 
             // Read the file with the Cyvivia.ReaderWmf
-            Viewbox viewbox = UsedReaderWmf.Read(stream);
+            Viewbox viewbox = ReadMetafileStream(stream);
 
             AddResult(viewbox, false);
 
@@ -286,7 +288,7 @@ namespace Cyvivia.Utility.ReaderWmf
                 throw new Exception("Specify GeometrySettings in the ResourceDictionaryWriter constructor before calling AddGeometryFile!");
 
             // Read the file with the Cyvivia.ReaderWmf
-            Viewbox viewbox = UsedReaderWmf.Read(fileName);
+            Viewbox viewbox = ReadMetafile(fileName);
 
 
 
@@ -318,7 +320,7 @@ namespace Cyvivia.Utility.ReaderWmf
                 throw new Exception("Specify GeometrySettings in the ResourceDictionaryWriter constructor before calling AddGeometryStream!");
 
             // Read the file with the Cyvivia.ReaderWmf
-            Viewbox viewbox = UsedReaderWmf.Read(stream);
+            Viewbox viewbox = ReadMetafileStream(stream);
 
             return AddResult(viewbox, true) as Image;
         }
@@ -381,8 +383,11 @@ namespace Cyvivia.Utility.ReaderWmf
             string xamlText = null;
 
             // Save the resolveResourceKeyFunc if it is set and set our ResolveResourceKeyCallback
-            _resolveResourceKeyFunc = GeometrySettings.ResolveResourceKey;
-            GeometrySettings.ResolveResourceKey = ResolveResourceKeyCallback;
+            if (GeometrySettings != null)
+            {
+                _resolveResourceKeyFunc = GeometrySettings.ResolveResourceKey;
+                GeometrySettings.ResolveResourceKey = ResolveResourceKeyCallback;
+            }
 
             System.Windows.Controls.Image geometryImage = null;
 
@@ -449,7 +454,8 @@ namespace Cyvivia.Utility.ReaderWmf
             }
             finally
             {
-                GeometrySettings.ResolveResourceKey = _resolveResourceKeyFunc;
+                if (GeometrySettings != null)
+                    GeometrySettings.ResolveResourceKey = _resolveResourceKeyFunc;
             }
 
             if (xamlText != null)

@@ -312,7 +312,7 @@ internal class WinRtWriter : WpfXamlWriter
                  (value is RadialGradientBrush))
         {
             // VisualBrush, DrawingBrush and RadialGradientBrush are replaced by the fallback brush
-            value = ((SilverlightXamlWriterSettings)Settings).FallbackBrush;
+            value = ((WinRtXamlWriterSettings)Settings).FallbackBrush;
         }
         else if (value is ImageBrush)
         {

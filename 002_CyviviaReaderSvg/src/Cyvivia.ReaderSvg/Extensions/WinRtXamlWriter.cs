@@ -67,7 +67,7 @@ internal class WinRtXamlWriter : WpfXamlWriter
         }
         else if (instance is VisualBrush || instance is DrawingBrush || instance is RadialGradientBrush)
         {
-            instance = ((SilverlightXamlWriterSettings)settings).FallbackBrush;
+            instance = ((WinRtXamlWriterSettings)settings).FallbackBrush;
         }
         else if (instance is ImageBrush)
         {

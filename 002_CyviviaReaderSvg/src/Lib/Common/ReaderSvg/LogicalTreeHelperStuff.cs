@@ -263,10 +263,7 @@ class BoundsCalculator
         {
             MatrixTransform mtf = new MatrixTransform(m);
 
-            Point topLeft = mtf.Transform(rect.TopLeft);
-            Point bottomRight = mtf.Transform(rect.BottomRight);
-
-            rect = new Rect(topLeft, bottomRight);
+            rect = mtf.TransformBounds(rect);
         }
     }
 

@@ -566,17 +566,17 @@ internal class MetafilePlayer
                     if (bitmap != null)
                     {
                         BitmapSource bitmapSource = GraphicsConverter.ToBitmapSource(bitmap);
+                        if (EmbeddedImages != null)
+                        {
+                            EmbeddedImages.Add(new EmbeddedImageData(bitmap));
+                        }
+
                         bitmap.Dispose();
                         bitmap = null;
                         BrushSpec brushSpec = ((!(grayLevel >= 0.0)) ? new BrushSpec(bitmapSource) : new BrushSpec(bitmapSource, grayLevel, currentState.Brush.Color));
                         if (RenderedImages != null)
                         {
                             RenderedImages.Add(bitmapSource);
-                        }
-
-                        if (EmbeddedImages != null)
-                        {
-                            EmbeddedImages.Add(new EmbeddedImageData(bitmap));
                         }
 
                         currentState.SetTag(Convert.ToInt32(transferRecord.aze), brushSpec);
@@ -1337,6 +1337,12 @@ internal class MetafilePlayer
 
     private void ModifyWorldTransform(NativeGdi.TransformRecord record, IntPtr data)
     {
+        if (record.bed == 1u)
+        {
+            currentState.Transform = GraphicsConverter.FromWpfMatrix(Matrix.Identity);
+            return;
+        }
+
         if (record.bed == 4u)
         {
             currentState.Transform = record.bec;

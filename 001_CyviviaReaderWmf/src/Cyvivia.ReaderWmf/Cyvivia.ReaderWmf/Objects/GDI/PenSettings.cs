@@ -114,19 +114,19 @@ internal class PenInfo : ICloneable
     {
         get
         {
-            if (style == PS_DASH)
+            if ((style & 0xF) == PS_DASH)
             {
                 return DashStyles.Dash;
             }
-            else if (style == PS_DASHDOT)
+            else if ((style & 0xF) == PS_DASHDOT)
             {
                 return DashStyles.DashDot;
             }
-            else if (style == PS_DASHDOTDOT)
+            else if ((style & 0xF) == PS_DASHDOTDOT)
             {
                 return DashStyles.DashDotDot;
             }
-            else if (style == PS_DOT)
+            else if ((style & 0xF) == PS_DOT)
             {
                 return DashStyles.Dot;
             }

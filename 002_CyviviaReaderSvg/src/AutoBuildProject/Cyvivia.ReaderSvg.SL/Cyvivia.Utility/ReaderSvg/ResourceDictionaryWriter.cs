@@ -102,6 +102,8 @@ namespace Cyvivia.Utility.ReaderSvg
 
             if (XamlWriterSettings is SilverlightXamlWriterSettings)
                 _resourceWriter = new SilverlightXamlWriter(XamlWriterSettings as SilverlightXamlWriterSettings);
+            else if (XamlWriterSettings is WinRtXamlWriterSettings)
+                _resourceWriter = new WinRtXamlWriter(XamlWriterSettings as WinRtXamlWriterSettings);
             else
                 _resourceWriter = new WpfXamlWriter((XamlWriterSettings as WpfXamlWriterSettings));
         }
@@ -218,7 +220,7 @@ namespace Cyvivia.Utility.ReaderSvg
         {
             _readFileName = null;
 
-            var newSvgImage = UsedSvgReader.Read(stream);
+            var newSvgImage = ReadSvgStream(stream);
 
             CreateSingleResourceDictionaryFile(newSvgImage, false);
 
@@ -317,8 +319,11 @@ namespace Cyvivia.Utility.ReaderSvg
             Image image = null; // Image is returned only if createGeometry is true;
 
             // Resolve resource keys from outside
-            _oldResolveResourceKey = GeometrySettings.ResolveResourceKey;
-            GeometrySettings.ResolveResourceKey = ResolveResourceKeyCallback;
+            if (GeometrySettings != null)
+            {
+                _oldResolveResourceKey = GeometrySettings.ResolveResourceKey;
+                GeometrySettings.ResolveResourceKey = ResolveResourceKeyCallback;
+            }
 
             object resourceObj;
 
@@ -378,7 +383,8 @@ namespace Cyvivia.Utility.ReaderSvg
             }
             finally
             {
-                GeometrySettings.ResolveResourceKey = _oldResolveResourceKey;
+                if (GeometrySettings != null)
+                    GeometrySettings.ResolveResourceKey = _oldResolveResourceKey;
             }
 
             if (newResourceXaml != null)

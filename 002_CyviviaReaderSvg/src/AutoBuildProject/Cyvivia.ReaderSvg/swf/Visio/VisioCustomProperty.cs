@@ -161,7 +161,7 @@ internal class VisioCustomProperty : IError
         if (_formatParser == null)
             _formatParser = new Regex(@"VT(?<Type>\d{1,2})\((?<Val>.*)\).*");
         Match m = _formatParser.Match(_val);
-        if (m == null || m.Groups.Count == 0)
+        if (!m.Success)
         {
             _value = null; // No error, no match but no info
             return;

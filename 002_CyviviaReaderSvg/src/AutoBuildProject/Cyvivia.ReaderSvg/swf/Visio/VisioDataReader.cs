@@ -23,7 +23,7 @@ internal class VisioDataReader
         Dictionary<string, object> customPropertiesDictionary = new Dictionary<string, object>();
         foreach (XmlNode cp in custProps.ChildNodes)
         {
-            if (cp.NodeType != XmlNodeType.Element && cp.LocalName != "cp")
+            if (cp.NodeType != XmlNodeType.Element || cp.LocalName != "cp")
                 continue;
 
             VisioCustomProperty vcp = new VisioCustomProperty(cp);

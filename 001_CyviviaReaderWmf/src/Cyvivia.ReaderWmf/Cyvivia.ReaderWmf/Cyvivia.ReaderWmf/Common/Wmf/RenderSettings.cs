@@ -69,8 +69,8 @@ internal class BrushSpec
 
     public BrushSpec()
     {
-        isDefault = true;
         IsNone = false;
+        isDefault = true;
     }
 
     public BrushSpec(NativeGdi.FillData fillData)
