@@ -269,9 +269,13 @@ internal class SvgElement : SvgNode, ITransformable
     }
 }
 
-internal class SvgSvgElement : SvgElement
+/// <summary>
+/// An element placed in a box (x, y, width and height; 0 when not set: without width and height an svg element
+/// takes its size from the viewBox or the content).
+/// </summary>
+internal abstract class SvgBoxElement : SvgElement
 {
-    public SvgSvgElement(string prefix, string localName, string namespaceURI, XmlDocument document)
+    protected SvgBoxElement(string prefix, string localName, string namespaceURI, XmlDocument document)
         : base(prefix, localName, namespaceURI, document)
     {
     }
@@ -280,10 +284,17 @@ internal class SvgSvgElement : SvgElement
 
     public SvgAnimated<SvgLength> Y { get { return GetLength("y", ImageQuality.Vertical, "0"); } }
 
-    // Without width and height the size is taken from the viewBox or the content.
     public SvgAnimated<SvgLength> Width { get { return GetLength("width", ImageQuality.Horizontal, "0"); } }
 
     public SvgAnimated<SvgLength> Height { get { return GetLength("height", ImageQuality.Vertical, "0"); } }
+}
+
+internal class SvgSvgElement : SvgBoxElement
+{
+    public SvgSvgElement(string prefix, string localName, string namespaceURI, XmlDocument document)
+        : base(prefix, localName, namespaceURI, document)
+    {
+    }
 
     public SvgAnimated<IFontStyle> PreserveAspectRatio { get { return GetPreserveAspectRatio(); } }
 }
@@ -304,20 +315,12 @@ internal class SvgSwitch : SvgElement
     }
 }
 
-internal class SvgUse : SvgElement
+internal class SvgUse : SvgBoxElement
 {
     public SvgUse(string prefix, string localName, string namespaceURI, XmlDocument document)
         : base(prefix, localName, namespaceURI, document)
     {
     }
-
-    public SvgAnimated<SvgLength> X { get { return GetLength("x", ImageQuality.Horizontal, "0"); } }
-
-    public SvgAnimated<SvgLength> Y { get { return GetLength("y", ImageQuality.Vertical, "0"); } }
-
-    public SvgAnimated<SvgLength> Width { get { return GetLength("width", ImageQuality.Horizontal, "0"); } }
-
-    public SvgAnimated<SvgLength> Height { get { return GetLength("height", ImageQuality.Vertical, "0"); } }
 }
 
 internal class SvgSymbol : SvgElement
@@ -330,20 +333,12 @@ internal class SvgSymbol : SvgElement
     public SvgAnimated<IFontStyle> PreserveAspectRatio { get { return GetPreserveAspectRatio(); } }
 }
 
-internal class SvgRect : SvgElement
+internal class SvgRect : SvgBoxElement
 {
     public SvgRect(string prefix, string localName, string namespaceURI, XmlDocument document)
         : base(prefix, localName, namespaceURI, document)
     {
     }
-
-    public SvgAnimated<SvgLength> X { get { return GetLength("x", ImageQuality.Horizontal, "0"); } }
-
-    public SvgAnimated<SvgLength> Y { get { return GetLength("y", ImageQuality.Vertical, "0"); } }
-
-    public SvgAnimated<SvgLength> Width { get { return GetLength("width", ImageQuality.Horizontal, "0"); } }
-
-    public SvgAnimated<SvgLength> Height { get { return GetLength("height", ImageQuality.Vertical, "0"); } }
 
     // A missing rx or ry takes the value of the other one.
     public SvgAnimated<SvgLength> Rx { get { return GetLength(HasAttribute("rx") ? "rx" : "ry", ImageQuality.Horizontal, "0"); } }
@@ -769,20 +764,12 @@ internal class SvgTextPath : SvgTextElement
     }
 }
 
-internal class SvgImage : SvgElement
+internal class SvgImage : SvgBoxElement
 {
     public SvgImage(string prefix, string localName, string namespaceURI, XmlDocument document)
         : base(prefix, localName, namespaceURI, document)
     {
     }
-
-    public SvgAnimated<SvgLength> X { get { return GetLength("x", ImageQuality.Horizontal, "0"); } }
-
-    public SvgAnimated<SvgLength> Y { get { return GetLength("y", ImageQuality.Vertical, "0"); } }
-
-    public SvgAnimated<SvgLength> Width { get { return GetLength("width", ImageQuality.Horizontal, "0"); } }
-
-    public SvgAnimated<SvgLength> Height { get { return GetLength("height", ImageQuality.Vertical, "0"); } }
 
     public SvgAnimated<IFontStyle> PreserveAspectRatio { get { return GetPreserveAspectRatio(); } }
 

@@ -310,6 +310,12 @@ internal class ColorCodec
         return true;
     }
 
+    // Adds a geometry, with its transform applied, to the open path
+    private static void AddToPath(RenderContext state, Geometry geometry)
+    {
+        AddToPath(state, geometry.GetFlattenedPathGeometry().Figures);
+    }
+
     /// <summary>
     /// The last drawn element.
     /// </summary>
@@ -602,8 +608,7 @@ internal class ColorCodec
 
         if (state.IsFigureOpen && state.Figures != null)
         {
-            var geometry = new RectangleGeometry(rect, cornerWidth / 2.0, cornerHeight / 2.0, new MatrixTransform(matrix));
-            AddToPath(state, PathGeometry.CreateFromGeometry(geometry).Figures);
+            AddToPath(state, new RectangleGeometry(rect, cornerWidth / 2.0, cornerHeight / 2.0, new MatrixTransform(matrix)));
             return;
         }
 
@@ -637,8 +642,7 @@ internal class ColorCodec
 
         if (state.IsFigureOpen && state.Figures != null)
         {
-            var geometry = new EllipseGeometry(center, rect.Width / 2, rect.Height / 2, new MatrixTransform(matrix));
-            AddToPath(state, PathGeometry.CreateFromGeometry(geometry).Figures);
+            AddToPath(state, new EllipseGeometry(center, rect.Width / 2, rect.Height / 2, new MatrixTransform(matrix)));
             return;
         }
 
@@ -688,7 +692,7 @@ internal class ColorCodec
 
         if (state.IsFigureOpen && state.Figures != null)
         {
-            AddToPath(state, PathGeometry.CreateFromGeometry(geometry).Figures);
+            AddToPath(state, geometry);
             return;
         }
 
@@ -713,13 +717,14 @@ internal class ColorCodec
 
     /// <summary>
     /// ExtTextOut: the text at the record's reference point with the current font, text colour and alignment;
-    /// characterSpacing holds the advance of each character in logical units.
+    /// characterSpacing holds the advance of each character in logical units; rect, the bounds of the record, is not needed.
     /// </summary>
     public void ue(NativeGdi.ExtTextRecord record, RenderContext state, string text, Rect rect, bool removeEmptyText, int[] characterSpacing)
     {
-        if ((record.bbq.blr & ETO_OPAQUE) != 0 && !rect.IsEmpty && rect.Width > 0 && rect.Height > 0)
+        NativeGdi.RECTL opaque = record.bbq.rcl;
+        if ((record.bbq.blr & ETO_OPAQUE) != 0 && opaque.right != opaque.left && opaque.bottom != opaque.top)
         {
-            Rect background = state.TransformRect(rect);
+            Rect background = state.TransformRect(InteropHelper.CreateRect(opaque.left, opaque.top, opaque.right - opaque.left, opaque.bottom - opaque.top));
             var rectangle = new Rectangle { Width = background.Width, Height = background.Height, Fill = new SolidColorBrush(state.BackColor) };
             Canvas.SetLeft(rectangle, background.X);
             Canvas.SetTop(rectangle, background.Y);
