@@ -399,10 +399,7 @@ internal class SvgPaintFactory
         Pen pen = null;
         Brush stroke = CreateStrokeBrush(element, bounds, false, images);
         if (stroke != null)
-        {
-            var width = new SvgLength(element, "stroke-width", ImageQuality.Other, element.GetStyleValue("stroke-width", "1"));
-            pen = new Pen(stroke, width.IsValid ? width.Value : 1);
-        }
+            pen = new Pen(stroke, SvgStrokeFactory.GetStrokeWidth(element));
 
         return new GeometryDrawing(CreateFill(element, bounds, false, images), pen, geometry);
     }

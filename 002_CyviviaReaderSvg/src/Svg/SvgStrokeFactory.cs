@@ -27,8 +27,7 @@ internal class SvgStrokeFactory
             return;
         }
 
-        var width = new SvgLength(element, "stroke-width", ImageQuality.Other, element.GetStyleValue("stroke-width", "1"));
-        double thickness = width.IsValid ? Math.Max(0, width.Value) : 1;
+        double thickness = GetStrokeWidth(element);
         shape.StrokeThickness = thickness;
 
         if (thickness > 0)
@@ -82,6 +81,15 @@ internal class SvgStrokeFactory
             shape.StrokeMiterLimit = limit;
         else
             shape.StrokeMiterLimit = 4;
+    }
+
+    /// <summary>
+    /// The stroke width of the element in pixels (1 when it is not set or not a length).
+    /// </summary>
+    public static double GetStrokeWidth(SvgElement element)
+    {
+        var width = new SvgLength(element, "stroke-width", ImageQuality.Other, element.GetStyleValue("stroke-width", "1"));
+        return width.IsValid ? Math.Max(0, width.Value) : 1;
     }
 
     // The dash array in units of the stroke thickness, as WPF takes it; null for a solid line

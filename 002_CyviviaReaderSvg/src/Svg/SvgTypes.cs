@@ -212,18 +212,7 @@ internal class SvgLength
 
     private double GetFontSize()
     {
-        if (_owner != null)
-        {
-            string fontSize = _owner.GetPropertyValue("font-size");
-            if (fontSize.Length > 0 && !fontSize.Contains("em") && !fontSize.Contains("ex") && !fontSize.Contains("%"))
-            {
-                var length = new SvgLength(_owner, "font-size", ImageQuality.Vertical, fontSize);
-                if (length.IsValid)
-                    return length.Value;
-            }
-        }
-
-        return 16;
+        return SvgPropertyHelper.GetFontSize(_owner);
     }
 
     private double GetViewportSize()
