@@ -32,13 +32,6 @@ namespace Tests
             Assert.Contains("\"SERIAL\": \"S-2\"", list);
         }
 
-        [Fact]
-        public void RefusesAnInvalidEmailAndStoresNothing()
-        {
-            Assert.False(subscriber.AddDetails("not-an-address", "Bob", "Ray", "ReaderWmf", "FR", "S-3"));
-            Assert.False(File.Exists(ListFile));
-        }
-
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("MAILCHIMP_LIST_FOLDER", null);

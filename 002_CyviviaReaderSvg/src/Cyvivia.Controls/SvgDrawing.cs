@@ -246,7 +246,7 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 		}
 		if (InnerReaderSvg == null)
 		{
-			LicenseGate.EvaluationOverride = false;
+			LicenseRegistrar.EvaluationOverride = false;
 			InnerReaderSvg = new ReaderSvg();
 		}
 		Exception ex = null;

@@ -166,7 +166,7 @@ public class SvgViewbox : Viewbox, System.Windows.Markup.IUriContext, System.Com
 		}
 		if (InnerReaderSvg == null)
 		{
-			LicenseGate.EvaluationOverride = false;
+			LicenseRegistrar.EvaluationOverride = false;
 			InnerReaderSvg = new ReaderSvg();
 		}
 		Exception ex = null;

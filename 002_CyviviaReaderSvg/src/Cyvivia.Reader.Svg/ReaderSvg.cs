@@ -460,7 +460,7 @@ namespace Cyvivia
 
 			LicenseGuard.EnsureLicensed(this);
 
-			if (IsProVersionActive(false) || LicenseGate.IsStandAloneLicensed())
+			if (IsProVersionActive(false) || LicenseRegistrar.IsStandAloneLicensed())
 			{
 				_isProVersion = true;
 				_standAlone = true;
@@ -646,10 +646,10 @@ namespace Cyvivia
 		/// <returns>String of XAML</returns>
 		public string GetXaml(BaseXamlWriterSettings settings)
 		{
-			if (LicenseGate.AdvancedLicenseInfo == null)
+			if (LicenseRegistrar.AdvancedLicenseInfo == null)
 				return null;
 
-			if (!LicenseGate.IsStandAloneLicensed())
+			if (!LicenseRegistrar.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			if (_innerImage == null && _innerViewbox == null)
@@ -979,7 +979,7 @@ namespace Cyvivia
 		/// </summary>
 		public List<string> GetLayerNames()
 		{
-			if (!LicenseGate.IsStandAloneLicensed())
+			if (!LicenseRegistrar.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			if (_layerManager == null)
@@ -996,7 +996,7 @@ namespace Cyvivia
 		/// <returns></returns>
 		public List<UIElement> GetElementsForLayerName(string layerName)
 		{
-			if (!LicenseGate.IsStandAloneLicensed())
+			if (!LicenseRegistrar.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			if (_layerManager == null)
@@ -1027,7 +1027,7 @@ namespace Cyvivia
 		/// <returns>Returns a Dictionary with custom properties or null if the properties cannot be found.</returns>
 		public Dictionary<string, object> GetCustomProperties(object objectWithCustomProperties)
 		{
-			if (!LicenseGate.IsStandAloneLicensed())
+			if (!LicenseRegistrar.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			Dictionary<string, object> props;
@@ -1065,7 +1065,7 @@ namespace Cyvivia
 		/// <returns></returns>
 		public DataTable GetCustomPropertiesDataTable()
 		{
-			if (!LicenseGate.IsStandAloneLicensed())
+			if (!LicenseRegistrar.IsStandAloneLicensed())
 				IsProVersionActive(true);
 
 			makeObjectToNameDictionary();
@@ -1078,7 +1078,7 @@ namespace Cyvivia
 		{
 			bool result;
 
-			if ((LicenseGate.AdvancedLicenseInfo != null) && (LicenseGate.AdvancedLicenseInfo.IsProVersion))
+			if ((LicenseRegistrar.AdvancedLicenseInfo != null) && (LicenseRegistrar.AdvancedLicenseInfo.IsProVersion))
 			{
 				result = true;
 			}
@@ -1100,8 +1100,8 @@ namespace Cyvivia
 		{
 			get
 			{
-				if ((_licenseInfo == null) && (LicenseGate.AdvancedLicenseInfo != null))
-					_licenseInfo = (AbAdvancedLicenseInfo)LicenseGate.AdvancedLicenseInfo.Clone();
+				if ((_licenseInfo == null) && (LicenseRegistrar.AdvancedLicenseInfo != null))
+					_licenseInfo = (AbAdvancedLicenseInfo)LicenseRegistrar.AdvancedLicenseInfo.Clone();
 
 				return _licenseInfo;
 			}
@@ -2168,7 +2168,7 @@ namespace Cyvivia
 
 		private void processSvgAsViewbox()
 		{
-			if (LicenseGate.AdvancedLicenseInfo == null)
+			if (LicenseRegistrar.AdvancedLicenseInfo == null)
 				return;
 
 			if (_readerSvgBasePageXml.RootElement != null && _readerSvgBasePageXml.RootElement is SvgSvgElement)

@@ -5,7 +5,19 @@ using System.Reflection;
 using Ab.Common.Licensing;
 
 
-internal class LicenseGate
+/// <summary>
+/// The licence state of ReaderWmf; ReaderSvg keeps its own in LicenseRegistrar, so that one reader's licence
+/// never licenses the other.
+/// </summary>
+internal class LicenseGate : LicenseGate<Cyvivia.ReaderWmf>
+{
+}
+
+internal class LicenseRegistrar : LicenseGate<Cyvivia.ReaderSvg>
+{
+}
+
+internal class LicenseGate<TReader>
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public static readonly string AssemblyIdentity = hk.cly(typeof(LicenseBase).Assembly);

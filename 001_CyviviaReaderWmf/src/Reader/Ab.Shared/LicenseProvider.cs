@@ -89,9 +89,7 @@ internal class gx : LicenseProvider
         if (fields.Length < 4 || fields[0] != type.FullName)
             throw new LicenseException(type, null, "The license key is not for " + type.FullName);
 
-        int seats;
-        int.TryParse(fields[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out seats);
-        return new ExtendedLicense(licenseKey, seats, fields[3]);
+        return new ExtendedLicense(licenseKey, 0, fields[3]);
     }
 
     /// <summary>

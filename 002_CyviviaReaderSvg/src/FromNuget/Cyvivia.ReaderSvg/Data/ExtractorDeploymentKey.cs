@@ -12,11 +12,11 @@ internal partial class LicenseGuard
                 {
                     if (Cyvivia.Licensing.ReaderSvg.LicenseHelper.ApplicationLicenseKey != null)
                     {
-                        LicenseGate.ValidateLicense(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.ApplicationLicenseKey);
+                        LicenseRegistrar.ValidateLicense(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.ApplicationLicenseKey);
                     }
                     else
                     {
-                        LicenseGate.ValidateLicenseFromAssembly(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.EmbeddedLicenseAssembly);
+                        LicenseRegistrar.ValidateLicenseFromAssembly(typeof(global::Cyvivia.ReaderSvg), deployment, Cyvivia.Licensing.ReaderSvg.LicenseHelper.EmbeddedLicenseAssembly);
                     }
 
                     _keypairChecked = true;

@@ -11,10 +11,6 @@ using System.Text;
 class LicenseBase : License
 {
     private readonly string _licenseKey;
-    private readonly int _seats;
-    private readonly string _owner;
-    private readonly bool _isEvaluation;
-    private readonly DateTime _startDate;
 
     // Product specific licence data (the second field of the payload)
     protected int _data;
@@ -22,42 +18,17 @@ class LicenseBase : License
     public LicenseBase(DateTime startDate)
     {
         _licenseKey = "";
-        _owner = "";
-        _isEvaluation = true;
-        _startDate = startDate;
     }
 
     public LicenseBase(string licenseKey, int seats, string owner)
     {
         _licenseKey = licenseKey;
-        _seats = seats;
-        _owner = owner;
         ParseLicenseData(DecodePayload(licenseKey));
     }
 
     public override string LicenseKey
     {
         get { return _licenseKey; }
-    }
-
-    public int Seats
-    {
-        get { return _seats; }
-    }
-
-    public string Owner
-    {
-        get { return _owner; }
-    }
-
-    public bool IsEvaluation
-    {
-        get { return _isEvaluation; }
-    }
-
-    public DateTime StartDate
-    {
-        get { return _startDate; }
     }
 
     /// <summary>

@@ -36,7 +36,6 @@ internal class ColorCodec
 
     private static readonly Size InfiniteSize = new Size(double.PositiveInfinity, double.PositiveInfinity);
 
-    private readonly RenderContext renderContext;
     private readonly Stack<Canvas> clipCanvases = new Stack<Canvas>();
     private Canvas rootCanvas;
     private Viewbox resultViewbox;
@@ -56,7 +55,6 @@ internal class ColorCodec
 
     public ColorCodec(RenderContext renderContext)
     {
-        this.renderContext = renderContext;
         ProcessCharacterSpacing = true;
         AllowedCharacterSpacingWidthDifference = 1.5;
     }
