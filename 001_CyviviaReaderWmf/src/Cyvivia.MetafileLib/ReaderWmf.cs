@@ -818,7 +818,7 @@ namespace Cyvivia
             {
                 if (AutoSize)
                 {
-                    var scale = _emfFile.GetScaleFactor(MetafileUnits, units);
+                    var scale = _emfFile.GetScaleFactor(units, MetafileUnits);
                     size = new Size(_vectorSize.Width * scale, _vectorSize.Height * scale);
                 }
                 else
@@ -869,7 +869,7 @@ namespace Cyvivia
 
             try
             {
-                viewbox = GetFromHemf(hEmf);
+                viewbox = GetFromHemf(NativeGdi.CopyEnhMetaFile(hEmf, null));
             }
             finally
             {
@@ -909,7 +909,7 @@ namespace Cyvivia
 
             try
             {
-                image = GetGeometryFromHemf(hEmf, settings);
+                image = GetGeometryFromHemf(NativeGdi.CopyEnhMetaFile(hEmf, null), settings);
             }
             finally
             {

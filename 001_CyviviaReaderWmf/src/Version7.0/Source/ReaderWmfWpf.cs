@@ -249,6 +249,12 @@ namespace Cyvivia.Controls
         /// <param name="optimizationPercent"></param>
         protected virtual void ReadWmf(Uri sourceUri, int optimizationPercent)
         {
+            if (sourceUri == null)
+            {
+                InnerReaderWmf = null;
+                return;
+            }
+
             bool boolThrowExceptions;
             if (DesignerProperties.GetIsInDesignMode(this))
                 boolThrowExceptions = false;

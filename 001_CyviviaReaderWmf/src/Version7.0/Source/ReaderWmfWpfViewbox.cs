@@ -138,6 +138,12 @@ namespace Cyvivia.Controls
         /// <param name="sourceUri">Wmf image Uri.</param>
         protected virtual void ReadWmf(Uri sourceUri)
         {
+            if (sourceUri == null)
+            {
+                base.Child = null;
+                return;
+            }
+
             bool boolThrowExceptions;
             if (DesignerProperties.GetIsInDesignMode(this))
                 boolThrowExceptions = false;

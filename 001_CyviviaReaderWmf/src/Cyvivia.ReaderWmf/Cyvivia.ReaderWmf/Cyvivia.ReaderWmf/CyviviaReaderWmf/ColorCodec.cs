@@ -41,6 +41,7 @@ internal class ColorCodec
     private Viewbox resultViewbox;
     private UIElement lastElement;
     private Polyline openPolyline;
+    private PenInfo openPolylinePen;
     private ShapeGrouper shapeGrouper;
 
     public bool CombineGradientPolygons;
@@ -248,6 +249,14 @@ internal class ColorCodec
         return state.TransformPoint(new Point(x, y));
     }
 
+    // The geometry with its transform applied to its points, so that it is in view coordinates like the other shapes
+    private static PathGeometry ToViewCoordinates(Geometry geometry)
+    {
+        var pathGeometry = new PathGeometry();
+        pathGeometry.AddGeometry(geometry);
+        return pathGeometry;
+    }
+
     #endregion
 
     #region Adding elements
@@ -358,7 +367,7 @@ internal class ColorCodec
         Point start = state.TransformPoint(state.StartPoint);
 
         // Consecutive lines are drawn as one polyline.
-        if (openPolyline != null && lastElement == openPolyline && openPolyline.Points[openPolyline.Points.Count - 1] == start)
+        if (openPolyline != null && lastElement == openPolyline && openPolylinePen == state.Annotations && openPolyline.Points[openPolyline.Points.Count - 1] == start)
         {
             openPolyline.Points.Add(end);
             return;
@@ -367,7 +376,10 @@ internal class ColorCodec
         var polyline = new Polyline { Points = new PointCollection { start, end } };
         AddShape(polyline, state, false, true);
         if (lastElement == polyline)
+        {
             openPolyline = polyline;
+            openPolylinePen = state.Annotations;
+        }
     }
 
     /// <summary>
@@ -612,7 +624,7 @@ internal class ColorCodec
 
         if (!IsAxisAligned(matrix))
         {
-            AddGeometry(new RectangleGeometry(rect, cornerWidth / 2.0, cornerHeight / 2.0, new MatrixTransform(matrix)), state, true, true);
+            AddGeometry(ToViewCoordinates(new RectangleGeometry(rect, cornerWidth / 2.0, cornerHeight / 2.0, new MatrixTransform(matrix))), state, true, true);
             return;
         }
 
@@ -646,7 +658,7 @@ internal class ColorCodec
 
         if (!IsAxisAligned(matrix))
         {
-            AddGeometry(new EllipseGeometry(center, rect.Width / 2, rect.Height / 2, new MatrixTransform(matrix)), state, true, true);
+            AddGeometry(ToViewCoordinates(new EllipseGeometry(center, rect.Width / 2, rect.Height / 2, new MatrixTransform(matrix))), state, true, true);
             return;
         }
 
@@ -686,7 +698,7 @@ internal class ColorCodec
 
         figure.Segments.Add(new ArcSegment(arcEnd, new Size(radiusX, radiusY), 0, sweep > Math.PI, SweepDirection.Counterclockwise, true));
 
-        var geometry = new PathGeometry(new[] { figure }) { Transform = new MatrixTransform(GetMatrix(state)) };
+        PathGeometry geometry = ToViewCoordinates(new PathGeometry(new[] { figure }) { Transform = new MatrixTransform(GetMatrix(state)) });
 
         if (state.IsFigureOpen && state.Figures != null)
         {
@@ -771,7 +783,7 @@ internal class ColorCodec
 
         double top = origin.Y;
         if ((align & TA_BASELINE) == TA_BASELINE)
-            top -= whole.BaselineOffset;
+            top -= whole.FontFamily.Baseline * whole.FontSize;
         else if ((align & TA_BOTTOM) == TA_BOTTOM)
             top -= whole.DesiredSize.Height;
 

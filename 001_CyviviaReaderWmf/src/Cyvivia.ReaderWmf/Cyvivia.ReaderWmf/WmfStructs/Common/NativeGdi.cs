@@ -15,6 +15,10 @@ internal class NativeGdi
     [DllImport("gdi32")]
     public static extern IntPtr SetEnhMetaFileBits(int nSize, byte[] pb);
 
+    // A copy of the metafile in memory when lpszFile is null
+    [DllImport("gdi32")]
+    public static extern IntPtr CopyEnhMetaFile(IntPtr hemfSrc, string lpszFile);
+
     [DllImport("gdi32")]
     public static extern IntPtr SetWinMetaFileBits(int nSize, byte[] lpMeta16Data, IntPtr hdcRef, ref MetafileCreateParams lpMFP);
 
