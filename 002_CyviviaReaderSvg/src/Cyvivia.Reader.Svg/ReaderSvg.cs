@@ -2089,7 +2089,8 @@ namespace Cyvivia
 			{
 				Stream stream = null;
 				Exception loadException;
-				Stream baseStream = StreamOpener.OpenSourceStream(new Uri(url, UriKind.RelativeOrAbsolute), null, out loadException);
+				var uri = new Uri(url, UriKind.RelativeOrAbsolute);
+				Stream baseStream = StreamOpener.OpenSourceStream(uri.IsAbsoluteUri ? uri : new Uri(System.IO.Path.GetFullPath(url)), null, out loadException);
 				if (baseStream != null)
 				{
 					stream = decompressGZip(baseStream);
@@ -3031,11 +3032,8 @@ namespace Cyvivia
 			var textStyle = new TextStyle(svgText);
 			var elements = new List<FrameworkElement>();
 
-			var xLength = new SvgLength(svgText, "x", RenderMode.Length, ImageQuality.Horizontal, "0");
-			var yLength = new SvgLength(svgText, "y", RenderMode.Length, ImageQuality.Vertical, "0");
-
-			double x = xLength.Value;
-			double y = yLength.Value;
+			double x = svgText.X ?? 0;
+			double y = svgText.Y ?? 0;
 
 			if (svgText.Dx.HasValue)
 				x += svgText.Dx.Value;

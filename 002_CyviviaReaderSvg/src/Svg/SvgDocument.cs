@@ -106,7 +106,13 @@ internal class SvgDocument : XmlDocument
 
     public override XmlWhitespace CreateWhitespace(string text)
     {
-        return new SvgWhitespaceNode(text, this);
+        return new SvgWhitespace(text, this);
+    }
+
+    // Whitespace under xml:space="preserve"
+    public override XmlSignificantWhitespace CreateSignificantWhitespace(string text)
+    {
+        return new SvgSignificantWhitespace(text, this);
     }
 
     /// <summary>
@@ -285,11 +291,23 @@ internal class SvgTextNode : XmlText
 }
 
 /// <summary>
-/// Whitespace between the nodes of an SVG element.
+/// Whitespace between the nodes of an SVG element: SvgWhitespace, or SvgSignificantWhitespace under xml:space="preserve".
 /// </summary>
-internal class SvgWhitespaceNode : XmlWhitespace
+internal interface SvgWhitespaceNode
 {
-    public SvgWhitespaceNode(string text, XmlDocument document)
+}
+
+internal class SvgWhitespace : XmlWhitespace, SvgWhitespaceNode
+{
+    public SvgWhitespace(string text, XmlDocument document)
+        : base(text, document)
+    {
+    }
+}
+
+internal class SvgSignificantWhitespace : XmlSignificantWhitespace, SvgWhitespaceNode
+{
+    public SvgSignificantWhitespace(string text, XmlDocument document)
         : base(text, document)
     {
     }

@@ -345,7 +345,9 @@ internal class SvgPaintFactory
         if (drawing.Children.Count == 0)
             return null;
 
-        Size tileSize = boundingBoxUnits ? new Size(tile.Width * bounds.Width, tile.Height * bounds.Height) : tile.Size;
+        // Empty bounds (a polygon's stroke) leave the tile's size in user units unknown: its content is then drawn unscaled.
+        bool unscaled = boundingBoxUnits && bounds.IsEmpty;
+        Size tileSize = boundingBoxUnits && !unscaled ? new Size(tile.Width * bounds.Width, tile.Height * bounds.Height) : tile.Size;
         var viewBox = new SvgNumberList(GetInheritedAttribute(pattern, "viewBox"));
 
         var brush = new DrawingBrush(drawing)
@@ -359,6 +361,14 @@ internal class SvgPaintFactory
             ViewboxUnits = BrushMappingMode.Absolute,
             Stretch = viewBox.NumberOfItems == 4 ? Stretch.Uniform : Stretch.Fill
         };
+
+        if (unscaled && viewBox.NumberOfItems != 4)
+        {
+            brush.Viewbox = new Rect(0, 0, Math.Max(0, drawing.Bounds.Right), Math.Max(0, drawing.Bounds.Bottom));
+            brush.Stretch = Stretch.None;
+            brush.AlignmentX = AlignmentX.Left;
+            brush.AlignmentY = AlignmentY.Top;
+        }
 
         string patternTransform = GetInheritedAttribute(pattern, "patternTransform");
         if (patternTransform.Length > 0)

@@ -27,16 +27,19 @@ internal class SvgNumber
 }
 
 /// <summary>
-/// A list of numbers separated by whitespace or commas.
+/// A list of numbers separated by whitespace or commas, or by nothing where the next number starts with a sign or
+/// a second decimal point ("10-5", ".5.5"), as SVG allows.
 /// </summary>
 internal class SvgNumberList
 {
+    private static readonly Regex NumberPattern = new Regex(@"[-+]?(\d+(\.\d*)?|\.\d+)([eE][-+]?\d+)?");
+
     private readonly List<SvgNumber> _items = new List<SvgNumber>();
 
     public SvgNumberList(string text)
     {
-        foreach (string item in (text ?? "").Split(new[] { ' ', ',', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-            _items.Add(new SvgNumber(double.Parse(item, NumberStyles.Float, CultureInfo.InvariantCulture)));
+        foreach (Match number in NumberPattern.Matches(text ?? ""))
+            _items.Add(new SvgNumber(double.Parse(number.Value, NumberStyles.Float, CultureInfo.InvariantCulture)));
     }
 
     public uint NumberOfItems

@@ -1,5 +1,3 @@
-using System;
-using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Media;
 
@@ -43,10 +41,10 @@ internal partial class TransformHelper
 
         foreach (Match match in TransformFunction.Matches(text ?? ""))
         {
-            string[] parts = match.Groups[2].Value.Split(new[] { ' ', ',', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            var values = new double[parts.Length];
-            for (int i = 0; i < parts.Length; i++)
-                values[i] = double.Parse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture);
+            var numbers = new SvgNumberList(match.Groups[2].Value);
+            var values = new double[numbers.NumberOfItems];
+            for (uint i = 0; i < numbers.NumberOfItems; i++)
+                values[i] = numbers.GetItem(i).Value;
 
             Matrix function = Matrix.Identity;
             switch (match.Groups[1].Value)
