@@ -135,6 +135,8 @@ namespace ImageConvertor {
 
 			typeToDeserialize = Type.GetType(String.Format("{0}, {1}",
 				typeName, assemblyName));
+			if (typeToDeserialize != null)
+				return typeToDeserialize;
 			assemblyName = System.Reflection.Assembly.GetExecutingAssembly().FullName;
 
 			typeToDeserialize = Type.GetType(String.Format("{0}, {1}",

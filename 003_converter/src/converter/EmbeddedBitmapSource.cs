@@ -134,6 +134,8 @@ namespace ImageConvertor
 		{
 			BeginInit();
 			m_bitmap = source.m_bitmap;
+			m_bitmapInfo = source.m_bitmapInfo;
+			m_colors = source.m_colors;
 			InitWicInfo(m_bitmap);
 			EndInit();
 		}
