@@ -21,10 +21,10 @@ internal class ComboBoxCopier
         if (original.Items != null && original.Items.Count > 0)
         {
             var selectedIndex = original.SelectedIndex;
-            var items = new List<ComboBoxItem>();
+            var items = new List<object>();
             for (var i = original.Items.Count - 1; i >= 0; i--)
             {
-                var item = original.Items[i] as ComboBoxItem;
+                var item = original.Items[i];
                 if (item != null)
                 {
                     original.Items.RemoveAt(i);
@@ -85,11 +85,11 @@ internal class ComboBoxCopier
                 var renderTransform = original.RenderTransform.Clone();
                 scale = TransformHelper.GetScaleTransform(transform);
                 var renderScale = TransformHelper.GetScaleTransform(renderTransform);
-                if (scale != null && renderScale != null)
+                if (scale != null && renderScale != null && !(renderTransform is MatrixTransform))
                 {
                     renderScale.ScaleX *= scale.ScaleX;
                     renderScale.ScaleY *= scale.ScaleY;
-                    if (!double.IsNaN(renderScale.CenterX) && renderScale.CenterX != 0 && !double.IsNaN(renderScale.CenterY) && renderScale.CenterY != 0)
+                    if (!double.IsNaN(renderScale.CenterX) && !double.IsNaN(renderScale.CenterY) && (renderScale.CenterX != 0 || renderScale.CenterY != 0))
                     {
                         Point centerPoint = new Point(renderScale.CenterX, renderScale.CenterY);
                         var transformedCenter = transform.Transform(centerPoint);

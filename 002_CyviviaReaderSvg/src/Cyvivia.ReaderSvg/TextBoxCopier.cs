@@ -75,11 +75,11 @@ internal class TextBoxCopier
                 var whTransform   = original.RenderTransform.Clone();
                 imScaleTransform    = TransformHelper.GetScaleTransform(transform);
                 var scaleTransform = TransformHelper.GetScaleTransform(whTransform);
-                if (imScaleTransform != null && scaleTransform != null)
+                if (imScaleTransform != null && scaleTransform != null && !(whTransform is MatrixTransform))
                 {
                     scaleTransform.ScaleX *= imScaleTransform.ScaleX;
                     scaleTransform.ScaleY *= imScaleTransform.ScaleY;
-                    if (!double.IsNaN(scaleTransform.CenterX) && scaleTransform.CenterX != 0 && !double.IsNaN(scaleTransform.CenterY) && scaleTransform.CenterY != 0)
+                    if (!double.IsNaN(scaleTransform.CenterX) && !double.IsNaN(scaleTransform.CenterY) && (scaleTransform.CenterX != 0 || scaleTransform.CenterY != 0))
                     {
                         Point centerPoint = new Point(scaleTransform.CenterX, scaleTransform.CenterY);
                         var point = transform.Transform(centerPoint);

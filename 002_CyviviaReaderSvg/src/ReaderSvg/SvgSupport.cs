@@ -249,6 +249,7 @@ internal class PageRenderer
                 if (curChildObj is Canvas)
                 {
                     var group = BuildDrawingGroup(curChildObj as Canvas);
+                    _lastOpaqueGeometryDrawing = null; // Shapes after the child canvas are not merged into its drawings
 
                     // Do not add Drawing Groups that do not have any children
                     if (!(group is DrawingGroup && ((DrawingGroup)group).Children.Count == 0))
@@ -342,7 +343,7 @@ internal class PageRenderer
         {
             var matrix = canvasObj.LayoutTransform.Value;
             if (!matrix.IsIdentity)
-                drawingGroup.Transform = canvasObj.LayoutTransform.Clone();
+                drawingGroup.Transform = drawingGroup.Transform == null ? canvasObj.LayoutTransform.Clone() : new MatrixTransform(drawingGroup.Transform.Value * matrix);
         }
 
         double x, y;
@@ -425,9 +426,10 @@ internal class PageRenderer
 
             if (!newMatrix.IsIdentity)
             {
+                imageDrawing.Rect = new Rect(0, 0, imageObj.Width, imageObj.Height); // the position goes to the transform, so it is not rotated
                 var imageDrawingGroup = new DrawingGroup()
                 {
-                    Transform = new MatrixTransform(newMatrix),
+                    Transform = new MatrixTransform(new Matrix(matrix.M11, matrix.M12, matrix.M21, matrix.M22, xPos, yPos)),
                     Children = { imageDrawing }
                 };
 
@@ -1117,7 +1119,7 @@ internal class PageRenderer
                 {
                     var newCombinedGeomDrawing = new GeometryDrawing();
 
-                    if (shapeElement.Fill != null) newCombinedGeomDrawing.Brush = shapeElement.Fill;
+                    if (brushObj != null) newCombinedGeomDrawing.Brush = brushObj;
                     if (penObj != null) newCombinedGeomDrawing.Pen = penObj;
 
                     var geomGroup = new GeometryGroup();
@@ -1190,7 +1192,7 @@ internal class PageRenderer
                     // Create new geometry
                     var newGeomDrawing = new GeometryDrawing();
 
-                    if (shapeElement.Fill != null) newGeomDrawing.Brush = shapeElement.Fill;
+                    if (brushObj != null) newGeomDrawing.Brush = brushObj;
                     if (penObj != null) newGeomDrawing.Pen = penObj;
 
 
@@ -1253,10 +1255,9 @@ internal class PageRenderer
                     geomDrawing.Geometry = geom;
                 }
 
-                // Check if a transform is defined on the shape
+                // Check if a transform (or a position that is not applied to the points) is defined on the shape
                 // In such case put the drawing into a DrawingGroup with the matrix transform of the shape.
-                if ((shapeElement.RenderTransform != null && !shapeElement.RenderTransform.Value.IsIdentity) ||
-                    (shapeElement.LayoutTransform != null && !shapeElement.LayoutTransform.Value.IsIdentity))
+                if (!matrixTransform.IsIdentity)
                 {
                     var drawingGroup2 = new DrawingGroup();
                     drawingGroup2.Children.Add(geomDrawing);

@@ -221,6 +221,7 @@ class DrawingConverter
                 if (element is Canvas)
                 {
                     var drawing = BuildDrawingGroup(element as Canvas);
+                    _lastGeometryDrawing = null; // Shapes after the child canvas are not merged into its drawings
                     if (!(drawing is DrawingGroup) || ((DrawingGroup)drawing).Children.Count > 0)
                     {
                         mainDrawing.Children.Add(drawing);
@@ -312,7 +313,7 @@ class DrawingConverter
             matrix = canvas.LayoutTransform.Value;
             if (!matrix.IsIdentity)
             {
-                drawingGroup.Transform = canvas.LayoutTransform.Clone();
+                drawingGroup.Transform = drawingGroup.Transform == null ? canvas.LayoutTransform.Clone() : new MatrixTransform(drawingGroup.Transform.Value * matrix);
             }
         }
 
@@ -518,9 +519,10 @@ class DrawingConverter
                 var rotationOnlyMatrix = new Matrix(fullMatrix.M11, fullMatrix.M12, fullMatrix.M21, fullMatrix.M22, 0, 0);
                 if (!rotationOnlyMatrix.IsIdentity)
                 {
+                    imageDrawing.Rect = new Rect(0, 0, img.Width, img.Height); // the position goes to the transform, so it is not rotated
                     drawing = new DrawingGroup()
                     {
-                        Transform = new MatrixTransform(rotationOnlyMatrix),
+                        Transform = new MatrixTransform(new Matrix(fullMatrix.M11, fullMatrix.M12, fullMatrix.M21, fullMatrix.M22, x, y)),
                         Children = { imageDrawing }
                     };
                 }
@@ -731,7 +733,7 @@ class DrawingConverter
 
         if (checkDefaultPen)
         {
-            if (x > 0 || y > 0)
+            if (x != 0 || y != 0)
             {
                 m = new Matrix(m.M11, m.M12, m.M21, m.M22, m.OffsetX + x, m.OffsetY + y);
             }
@@ -946,8 +948,8 @@ class DrawingConverter
                 {
                     var newGeometryDrawing = new GeometryDrawing();
 
-                    if (shape.Fill != null)
-                        newGeometryDrawing.Brush = shape.Fill;
+                    if (brush != null)
+                        newGeometryDrawing.Brush = brush;
 
                     if (defaultPen != null)
                         newGeometryDrawing.Pen = defaultPen;
@@ -1006,8 +1008,8 @@ class DrawingConverter
 
                     var newGeometryDrawing = new GeometryDrawing();
 
-                    if (shape.Fill != null)
-                        newGeometryDrawing.Brush = shape.Fill;
+                    if (brush != null)
+                        newGeometryDrawing.Brush = brush;
 
                     if (defaultPen != null)
                         newGeometryDrawing.Pen = defaultPen;
@@ -1062,8 +1064,7 @@ class DrawingConverter
             
 
 
-            if (shape.RenderTransform != null && !shape.RenderTransform.Value.IsIdentity ||
-                shape.LayoutTransform != null && !shape.LayoutTransform.Value.IsIdentity)
+            if (!m.IsIdentity) // a transform, or a position that is not applied to the points
             {
                 var drawingGroupWithShape = new DrawingGroup();
                 drawingGroupWithShape.Children.Add(newGeometryDrawing);

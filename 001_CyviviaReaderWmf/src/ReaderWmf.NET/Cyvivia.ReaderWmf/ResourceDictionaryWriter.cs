@@ -41,6 +41,9 @@ namespace Cyvivia.Utility.ReaderWmf
         private int _rootResourceIndex;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private HashSet<string> _rootResourceKeys;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private Dictionary<Pen, int> _boundToAccessResources;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -189,12 +192,16 @@ namespace Cyvivia.Utility.ReaderWmf
 
             _resourceKeysIdentity = 0;
             _rootResourceIndex = 0;
+            _rootResourceKeys = new HashSet<string>();
             _boundToAccessResources = new Dictionary<Pen, int>();
             _allColors = new Dictionary<Color, int>();
 
             // Clear internal variables in DrawingConverter class
             if (_converter != null)
+            {
                 _converter.ClearCaches();
+                _converter.SetCaches(_allColors, _boundToAccessResources);
+            }
 
             // Clear internal variables in WpfXamlWriter class
             if (_wpfXamlWriter != null)
@@ -479,6 +486,13 @@ namespace Cyvivia.Utility.ReaderWmf
                 rootElementKeyValue = Path.GetFileNameWithoutExtension(fileName);
             else
                 rootElementKeyValue = rootObject.GetType().Name + rootResourceIndex.ToString();
+
+            // A second file with the same name gets the index too, so the keys stay unique
+            if (!_rootResourceKeys.Add(rootElementKeyValue))
+            {
+                rootElementKeyValue += rootResourceIndex.ToString();
+                _rootResourceKeys.Add(rootElementKeyValue);
+            }
 
             return rootElementKeyValue;
         }

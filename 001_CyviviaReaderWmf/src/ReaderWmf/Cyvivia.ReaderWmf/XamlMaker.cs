@@ -45,6 +45,8 @@ internal partial class XmlEscaper
                 result.Append("&gt;");
             else if (curCh >= ' ' && curCh < 256)
                 result.Append(curCh);
+            else if (char.IsHighSurrogate(curCh) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]))
+                result.Append("&#" + char.ConvertToUtf32(curCh, s[++i]).ToString(System.Globalization.NumberFormatInfo.InvariantInfo) + ";");
             else
                 result.Append("&#" + ((int)(curCh)).ToString(System.Globalization.NumberFormatInfo.InvariantInfo) + ";");
         }
@@ -107,7 +109,7 @@ internal class SilverlightWriter : WpfXamlWriter
         
         // This section can set Width and Height properties.
         // This is needed to have artificial geometry bounds for Path elements that have Stroke with StrokeLineJoin == Miter.
-        if ((value is System.Windows.Shapes.Path) && _isSizeSetToPathElement)
+        if ((value is System.Windows.Shapes.Path) && _isSizeSetToPathElement && ((Path)value).Data != null && !((Path)value).Data.Bounds.IsEmpty)
         {
             var pathValue = value as System.Windows.Shapes.Path;
 
@@ -232,7 +234,7 @@ internal class SilverlightWriter : WpfXamlWriter
             }
         }
 
-        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.Indent, imageFileName, Environment.NewLine));
+        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.Indent, XmlEscaper.EscapeXml(imageFileName), Environment.NewLine));
     }
 }
 
@@ -268,7 +270,7 @@ internal class WinRtWriter : WpfXamlWriter
 
         // This section can set Width and Height properties.
         // This is needed to have artificial geometry bounds for Path elements that have Stroke with StrokeLineJoin == Miter.
-        if ((value is System.Windows.Shapes.Path) && _isSizeSetToPathElement)
+        if ((value is System.Windows.Shapes.Path) && _isSizeSetToPathElement && ((Path)value).Data != null && !((Path)value).Data.Bounds.IsEmpty)
         {
             var pathValue = value as System.Windows.Shapes.Path;
 
@@ -402,6 +404,6 @@ internal class WinRtWriter : WpfXamlWriter
             }
         }
 
-        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.Indent, imageFileName, Environment.NewLine));
+        resultStringBuilder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", this.Indent, XmlEscaper.EscapeXml(imageFileName), Environment.NewLine));
     }
 }

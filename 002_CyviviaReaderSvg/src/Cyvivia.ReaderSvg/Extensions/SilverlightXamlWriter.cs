@@ -47,7 +47,7 @@ internal class SilverlightXamlWriter : WpfXamlWriter
     {
         bool isSizeSet = false;
 
-        if (instance is Path && _isSizeSetToPathElement)
+        if (instance is Path && _isSizeSetToPathElement && ((Path)instance).Data != null && !((Path)instance).Data.Bounds.IsEmpty)
         {
             Path path = (Path)instance;
             double thickness = 0;
@@ -162,7 +162,7 @@ internal class SilverlightXamlWriter : WpfXamlWriter
                 }
             }
 
-            _builder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", Indent, imageFilename, Environment.NewLine));
+            _builder.Append(string.Format("{0}<BitmapImage UriSource=\"{1}\"/>{2}", Indent, XmlEscaper.EscapeXmlText(imageFilename), Environment.NewLine));
         }
     }
 }

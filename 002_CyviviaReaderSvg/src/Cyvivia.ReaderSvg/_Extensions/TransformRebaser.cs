@@ -67,7 +67,7 @@ internal class TransformRebaser
                 ScaleTransform scaleTransform = (ScaleTransform)_transformation;
 
                 // If center is set (not 0) transform it (the 0 is just optimization because matrix multiplication is not needed)
-                if (!double.IsNaN(scaleTransform.CenterX) && scaleTransform.CenterX != 0 && !double.IsNaN(scaleTransform.CenterY) && scaleTransform.CenterY != 0)
+                if (!double.IsNaN(scaleTransform.CenterX) && !double.IsNaN(scaleTransform.CenterY) && (scaleTransform.CenterX != 0 || scaleTransform.CenterY != 0))
                 {
                     ScaleTransform newScaleTransform = new ScaleTransform(scaleTransform.ScaleX, scaleTransform.ScaleY);
 
@@ -101,7 +101,7 @@ internal class TransformRebaser
                 RotateTransform rotateTransform = (RotateTransform)_transformation;
 
                 // If center is set (not 0) transform it (the 0 is just optimization because matrix multiplication is not needed)
-                if (!double.IsNaN(rotateTransform.CenterX) && rotateTransform.CenterX != 0 && !double.IsNaN(rotateTransform.CenterY) && rotateTransform.CenterY != 0)
+                if (!double.IsNaN(rotateTransform.CenterX) && !double.IsNaN(rotateTransform.CenterY) && (rotateTransform.CenterX != 0 || rotateTransform.CenterY != 0))
                 {
                     RotateTransform newRotateTransform = new RotateTransform();
                     newRotateTransform.Angle = rotateTransform.Angle;
@@ -172,7 +172,7 @@ internal class TransformRebaser
                 ScaleTransform newScaleTransform = new ScaleTransform(scaleTransform.ScaleX * scaleCommonTransform.ScaleX, scaleTransform.ScaleY * scaleCommonTransform.ScaleY);
 
                 // If center is set (not 0) transform it (the 0 is just optimization because matrix multiplication is not needed)
-                if (!double.IsNaN(scaleTransform.CenterX) && scaleTransform.CenterX != 0 && !double.IsNaN(scaleTransform.CenterY) && scaleTransform.CenterY != 0)
+                if (!double.IsNaN(scaleTransform.CenterX) && !double.IsNaN(scaleTransform.CenterY) && (scaleTransform.CenterX != 0 || scaleTransform.CenterY != 0))
                 {
                     Point origCenter = new Point(scaleTransform.CenterX, scaleTransform.CenterY);
                     Point newCenter = commonTransform.Transform(origCenter); // This transform the new center
@@ -202,7 +202,7 @@ internal class TransformRebaser
                 newRotateTransform.Angle = rotateTransform.Angle;
 
                 // If center is set (not 0) transform it (the 0 is just optimization because matrix multiplication is not needed)
-                if (!double.IsNaN(rotateTransform.CenterX) && rotateTransform.CenterX != 0 && !double.IsNaN(rotateTransform.CenterY) && rotateTransform.CenterY != 0)
+                if (!double.IsNaN(rotateTransform.CenterX) && !double.IsNaN(rotateTransform.CenterY) && (rotateTransform.CenterX != 0 || rotateTransform.CenterY != 0))
                 {
                     Point origCenter = new Point(rotateTransform.CenterX, rotateTransform.CenterY);
                     Point newCenter = commonTransform.Transform(origCenter); // This transform the new center

@@ -19,6 +19,8 @@ internal partial class XmlEscaper
             else if (ch == '<') { output.Append("&lt;"); }
             else if (ch == '>') { output.Append("&gt;"); }
             else if (ch >= 32 && ch < 256) output.Append(ch);
+            else if (char.IsHighSurrogate(ch) && i + 1 < unescapedString.Length && char.IsLowSurrogate(unescapedString[i + 1]))
+                output.Append("&#" + char.ConvertToUtf32(ch, unescapedString[++i]).ToString(System.Globalization.NumberFormatInfo.InvariantInfo) + ";");
             else output.Append("&#" + ((int)ch).ToString(System.Globalization.NumberFormatInfo.InvariantInfo) + ";");
         }
         return output.ToString();

@@ -94,7 +94,7 @@ class BoundsCalculator
             TextBlock textBlock = (TextBlock)child;
 
             // If the text was not yet measured then measure it - do it with a very large size
-            if (textBlock.DesiredSize.IsEmpty)
+            if (!textBlock.IsMeasureValid)
                 textBlock.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
 
             rect = new Rect();
@@ -166,7 +166,7 @@ class BoundsCalculator
 
         if (shape is Path)
         {
-            rect = ((Path)shape).Data.Bounds;
+            rect = ((Path)shape).Data != null ? ((Path)shape).Data.Bounds : Rect.Empty;
             isEmpty = true;
         }
         else if (shape is Line)

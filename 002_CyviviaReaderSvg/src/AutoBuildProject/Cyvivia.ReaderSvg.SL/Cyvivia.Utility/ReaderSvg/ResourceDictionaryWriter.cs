@@ -50,6 +50,9 @@ namespace Cyvivia.Utility.ReaderSvg
         private int _rootResourceIndex;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private HashSet<string> _rootResourceKeys;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private Dictionary<Pen, int> _penDictForResource;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -171,13 +174,17 @@ namespace Cyvivia.Utility.ReaderSvg
             _recommendedResourceIndex = 0;
 
             _rootResourceIndex = 0;
+            _rootResourceKeys = new HashSet<string>();
 
 
             _penDictForResource = new Dictionary<Pen, int>();
             _brushDictForResource = new Dictionary<Color, int>();
 
             if (_geometrySettingsCommonSolidColorBrushesResource != null)
+            {
                 _geometrySettingsCommonSolidColorBrushesResource.ResetCaches();
+                _geometrySettingsCommonSolidColorBrushesResource.RestoreCounts(_brushDictForResource, _penDictForResource);
+            }
 
             if (WpfResourceWriter != null)
                 WpfResourceWriter.ResetResources();
@@ -363,8 +370,11 @@ namespace Cyvivia.Utility.ReaderSvg
                     CreateCommonResourceForCanvas(viewbox.Child as Canvas);
 
                     // We need to init common brushes after the CreateCommonResourceForCanvas method was called
-                    WpfResourceWriter.SetResourceUsageCounts(_brushDictForResource, _penDictForResource, false);
-                    WpfResourceWriter.ResourceSettings = GeometrySettings;
+                    if (WpfResourceWriter != null)
+                    {
+                        WpfResourceWriter.SetResourceUsageCounts(_brushDictForResource, _penDictForResource, false);
+                        WpfResourceWriter.ResourceSettings = GeometrySettings;
+                    }
 
                     object obj;
                     if (XamlWriterSettings.RootObject != null && XamlWriterSettings.RootObject == "Canvas")
@@ -450,7 +460,13 @@ namespace Cyvivia.Utility.ReaderSvg
                 // no file name; return type with index
                 rootResourceKeyValue = rootObject.GetType().Name + rootResourceIndex;
             }
-            
+
+            // A second file with the same name gets the index too, so the keys stay unique
+            if (!_rootResourceKeys.Add(rootResourceKeyValue))
+            {
+                rootResourceKeyValue += rootResourceIndex;
+                _rootResourceKeys.Add(rootResourceKeyValue);
+            }
 
             return rootResourceKeyValue;
         }

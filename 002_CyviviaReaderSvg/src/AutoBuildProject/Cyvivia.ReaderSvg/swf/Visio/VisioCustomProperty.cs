@@ -154,7 +154,7 @@ internal class VisioCustomProperty : IError
 
         if (_val == "")
         {
-            _value = "";
+            _rawValue = "";
             return;
         }
 

@@ -36,7 +36,7 @@ internal class VisioLayerReader
 
     public static string GetLayerMember(XmlNode node)
     {
-        XmlAttribute att = node.Attributes["layerMember"];
+        XmlAttribute att = node.Attributes["v:layerMember"];
         if (att != null)
             return att.Value;
         else

@@ -42,7 +42,7 @@ internal class LayerRegistry
 
     public LayerRegistry()
     {
- 
+        _layerList = new Dictionary<string, LayerInfo>();
     }
 
     #endregion

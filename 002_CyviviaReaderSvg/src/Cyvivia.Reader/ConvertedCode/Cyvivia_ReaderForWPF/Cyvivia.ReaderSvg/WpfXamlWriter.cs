@@ -557,7 +557,7 @@ internal class WpfXamlWriter : IFormatter {
 		else if (value is TextBox) {
 			if (((TextBox) value).TextDecorations == TextDecorations.Underline)
 				builder.Append (" TextDecorations=\"Underline\"");
-			builder.Append (string.Format (" Text=\"{0}\"", ((TextBox) value).Text));
+			builder.Append (string.Format (" Text=\"{0}\"", EscapeText (((TextBox) value).Text)));
 			contentProperty = null;
 		}
 		else if ((value is TextBlock) && ((TextBlock) value).TextDecorations == TextDecorations.Underline)
@@ -622,7 +622,7 @@ internal class WpfXamlWriter : IFormatter {
 			DecreaseIndent ();
 		}
 		if (textContent != "") {
-			builder.AppendFormat (">{0}</{1}>{2}", textContent, elementName, Environment.NewLine);
+			builder.AppendFormat (">{0}</{1}>{2}", XmlEscaper.EscapeXmlText (textContent), elementName, Environment.NewLine);
 			return;
 		}
 		if (childrenBuilder.Length == 0) {
@@ -777,9 +777,9 @@ internal class WpfXamlWriter : IFormatter {
 				WriteBitmapImage (bitmapImage, uri, builder);
 				DecreaseIndent ();
 				builder.Append (string.Format("{0}</ImageDrawing.ImageSource>{1}", Indent, Environment.NewLine));
+				DecreaseIndent ();
 			}
 		}
-		DecreaseIndent ();
 		builder.Append (string.Format("{0}</ImageDrawing>{1}", Indent, Environment.NewLine));
 	}
 	private void WriteMeshGeometry (MeshGeometry3D mesh, StringBuilder builder) {
@@ -843,7 +843,7 @@ internal class WpfXamlWriter : IFormatter {
 				string decodeAttributes = "";
 				if (!double.IsNaN (bitmapImage.DecodePixelWidth) && bitmapImage.DecodePixelWidth > 0 && !double.IsNaN (bitmapImage.DecodePixelHeight) && bitmapImage.DecodePixelHeight > 0)
 					decodeAttributes = string.Format(" DecodePixelWidth=\"{0:0}\" DecodePixelHeight=\"{1:0}\"", bitmapImage.DecodePixelWidth, bitmapImage.DecodePixelHeight);
-				builder.Append (string.Format("{0}<BitmapImage{1} UriSource=\"{2}\"/>{3}", Indent, decodeAttributes, uri, Environment.NewLine));
+				builder.Append (string.Format("{0}<BitmapImage{1} UriSource=\"{2}\"/>{3}", Indent, decodeAttributes, XmlEscaper.EscapeXmlText (uri), Environment.NewLine));
 			}
 		}
 	}
