@@ -250,11 +250,12 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 			InnerReaderSvg = new ReaderSvg();
 		}
 		Exception ex = null;
+		Stream? openedStream = null;
 		if (sourceStream == null)
 		{
 			try
 			{
-				sourceStream = StreamOpener.OpenSourceStream(sourceUri, this, out ex);
+				sourceStream = openedStream = StreamOpener.OpenSourceStream(sourceUri, this, out ex);
 			}
 			catch (Exception ex2)
 			{
@@ -263,6 +264,11 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 			}
 			sourceStream = OnSvgFileLoading(sourceUri, sourceStream);
 		}
+		else if (sourceStream.CanSeek)
+		{
+			sourceStream.Position = 0; // SourceStream is read again from its start when a setting changes
+		}
+		using Stream? closedAfterReading = openedStream; // the stream opened here is closed when reading ends
 		if (sourceStream != null)
 		{
 			if (optimizationPercent < 0)

@@ -170,11 +170,12 @@ public class SvgViewbox : Viewbox, System.Windows.Markup.IUriContext, System.Com
 			InnerReaderSvg = new ReaderSvg();
 		}
 		Exception ex = null;
+		Stream? openedStream = null;
 		if (sourceStream == null)
 		{
 			try
 			{
-				sourceStream = StreamOpener.OpenSourceStream(sourceUri, this, out ex);
+				sourceStream = openedStream = StreamOpener.OpenSourceStream(sourceUri, this, out ex);
 			}
 			catch (Exception ex2)
 			{
@@ -183,6 +184,11 @@ public class SvgViewbox : Viewbox, System.Windows.Markup.IUriContext, System.Com
 			}
 			sourceStream = OnSvgFileLoading(sourceUri, sourceStream);
 		}
+		else if (sourceStream.CanSeek)
+		{
+			sourceStream.Position = 0; // SourceStream is read again from its start when a setting changes
+		}
+		using Stream? closedAfterReading = openedStream; // the stream opened here is closed when reading ends
 		if (sourceStream != null)
 		{
 			InnerReaderSvg.NamedObjectsSource = NamedObjectsSource;

@@ -1358,7 +1358,7 @@ namespace Cyvivia
 			else if (currentSvgGeometry is SvgSymbol)
 			{
 				resultingObject = processSymbol((SvgSymbol)currentSvgGeometry, defWidth, defHeight);
-				if (defWidth > 0 || defHeight > 0)
+				if (resultingObject != null && (defWidth > 0 || defHeight > 0))
 				{
 					var transform = processTransformForElement(currentSvgGeometry, defWidth, defHeight, ((SvgSymbol)currentSvgGeometry).PreserveAspectRatio.BaseVal);
 					setTransformChainOnElement(resultingObject, transform);
@@ -2093,12 +2093,17 @@ namespace Cyvivia
 				Stream baseStream = StreamOpener.OpenSourceStream(uri.IsAbsoluteUri ? uri : new Uri(System.IO.Path.GetFullPath(url)), null, out loadException);
 				if (baseStream != null)
 				{
-					stream = decompressGZip(baseStream);
+					using (baseStream)
+						stream = decompressGZip(baseStream);
 					if (stream != null)
 					{
 						_readerSvgBasePageXml.LoadCompressed(stream, url);
 					}
+					else
+						throw new InvalidDataException("The svgz file is not gzip-compressed: " + url);
 				}
+				else if (loadException != null)
+					throw loadException;
 			}
 			else
 			{
@@ -3286,12 +3291,12 @@ namespace Cyvivia
 
 						offset += charWidth * 0.5;
 					}
+				}
 
-					if (previousStyle != null)
-					{
-						textStyle = previousStyle;
-						previousStyle = null;
-					}
+				if (previousStyle != null) // a span's style ends with the span, even an empty one
+				{
+					textStyle = previousStyle;
+					previousStyle = null;
 				}
 			}
 
@@ -3651,7 +3656,7 @@ namespace Cyvivia
 			{
 				result = new MemoryStream();
 
-				using (var gZipStream = new GZipStream(stream, CompressionMode.Decompress))
+				using (var gZipStream = new GZipStream(stream, CompressionMode.Decompress, true))
 				{
 					streamCopyTo(gZipStream, result);
 				}

@@ -223,6 +223,7 @@ internal class ShapeCopier
             {
                 ((Path)copy).Data = ps.Data;
                 copy.RenderTransform = paTran;
+                copy.StrokeThickness = original.StrokeThickness; // the render transform scales the stroke
                 return;
             }
         }

@@ -168,7 +168,7 @@ internal class TextStyle
         {
             result.FillBrush = parentStyle.FillBrush;
         }
-        if (docShape.GetPropertyValue("stroke") != "" && docShape.GetPropertyValue("stroke") != "none")
+        if (docShape.GetPropertyValue("stroke") != "")
         {
             result.StrokeBrush = ti.StrokeBrush;
         }
@@ -192,7 +192,7 @@ internal class TextStyle
         {
             result.Alignment = parentStyle.Alignment;
         }
-        if (ti.TextAnchor != null)
+        if (!string.IsNullOrEmpty(ti.TextAnchor))
         {
             result.TextAnchor = ti.TextAnchor;
         }

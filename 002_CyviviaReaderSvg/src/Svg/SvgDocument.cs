@@ -226,7 +226,7 @@ internal class SvgDocument : XmlDocument
                 continue;
 
             int specificity = GetSpecificity(rule.Key, element, classes);
-            if (specificity >= resultSpecificity)
+            if (specificity >= 0 && specificity >= resultSpecificity)
             {
                 result = value;
                 resultSpecificity = specificity;

@@ -14,6 +14,9 @@ using System.Xml;
 /// </summary>
 internal class SvgPaintFactory
 {
+    [ThreadStatic]
+    private static HashSet<XmlNode> _patternsInProgress; // a shape of a pattern that is filled with the same pattern gets no brush
+
     private static readonly Regex RgbPattern = new Regex(@"^rgba?\(\s*([-+\d.]+%?)\s*[,\s]\s*([-+\d.]+%?)\s*[,\s]\s*([-+\d.]+%?)\s*(?:[,/]\s*([-+\d.]+%?)\s*)?\)$", RegexOptions.IgnoreCase);
 
     /// <summary>
@@ -76,6 +79,8 @@ internal class SvgPaintFactory
         if (paint.StartsWith("url(", StringComparison.OrdinalIgnoreCase))
         {
             int end = paint.IndexOf(')');
+            if (end < 0)
+                return null; // an unclosed reference is not a valid paint
             string reference = paint.Substring(4, end - 4).Trim().Trim('\'', '"');
             string fallback = paint.Substring(end + 1).Trim();
 
@@ -330,16 +335,28 @@ internal class SvgPaintFactory
         if (tile.Width == 0 || tile.Height == 0)
             return null;
 
+        if (_patternsInProgress == null)
+            _patternsInProgress = new HashSet<XmlNode>();
+        if (!_patternsInProgress.Add(pattern))
+            return null;
+
         var drawing = new DrawingGroup();
         var visited = new HashSet<XmlNode>();
-        for (SvgElement current = pattern; current != null && visited.Add(current) && drawing.Children.Count == 0; current = current.ReferencedElement as SvgElement)
+        try
         {
-            foreach (XmlNode child in current.ChildNodes)
+            for (SvgElement current = pattern; current != null && visited.Add(current) && drawing.Children.Count == 0; current = current.ReferencedElement as SvgElement)
             {
-                Drawing childDrawing = CreateDrawing(child as SvgElement, bounds, images);
-                if (childDrawing != null)
-                    drawing.Children.Add(childDrawing);
+                foreach (XmlNode child in current.ChildNodes)
+                {
+                    Drawing childDrawing = CreateDrawing(child as SvgElement, bounds, images);
+                    if (childDrawing != null)
+                        drawing.Children.Add(childDrawing);
+                }
             }
+        }
+        finally
+        {
+            _patternsInProgress.Remove(pattern);
         }
 
         if (drawing.Children.Count == 0)

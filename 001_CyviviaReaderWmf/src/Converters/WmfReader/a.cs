@@ -14,7 +14,7 @@ internal struct PenSettings
     int endLineCap;
     int dashCap;
     int lineJoin;
-    int miterLimit;
+    double miterLimit;
 
     public PenSettings(Pen pen)
     {
@@ -32,7 +32,7 @@ internal struct PenSettings
         endLineCap = (Int32)pen.EndLineCap;
         dashCap = (Int32)pen.DashCap;
         lineJoin = (Int32)pen.LineJoin;
-        miterLimit = (Int32)pen.MiterLimit;
+        miterLimit = pen.MiterLimit;
     }
 
     public PenSettings(Color color, double thickness, PenLineCap startLineCap, PenLineCap endLineCap, PenLineCap dashCap, PenLineJoin lineJoin, double miterLimit)
@@ -43,7 +43,7 @@ internal struct PenSettings
         this.endLineCap = (Int32)endLineCap;
         this.dashCap = (Int32)dashCap;
         this.lineJoin = (Int32)lineJoin;
-        this.miterLimit = (Int32)miterLimit;
+        this.miterLimit = miterLimit;
     }
 
     public Pen CreatePen()
@@ -59,7 +59,7 @@ internal struct PenSettings
             EndLineCap = (PenLineCap)this.endLineCap,
             DashCap = (PenLineCap)this.dashCap,
             LineJoin = (PenLineJoin)this.lineJoin,
-            MiterLimit = (Double)this.miterLimit
+            MiterLimit = this.miterLimit
         };
     }
 }
@@ -81,7 +81,7 @@ internal class StreamGeometryConverter
 
         StreamGeometry streamGeometry = new StreamGeometry();
         streamGeometry.FillRule = pathGeometry.FillRule;
-        if (geometry is PathGeometry)
+        if (geometry.Transform != null) // the figures of any geometry are read without its transform
         {
             streamGeometry.Transform = geometry.Transform;
         }
@@ -374,6 +374,33 @@ internal class PathGeometryTransformer
 
                     polyBezierSegment.Points = transformedPoints;
                 }
+                else if (segment is PolyLineSegment)
+                    ((PolyLineSegment)segment).Points = TransformHelper.TransformPoints(transform, ((PolyLineSegment)segment).Points);
+                else if (segment is PolyQuadraticBezierSegment)
+                    ((PolyQuadraticBezierSegment)segment).Points = TransformHelper.TransformPoints(transform, ((PolyQuadraticBezierSegment)segment).Points);
+                else if (segment is LineSegment)
+                    ((LineSegment)segment).Point = transform.Transform(((LineSegment)segment).Point);
+                else if (segment is BezierSegment)
+                {
+                    var bezierSegment = (BezierSegment)segment;
+                    bezierSegment.Point1 = transform.Transform(bezierSegment.Point1);
+                    bezierSegment.Point2 = transform.Transform(bezierSegment.Point2);
+                    bezierSegment.Point3 = transform.Transform(bezierSegment.Point3);
+                }
+                else if (segment is QuadraticBezierSegment)
+                {
+                    var quadraticSegment = (QuadraticBezierSegment)segment;
+                    quadraticSegment.Point1 = transform.Transform(quadraticSegment.Point1);
+                    quadraticSegment.Point2 = transform.Transform(quadraticSegment.Point2);
+                }
+                else if (segment is ArcSegment)
+                {
+                    var arcSegment = (ArcSegment)segment;
+                    arcSegment.Point = transform.Transform(arcSegment.Point);
+                    var scale = TransformHelper.GetScaleTransform(transform);
+                    if (scale != null)
+                        arcSegment.Size = new System.Windows.Size(System.Math.Abs(arcSegment.Size.Width * scale.ScaleX), System.Math.Abs(arcSegment.Size.Height * scale.ScaleY));
+                }
             }
         }
 
@@ -608,8 +635,8 @@ internal class GraphicsConverter
             height = -height;
         }
 
-        result.X = rect.left;
-        result.Y = rect.top;
+        result.X = Math.Min(rect.left, rect.right);
+        result.Y = Math.Min(rect.top, rect.bottom);
         result.Width = width;
         result.Height = height;
         return result;

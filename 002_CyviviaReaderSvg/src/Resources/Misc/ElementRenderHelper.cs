@@ -109,14 +109,14 @@ internal static class CanvasFlattener
 
             if (oldCanvas != null && !createCanvasClone)
             {
-                if (oldLeft != 0)
+                if (oldLeft != 0 || oldTop != 0)
                 {
                     var addLeft = oldLeft * parentMatrix.M11 + oldTop * parentMatrix.M21;
                     matrix.OffsetX += addLeft;
                     childAsUiElement.ClearValue(Canvas.LeftProperty);
                 }
 
-                if (oldTop != 0)
+                if (oldLeft != 0 || oldTop != 0)
                 {
                     var addTop = oldLeft * parentMatrix.M12 + oldTop * parentMatrix.M22;
                     matrix.OffsetY += addTop;
@@ -230,11 +230,11 @@ internal static class CanvasFlattener
             {
                 containerTransform = parentTransformToScale;
             }
-
-            // Also scale Clip
-            if (container.Clip != null)
-                container.Clip = GeometryTransformer.TransformGeometry(parentTransformToScale, container.Clip);
         }
+
+        // Also scale Clip with the transform that is passed down to the children
+        if (container.Clip != null && containerTransform != null)
+            container.Clip = GeometryTransformer.TransformGeometry(containerTransform, container.Clip);
 
 
         // We take a copy of all children because children can be replaced in the container
@@ -268,13 +268,13 @@ internal static class CanvasFlattener
                     childTop = 0;
 
                 // Transform the childTop and childLeft
-                if (parentTransformToScale != null && !parentTransformToScale.Value.IsIdentity)
+                if (containerTransform != null && !containerTransform.Value.IsIdentity)
                 {
                     var point = new Point(childLeft, childTop);
-                    point = parentTransformToScale.Transform(point);
+                    point = containerTransform.Transform(point);
 
-                    childLeft = point.X - parentTransformToScale.Value.OffsetX;
-                    childTop  = point.Y - parentTransformToScale.Value.OffsetY;
+                    childLeft = point.X - containerTransform.Value.OffsetX;
+                    childTop  = point.Y - containerTransform.Value.OffsetY;
                 }
 
                 childMatrix = new Matrix(childMatrix.M11, childMatrix.M12, childMatrix.M21, childMatrix.M22,

@@ -124,7 +124,7 @@ partial class ProgressTracker
         RaiseProgress(null, progressVal, userSate, RegionName);
     }
 
-    // an empty RegionName uses the main (0-100) region
+    // an empty RegionName uses the current region (SetCurrentRegion, SelectStartRegion), else the main (0-100) region
     public void RaiseProgress(object sender, int progressVal, object userSate, string RegionName)
     {
 
@@ -134,7 +134,7 @@ partial class ProgressTracker
         ProgressRegion region;
 
         if (string.IsNullOrEmpty(RegionName))
-            region = _mainRegion;
+            region = _progressRegion ?? _mainRegion;
         else
             region = GetProgressRegion(RegionName);
 

@@ -20,7 +20,7 @@ internal partial class GeometryConverter
 
         streamGeometry.FillRule = pg.FillRule;
 
-        if (geo is PathGeometry)
+        if (geo.Transform != null) // the figures of any geometry are read without its transform
             streamGeometry.Transform = geo.Transform;
 
         using (StreamGeometryContext stream_ctx = streamGeometry.Open())

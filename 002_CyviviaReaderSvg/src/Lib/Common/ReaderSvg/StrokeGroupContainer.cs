@@ -15,7 +15,7 @@ struct PenStyle
     private int _endLineCap;
     private int _dashCap;
     private int _lineJoin;
-    private int _mitterLimit;
+    private double _mitterLimit;
 
 
     public PenStyle(Pen newPen)
@@ -31,7 +31,7 @@ struct PenStyle
         this._endLineCap = (int) newPen.EndLineCap;
         this._dashCap = (int) newPen.DashCap;
         this._lineJoin = (int) newPen.LineJoin;
-        this._mitterLimit = (int) newPen.MiterLimit;
+        this._mitterLimit = newPen.MiterLimit;
     }
 
     public PenStyle(Color color,
@@ -49,7 +49,7 @@ struct PenStyle
         this._endLineCap = (int)endLineCap;
         this._dashCap = (int)dashCap;
         this._lineJoin = (int)lineJoin;
-        this._mitterLimit = (int)mitterLimit;
+        this._mitterLimit = mitterLimit;
     }
 
     public Pen ToSolidPen()
@@ -65,7 +65,7 @@ struct PenStyle
         newPen.EndLineCap = (PenLineCap) _endLineCap;
         newPen.DashCap = (PenLineCap) _dashCap;
         newPen.LineJoin = (PenLineJoin)_lineJoin;
-        newPen.MiterLimit = (double)_mitterLimit;
+        newPen.MiterLimit = _mitterLimit;
 
         return newPen;
     }

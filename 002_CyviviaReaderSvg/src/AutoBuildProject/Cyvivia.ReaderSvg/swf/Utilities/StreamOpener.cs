@@ -59,7 +59,15 @@ internal class StreamOpener
         if (uriResult.IsFile || uriResult.IsUnc)
         {
             // Just load the file
-            stream = new FileStream(uriResult.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            try
+            {
+                stream = new FileStream(uriResult.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            }
+            catch (Exception ex)
+            {
+                exception = ex;
+                return null; // ERROR
+            }
         }
         else if ((uriResult.Scheme == Uri.UriSchemeHttp) || (uriResult.Scheme == Uri.UriSchemeHttps))
         {
@@ -67,7 +75,17 @@ internal class StreamOpener
             WebRequest webRequest = null;
             webRequest = WebRequest.Create(uriResult);
             if (webRequest != null)
-                stream = webRequest.GetResponse().GetResponseStream();
+            {
+                try
+                {
+                    stream = webRequest.GetResponse().GetResponseStream();
+                }
+                catch (Exception ex)
+                {
+                    exception = ex;
+                    return null; // ERROR
+                }
+            }
             else
             {
                 exception = new Exception("Cannot create WebRequest from Uri!");

@@ -35,8 +35,8 @@ namespace Cyvivia.Common.ReaderSvg
         /// </summary>
         public SilverlightXamlWriterSettings()
 		{
-            SilverlightVersion = SilverlightVersionType.Silverlight_5;
             InitializeDefaults();
+            SilverlightVersion = SilverlightVersionType.Silverlight_5;
 		}
 
         /// <summary>
