@@ -946,6 +946,8 @@ namespace Cyvivia
             }
             catch (Exception e)
             {
+                if (isOpen)
+                    ClipboardNative.CloseClipboard();
                 throw new ExternalException("Error getting metafile from clipboard!", e);
             }
 
@@ -982,6 +984,8 @@ namespace Cyvivia
         /// <returns>Image</returns>
         public Image GetGeometryFromHemf(IntPtr hemf, GeometrySettings settings)
         {
+            _emfFileBinaryReader = null; // records and result of a previous read are not used again
+            _canvasWithGeometry = null;
             _hEmf = hemf;
             _emfFile = new MetafileReader(_hEmf);
             GrapeNewCanvasWithGeometry();

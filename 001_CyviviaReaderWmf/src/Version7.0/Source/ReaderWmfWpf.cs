@@ -280,6 +280,7 @@ namespace Cyvivia.Controls
                 curException = ex;
             }
 
+            using Stream openedStream = metafileStream; // the stream opened here is closed when reading ends
             metafileStream = OnMetafileLoading(sourceUri, metafileStream);
 
             if (metafileStream != null)

@@ -48,18 +48,29 @@ using Geom = System.Windows.Media.Geometry;
                 return;
             var first = this.ToPolygon(shapes[start]);
             var second = this.ToPolygon(shapes[start + 1]);
+            // When the first two shapes do not start a strip, a strip may still start at the next shape
             if (first == null || second == null)
+            {
+                this.MergeFrom(shapes, start + 1);
                 return;
+            }
             int firstStart, secondStart, firstEnd, secondEnd;
 
             if (this.FindSharedPoints(first, second, out firstStart, out secondStart, out firstEnd, out secondEnd) != 2)
+            {
+                this.MergeFrom(shapes, start + 1);
                 return;
+            }
             if (firstStart != this.PreviousIndex(firstEnd) || secondStart != this.NextIndex(secondEnd) || firstStart + firstEnd + secondStart + secondEnd != 6)
+            {
+                this.MergeFrom(shapes, start + 1);
                 return;
+            }
 
             var strip = new List<Shape>();
             strip.Add(first);
             strip.Add(second);
+            var stripOriginals = new List<Shape> { shapes[start], shapes[start + 1] }; // rectangles are in the strip as polygon copies
             first = second;
             var lastPoints = first.Points;
             int i;
@@ -74,16 +85,19 @@ using Geom = System.Windows.Media.Geometry;
                 else
                     continue;
                 var points = second.Points;
+                if (points.Count < 4)
+                    break;
                 if (!ArePointsClose(lastPoints[firstStart], points[secondStart]))
                     break;
                 if (!ArePointsClose(lastPoints[firstEnd], points[secondEnd]))
                     break;
                 strip.Add(second);
+                stripOriginals.Add(shape);
                 first = second;
                 lastPoints = first.Points;
             }
 
-            if (strip.Count >= 3)
+            if (strip.Count >= 3 && this.GetColorSamples(strip).Count > 0)
             {
                 var outline = new PointCollection();
                 second = strip[0] as Polygon;
@@ -141,7 +155,7 @@ using Geom = System.Windows.Media.Geometry;
                 {
                     var insertIndex = IndexInParent(shapes[start], parent);
                     parent.Children.Insert(insertIndex, merged);
-                    foreach (var stripShape in strip)
+                    foreach (var stripShape in stripOriginals)
                         parent.Children.Remove(stripShape);
                 }
             }
@@ -228,6 +242,9 @@ using Geom = System.Windows.Media.Geometry;
             x0 = point.X;
             point = result[result.Count - 2];
             y0 = point.Y;
+            point = result[0];
+            nextX = point.X;
+            nextY = point.Y;
             
             if (x0 == x1 && x1 == nextX || y0 == y1 && y1 == nextY)
                 result.RemoveAt(result.Count - 1);

@@ -523,6 +523,8 @@ internal class MetafilePlayer
                             double firstColor = (palette[0] * 65536 + palette[1] * 256 + palette[2]) / 16777215.0;
                             double secondColor = (palette[4] * 65536 + palette[5] * 256 + palette[6]) / 16777215.0;
                             int byteCount = bitmapInfo.bti;
+                            if (byteCount == 0)
+                                byteCount = (width + 31) / 32 * 4 * height; // the image size may be 0 for an uncompressed bitmap
                             byte[] bits = new byte[byteCount];
                             Marshal.Copy(bitsPtr, bits, 0, byteCount);
                             int setBitCount = 0;
@@ -570,8 +572,11 @@ internal class MetafilePlayer
                         {
                             EmbeddedImages.Add(new EmbeddedImageData(bitmap));
                         }
+                        else
+                        {
+                            bitmap.Dispose(); // the bitmap source holds a copy of the pixels
+                        }
 
-                        bitmap.Dispose();
                         bitmap = null;
                         BrushSpec brushSpec = ((!(grayLevel >= 0.0)) ? new BrushSpec(bitmapSource) : new BrushSpec(bitmapSource, grayLevel, currentState.Brush.Color));
                         if (RenderedImages != null)
@@ -816,6 +821,10 @@ internal class MetafilePlayer
                     {
                         EmbeddedImages.Add(new EmbeddedImageData(bitmap));
                     }
+                    else
+                    {
+                        bitmap.Dispose(); // the bitmap source holds a copy of the pixels
+                    }
                 }
                 else
                 {
@@ -901,6 +910,10 @@ internal class MetafilePlayer
                     {
                         EmbeddedImages.Add(new EmbeddedImageData(bitmap));
                     }
+                    else
+                    {
+                        bitmap.Dispose(); // the bitmap source holds a copy of the pixels
+                    }
                 }
             }
             else
@@ -979,6 +992,10 @@ internal class MetafilePlayer
                     if (EmbeddedImages != null)
                     {
                         EmbeddedImages.Add(new EmbeddedImageData(bitmap));
+                    }
+                    else
+                    {
+                        bitmap.Dispose(); // the bitmap source holds a copy of the pixels
                     }
                 }
                 else
@@ -1363,7 +1380,9 @@ internal class MetafilePlayer
 
     private void DrawExtText(NativeGdi.ExtTextRecord record, IntPtr data)
     {
-        string text = Marshal.PtrToStringAuto(InteropHelper.AddLongOffset(data, record.bbq.blq), Convert.ToInt32(record.bbq.blp));
+        string text = record.header.recordType == 83u // EMR_EXTTEXTOUTA holds single-byte text
+            ? Marshal.PtrToStringAnsi(InteropHelper.AddLongOffset(data, record.bbq.blq), Convert.ToInt32(record.bbq.blp))
+            : Marshal.PtrToStringAuto(InteropHelper.AddLongOffset(data, record.bbq.blq), Convert.ToInt32(record.bbq.blp));
         int[] characterSpacing;
         if (record.bbq.blt != 0)
         {
@@ -1504,6 +1523,10 @@ internal class MetafilePlayer
                 currentState.Brush = new BrushSpec();
                 currentState.Brush.Color = Colors.Gray;
                 break;
+            case 3:
+                currentState.Brush = new BrushSpec();
+                currentState.Brush.Color = Color.FromRgb(64, 64, 64);
+                break;
             case 4:
                 currentState.Brush = new BrushSpec();
                 currentState.Brush.Color = Colors.Black;
@@ -1589,6 +1612,10 @@ internal class MetafilePlayer
             if (EmbeddedImages != null)
             {
                 EmbeddedImages.Add(new EmbeddedImageData(bitmap));
+            }
+            else
+            {
+                bitmap.Dispose(); // the bitmap source holds a copy of the pixels
             }
 
             BrushSpec brushSpec = new BrushSpec(bitmapSource);

@@ -53,10 +53,9 @@ internal class MetafileReader
 
         NativeGdi.SafeCopy(src, Convert.ToUInt32(fileSize), destptr);
         var metafile = (NativeGdi.MetafileHeader)Marshal.PtrToStructure(destptr, typeof(NativeGdi.MetafileHeader));
+        Marshal.FreeHGlobal(destptr); // the header is copied, so the block is freed before it is checked
 
         ApplyHeader(metafile);
-
-        Marshal.FreeHGlobal(destptr);
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ internal class FontInfo : ICloneable
         underline = (p.elfw.elfLogFont.lfUnderline == 1) ? true : false;
         italic = (p.elfw.elfLogFont.lfItalic == 1) ? true : false;
         fontSize = p.elfw.elfLogFont.lfHeight;
-        angle = -p.elfw.elfLogFont.lfEscapement / 10;
+        angle = -p.elfw.elfLogFont.lfEscapement / 10.0;
         fontWidth = p.elfw.elfLogFont.lfWidth;
     }
 

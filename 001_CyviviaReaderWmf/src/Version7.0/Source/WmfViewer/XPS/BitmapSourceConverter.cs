@@ -34,6 +34,7 @@ internal class BitmapConverter
 
         var memStream = new System.IO.MemoryStream();
         origBitmap.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
+        memStream.Position = 0; // the decoder reads the saved image from its start
 
         tempBitmap.BeginInit();
 

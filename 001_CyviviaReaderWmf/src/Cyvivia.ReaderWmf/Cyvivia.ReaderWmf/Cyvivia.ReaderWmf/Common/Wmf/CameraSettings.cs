@@ -334,7 +334,7 @@ internal class RenderContext : ICloneable
 
     public void SetTag(int key, object value)
     {
-        tags.Add(key, value);
+        tags[key] = value;
     }
 
     public void RemoveTag(int key)

@@ -14,7 +14,7 @@ internal class EmbeddedImageReader
     // Size of the header before the image data in the following blocks
     private const int ContinuationHeaderSize = 16;
 
-    // Maximal position where the start of the image data is searched for
+    // Maximal distance from the block's data where the start of the image data is searched for
     private const int MaxImageStartPosition = 4000;
 
     // Structure that defines part of source image data array which is used for final values
@@ -76,6 +76,7 @@ internal class EmbeddedImageReader
         UInt16 realDataSize = (UInt16)((DataSize & 0x7F00) >> 8);
 
         UInt32 blockSize = BitConverter.ToUInt32(data, CommentIndex);
+        int blockIndex = CommentIndex; // the block (blockSize bytes) starts here in the metafile
         if (realDataSize == ImageEscape)
         {
             if (hasComment)
@@ -92,8 +93,8 @@ internal class EmbeddedImageReader
             {
                 ImageChunk chunk = new ImageChunk();
                 chunk.data = data;
-                chunk.offset = ContinuationHeaderSize;
-                chunk.length = data.Length - ContinuationHeaderSize;
+                chunk.offset = blockIndex + ContinuationHeaderSize;
+                chunk.length = (int)Math.Min(blockIndex + (long)blockSize, data.Length) - chunk.offset;
                 writtenDataList.Add(chunk);
 
                 bytesNeeded -= chunk.length;
@@ -126,7 +127,7 @@ internal class EmbeddedImageReader
                             ImageChunk firstChunk = new ImageChunk();
                             firstChunk.data = data;
                             firstChunk.offset = imageOffset;
-                            firstChunk.length = firstChunk.data.Length - imageOffset;
+                            firstChunk.length = (int)Math.Min(blockIndex + (long)blockSize, data.Length) - imageOffset;
                             writtenDataList.Add(firstChunk);
 
                             Image = new EmbeddedImageData();
@@ -153,8 +154,10 @@ internal class EmbeddedImageReader
                 }
             }
 
-            if (hasComment && bytesNeeded < 0)
+            if (hasComment && bytesNeeded <= 0)
             {
+                if (writtenDataList != null)
+                    WriteCollectingData(); // the first block already holds the whole image
                 collecting = false;
                 return;
             }
@@ -180,7 +183,7 @@ internal class EmbeddedImageReader
         imageFormat = ImageFormat.MemoryBmp;
 
         int position = offset;
-        int endPosition = MaxImageStartPosition;
+        int endPosition = offset + MaxImageStartPosition;
         if (endPosition > data.Length - 30)
             endPosition = data.Length - 30;
 

@@ -38,7 +38,7 @@ internal class GlyphMapCache
         FontFamily currentFont = new FontFamily(fontName);
 
         ICollection<Typeface> typefaces = currentFont.GetTypefaces();
-        if (typefaces != null && typefaces.Count > 1)
+        if (typefaces != null && typefaces.Count > 0)
         {
             Typeface typeface = null;
             foreach (var face in typefaces)

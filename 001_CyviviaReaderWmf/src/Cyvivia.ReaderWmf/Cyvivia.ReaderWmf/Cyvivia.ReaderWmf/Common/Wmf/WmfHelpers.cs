@@ -76,6 +76,8 @@ internal class ShapeGrouper
         }
 
         FlushGroup();
+        defaultSh = shape; // the shape starts the next group
+        Color = color;
     }
 
     private bool IsSimilarColor(System.Windows.Media.Color first, System.Windows.Media.Color second)
