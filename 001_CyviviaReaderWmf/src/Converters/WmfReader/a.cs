@@ -374,33 +374,8 @@ internal class PathGeometryTransformer
 
                     polyBezierSegment.Points = transformedPoints;
                 }
-                else if (segment is PolyLineSegment)
-                    ((PolyLineSegment)segment).Points = TransformHelper.TransformPoints(transform, ((PolyLineSegment)segment).Points);
-                else if (segment is PolyQuadraticBezierSegment)
-                    ((PolyQuadraticBezierSegment)segment).Points = TransformHelper.TransformPoints(transform, ((PolyQuadraticBezierSegment)segment).Points);
-                else if (segment is LineSegment)
-                    ((LineSegment)segment).Point = transform.Transform(((LineSegment)segment).Point);
-                else if (segment is BezierSegment)
-                {
-                    var bezierSegment = (BezierSegment)segment;
-                    bezierSegment.Point1 = transform.Transform(bezierSegment.Point1);
-                    bezierSegment.Point2 = transform.Transform(bezierSegment.Point2);
-                    bezierSegment.Point3 = transform.Transform(bezierSegment.Point3);
-                }
-                else if (segment is QuadraticBezierSegment)
-                {
-                    var quadraticSegment = (QuadraticBezierSegment)segment;
-                    quadraticSegment.Point1 = transform.Transform(quadraticSegment.Point1);
-                    quadraticSegment.Point2 = transform.Transform(quadraticSegment.Point2);
-                }
-                else if (segment is ArcSegment)
-                {
-                    var arcSegment = (ArcSegment)segment;
-                    arcSegment.Point = transform.Transform(arcSegment.Point);
-                    var scale = TransformHelper.GetScaleTransform(transform);
-                    if (scale != null)
-                        arcSegment.Size = new System.Windows.Size(System.Math.Abs(arcSegment.Size.Width * scale.ScaleX), System.Math.Abs(arcSegment.Size.Height * scale.ScaleY));
-                }
+                else
+                    PathTransformer.TransformSegment(segment, transform);
             }
         }
 

@@ -30,35 +30,44 @@ internal class PathTransformer
                     }
                     pbs.Points = npc;
                 }
-                else if (ps is System.Windows.Media.PolyLineSegment)
-                    ((System.Windows.Media.PolyLineSegment)ps).Points = TransformHelper.TransformPoints(transform, ((System.Windows.Media.PolyLineSegment)ps).Points);
-                else if (ps is System.Windows.Media.PolyQuadraticBezierSegment)
-                    ((System.Windows.Media.PolyQuadraticBezierSegment)ps).Points = TransformHelper.TransformPoints(transform, ((System.Windows.Media.PolyQuadraticBezierSegment)ps).Points);
-                else if (ps is System.Windows.Media.LineSegment)
-                    ((System.Windows.Media.LineSegment)ps).Point = transform.Transform(((System.Windows.Media.LineSegment)ps).Point);
-                else if (ps is System.Windows.Media.BezierSegment)
-                {
-                    var bezierSegment = (System.Windows.Media.BezierSegment)ps;
-                    bezierSegment.Point1 = transform.Transform(bezierSegment.Point1);
-                    bezierSegment.Point2 = transform.Transform(bezierSegment.Point2);
-                    bezierSegment.Point3 = transform.Transform(bezierSegment.Point3);
-                }
-                else if (ps is System.Windows.Media.QuadraticBezierSegment)
-                {
-                    var quadraticSegment = (System.Windows.Media.QuadraticBezierSegment)ps;
-                    quadraticSegment.Point1 = transform.Transform(quadraticSegment.Point1);
-                    quadraticSegment.Point2 = transform.Transform(quadraticSegment.Point2);
-                }
-                else if (ps is System.Windows.Media.ArcSegment)
-                {
-                    var arcSegment = (System.Windows.Media.ArcSegment)ps;
-                    arcSegment.Point = transform.Transform(arcSegment.Point);
-                    var scale = TransformHelper.GetScaleTransform(transform);
-                    if (scale != null)
-                        arcSegment.Size = new System.Windows.Size(System.Math.Abs(arcSegment.Size.Width * scale.ScaleX), System.Math.Abs(arcSegment.Size.Height * scale.ScaleY));
-                }
+                else
+                    TransformSegment(ps, transform);
             }
         }
         return transformedGeometry;
+    }
+
+    /// <summary>
+    /// Transforms the points of a segment other than a PolyBezierSegment (an arc's size is scaled)
+    /// </summary>
+    public static void TransformSegment(PathSegment ps, Transform transform)
+    {
+        if (ps is PolyLineSegment)
+            ((PolyLineSegment)ps).Points = TransformHelper.TransformPoints(transform, ((PolyLineSegment)ps).Points);
+        else if (ps is PolyQuadraticBezierSegment)
+            ((PolyQuadraticBezierSegment)ps).Points = TransformHelper.TransformPoints(transform, ((PolyQuadraticBezierSegment)ps).Points);
+        else if (ps is LineSegment)
+            ((LineSegment)ps).Point = transform.Transform(((LineSegment)ps).Point);
+        else if (ps is BezierSegment)
+        {
+            var bezierSegment = (BezierSegment)ps;
+            bezierSegment.Point1 = transform.Transform(bezierSegment.Point1);
+            bezierSegment.Point2 = transform.Transform(bezierSegment.Point2);
+            bezierSegment.Point3 = transform.Transform(bezierSegment.Point3);
+        }
+        else if (ps is QuadraticBezierSegment)
+        {
+            var quadraticSegment = (QuadraticBezierSegment)ps;
+            quadraticSegment.Point1 = transform.Transform(quadraticSegment.Point1);
+            quadraticSegment.Point2 = transform.Transform(quadraticSegment.Point2);
+        }
+        else if (ps is ArcSegment)
+        {
+            var arcSegment = (ArcSegment)ps;
+            arcSegment.Point = transform.Transform(arcSegment.Point);
+            var scale = TransformHelper.GetScaleTransform(transform);
+            if (scale != null)
+                arcSegment.Size = new System.Windows.Size(System.Math.Abs(arcSegment.Size.Width * scale.ScaleX), System.Math.Abs(arcSegment.Size.Height * scale.ScaleY));
+        }
     }
 }
