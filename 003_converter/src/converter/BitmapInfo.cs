@@ -108,8 +108,7 @@ namespace ImageConvertor {
 		{
 			var bytes = Convert.FromBase64String((string)value);
 			var mem = new MemoryStream(bytes);
-            var ret = (BitmapInfo)new BinaryFormatter() { Binder = new typeconvertor() }.Deserialize(mem);
-			return ret;
+            return (BitmapInfo)new BinaryFormatter() { Binder = new BitmapInfoBinder() }.Deserialize(mem);
 		}
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
@@ -127,13 +126,11 @@ namespace ImageConvertor {
 		
 	}
 
-	sealed class typeconvertor : SerializationBinder
+	sealed class BitmapInfoBinder : SerializationBinder
 	{
         public override Type BindToType(string assemblyName, string typeName)
 		{
-			Type typeToDeserialize = null;
-
-			typeToDeserialize = Type.GetType(String.Format("{0}, {1}",
+			Type typeToDeserialize = Type.GetType(String.Format("{0}, {1}",
 				typeName, assemblyName));
 			if (typeToDeserialize != null)
 				return typeToDeserialize;

@@ -142,26 +142,22 @@ namespace ImageConvertor
 
 		protected override void CloneCore(Freezable sourceFreezable)
 		{
-			var fr = (EmbeddedBitmapSource)sourceFreezable;
-			CopyFrom(fr);
+			CopyFrom((EmbeddedBitmapSource)sourceFreezable);
 		}
 
 		protected override void CloneCurrentValueCore(Freezable sourceFreezable)
 		{
-			var fr = (EmbeddedBitmapSource)sourceFreezable;
-			CopyFrom(fr);
+			CopyFrom((EmbeddedBitmapSource)sourceFreezable);
 		}
 
 		protected override void GetAsFrozenCore(Freezable sourceFreezable)
 		{
-			var fr = (EmbeddedBitmapSource)sourceFreezable;
-			CopyFrom(fr);
+			CopyFrom((EmbeddedBitmapSource)sourceFreezable);
 		}
 
 		protected override void GetCurrentValueAsFrozenCore(Freezable sourceFreezable)
 		{
-			var fr = (EmbeddedBitmapSource)sourceFreezable;
-			CopyFrom(fr);
+			CopyFrom((EmbeddedBitmapSource)sourceFreezable);
 		}
 
 		protected override Freezable CreateInstanceCore()
