@@ -58,26 +58,26 @@ namespace StripeReg
                             }
                         };
                         var tokenService = new TokenService();
-                        var getToken = tokenService.Create(tokenCreateOptions);
+                        var token = tokenService.Create(tokenCreateOptions);
 
-                        var descData = "Charge for " + fullName + " (Graphic Design: " + enrollmentNumber + ")";
+                        var description = "Charge for " + fullName + " (Graphic Design: " + enrollmentNumber + ")";
                         if (type == "2")
                         {
-                            descData = "Charge for " + fullName + " (Logo Creation: " + enrollmentNumber + ")";
+                            description = "Charge for " + fullName + " (Logo Creation: " + enrollmentNumber + ")";
                         }
 
                         var options = new ChargeCreateOptions
                         {
                             Amount = int.Parse(price),
                             Currency = "usd",
-                            Description = descData,
-                            Source = getToken.Id
+                            Description = description,
+                            Source = token.Id
                         };
 
-                        var charges = new ChargeService();
-                        var results = charges.Create(options);
+                        var chargeService = new ChargeService();
+                        var charge = chargeService.Create(options);
 
-                        if (results.Paid)
+                        if (charge.Paid)
                         {
                             success = true;
                         }
