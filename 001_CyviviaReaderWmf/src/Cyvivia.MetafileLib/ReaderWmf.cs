@@ -1527,8 +1527,8 @@ namespace Cyvivia
                 _previousRecordNumber = InteropHelper.ToInt64Safe(pEmfRecord);
             }
 
-            _bytesLeft = InteropHelper.ToInt64Safe(InteropHelper.AddLongOffset(pEmfRecord, emfRecord.Size));
-            _recordEngine.RecordStreamOffset += emfRecord.Size;
+            _bytesLeft = InteropHelper.ToInt64Safe(InteropHelper.AddLongOffset(pEmfRecord, emfRecord.nSize));
+            _recordEngine.RecordStreamOffset += emfRecord.nSize;
             _objectsCount++;
             OnProgressChanged();
                         

@@ -392,12 +392,12 @@ internal class GraphicsConverter
         if (screenResolution.Width == 0 || screenResolution.Height == 0)
         {
             IntPtr windowHandle = System.IntPtr.Zero;
-            IntPtr deviceContext = ClipboardNative.bzd(windowHandle);
-            int horizontalResolution = NativeGdi.asu(deviceContext, 8), verticalResolution = NativeGdi.asu(deviceContext, 10);
-            int horizontalSize = NativeGdi.asu(deviceContext, 4), verticalSize = NativeGdi.asu(deviceContext, 6);
+            IntPtr deviceContext = ClipboardNative.GetDC(windowHandle);
+            int horizontalResolution = NativeGdi.GetDeviceCaps(deviceContext, 8), verticalResolution = NativeGdi.GetDeviceCaps(deviceContext, 10);
+            int horizontalSize = NativeGdi.GetDeviceCaps(deviceContext, 4), verticalSize = NativeGdi.GetDeviceCaps(deviceContext, 6);
             screenResolution = new Size(horizontalResolution, verticalResolution);
             screenPhysicalSize = new Size(horizontalSize, verticalSize);
-            ClipboardNative.bze(windowHandle, deviceContext);
+            ClipboardNative.ReleaseDC(windowHandle, deviceContext);
         }
 
         resolution = screenResolution;
@@ -406,36 +406,36 @@ internal class GraphicsConverter
 
     public static Matrix ToWpfMatrix(NativeGdi.AffineMatrix matrix)
     {
-        return new Matrix(matrix.bry, matrix.brz, matrix.bsa, matrix.bsb, matrix.bsc, matrix.bsd);
+        return new Matrix(matrix.eM11, matrix.eM12, matrix.eM21, matrix.eM22, matrix.eDx, matrix.eDy);
     }
 
     public static NativeGdi.AffineMatrix FromWpfMatrix(Matrix matrix)
     {
         NativeGdi.AffineMatrix result = default(NativeGdi.AffineMatrix);
-        result.bry = System.Convert.ToSingle(matrix.M11);
-        result.brz = System.Convert.ToSingle(matrix.M12);
-        result.bsa = System.Convert.ToSingle(matrix.M21);
-        result.bsb = System.Convert.ToSingle(matrix.M22);
-        result.bsc = System.Convert.ToSingle(matrix.OffsetX);
-        result.bsd = System.Convert.ToSingle(matrix.OffsetY);
-        if (Math.Abs(result.bry) < 0.000001)
+        result.eM11 = System.Convert.ToSingle(matrix.M11);
+        result.eM12 = System.Convert.ToSingle(matrix.M12);
+        result.eM21 = System.Convert.ToSingle(matrix.M21);
+        result.eM22 = System.Convert.ToSingle(matrix.M22);
+        result.eDx = System.Convert.ToSingle(matrix.OffsetX);
+        result.eDy = System.Convert.ToSingle(matrix.OffsetY);
+        if (Math.Abs(result.eM11) < 0.000001)
         {
-            result.bry = 0f;
+            result.eM11 = 0f;
         }
 
-        if (Math.Abs(result.brz) < 0.000001)
+        if (Math.Abs(result.eM12) < 0.000001)
         {
-            result.brz = 0f;
+            result.eM12 = 0f;
         }
 
-        if (Math.Abs(result.bsb) < 0.000001)
+        if (Math.Abs(result.eM22) < 0.000001)
         {
-            result.bsb = 0f;
+            result.eM22 = 0f;
         }
 
-        if (Math.Abs(result.bsa) < 0.000001)
+        if (Math.Abs(result.eM21) < 0.000001)
         {
-            result.bsa = 0f;
+            result.eM21 = 0f;
         }
 
         return result;
@@ -443,36 +443,36 @@ internal class GraphicsConverter
 
     public static System.Drawing.Drawing2D.Matrix ToGdiMatrix(NativeGdi.AffineMatrix matrix)
     {
-        return new System.Drawing.Drawing2D.Matrix(matrix.bry, matrix.brz, matrix.bsa, matrix.bsb, matrix.bsc, matrix.bsd);
+        return new System.Drawing.Drawing2D.Matrix(matrix.eM11, matrix.eM12, matrix.eM21, matrix.eM22, matrix.eDx, matrix.eDy);
     }
 
     public static NativeGdi.AffineMatrix FromGdiMatrix(System.Drawing.Drawing2D.Matrix matrix)
     {
         NativeGdi.AffineMatrix result = default(NativeGdi.AffineMatrix);
-        result.bry = matrix.Elements[0];
-        result.brz = matrix.Elements[1];
-        result.bsa = matrix.Elements[2];
-        result.bsb = matrix.Elements[3];
-        result.bsc = matrix.OffsetX;
-        result.bsd = matrix.OffsetY;
-        if (Math.Abs(result.bry) < 0.000001)
+        result.eM11 = matrix.Elements[0];
+        result.eM12 = matrix.Elements[1];
+        result.eM21 = matrix.Elements[2];
+        result.eM22 = matrix.Elements[3];
+        result.eDx = matrix.OffsetX;
+        result.eDy = matrix.OffsetY;
+        if (Math.Abs(result.eM11) < 0.000001)
         {
-            result.bry = 0f;
+            result.eM11 = 0f;
         }
 
-        if (Math.Abs(result.brz) < 0.000001)
+        if (Math.Abs(result.eM12) < 0.000001)
         {
-            result.brz = 0f;
+            result.eM12 = 0f;
         }
 
-        if (Math.Abs(result.bsb) < 0.000001)
+        if (Math.Abs(result.eM22) < 0.000001)
         {
-            result.bsb = 0f;
+            result.eM22 = 0f;
         }
 
-        if (Math.Abs(result.bsa) < 0.000001)
+        if (Math.Abs(result.eM21) < 0.000001)
         {
-            result.bsa = 0f;
+            result.eM21 = 0f;
         }
 
         return result;

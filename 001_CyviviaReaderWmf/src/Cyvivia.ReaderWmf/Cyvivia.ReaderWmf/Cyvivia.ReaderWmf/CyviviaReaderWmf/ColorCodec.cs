@@ -76,7 +76,7 @@ internal class ColorCodec
     /// <summary>
     /// True while a clip is applied to the drawn shapes.
     /// </summary>
-    public bool cpz
+    public bool IsClipped
     {
         get { return clipCanvases.Count > 0; }
     }
@@ -88,14 +88,9 @@ internal class ColorCodec
 
     #region Colors
 
-    public static Color tl(NativeGdi.COLORREF color)
-    {
-        return Color.FromRgb(color.red, color.green, color.blue);
-    }
-
     public static Color FromEmr(NativeGdi.COLORREF color)
     {
-        return tl(color);
+        return Color.FromRgb(color.red, color.green, color.blue);
     }
 
     #endregion
@@ -326,7 +321,7 @@ internal class ColorCodec
     /// <summary>
     /// The last drawn element.
     /// </summary>
-    public UIElement tj()
+    public UIElement GetLastElement()
     {
         return lastElement;
     }
@@ -338,7 +333,7 @@ internal class ColorCodec
     /// <summary>
     /// MoveTo: starts a new figure of the open path and moves the current position.
     /// </summary>
-    public void ts(int x, int y, RenderContext state)
+    public void MoveTo(int x, int y, RenderContext state)
     {
         if (state.IsFigureOpen)
             state.AddFigure(Transform(state, x, y));
@@ -350,7 +345,7 @@ internal class ColorCodec
     /// <summary>
     /// LineTo: a line from the current position.
     /// </summary>
-    public void ud(NativeGdi.POINT point, RenderContext state)
+    public void LineTo(NativeGdi.POINT point, RenderContext state)
     {
         Point end = Transform(state, point.x, point.y);
 
@@ -385,7 +380,7 @@ internal class ColorCodec
     /// <summary>
     /// Fills and/or strokes the path.
     /// </summary>
-    public void tt(bool fill, bool stroke, RenderContext state)
+    public void FillAndStrokePath(bool fill, bool stroke, RenderContext state)
     {
         if (state.Figures == null || state.Figures.Count == 0)
             return;
@@ -405,7 +400,7 @@ internal class ColorCodec
     /// <summary>
     /// Polygon (closed and filled) or polyline; a polyline that is not a new figure starts at the current position.
     /// </summary>
-    public void ua(NativeGdi.PointsRecord record, RenderContext state, bool closed, bool filled, bool newFigure)
+    public void Polygon(NativeGdi.PointsRecord record, RenderContext state, bool closed, bool filled, bool newFigure)
     {
         var points = new PointCollection();
         if (!newFigure)
@@ -446,7 +441,7 @@ internal class ColorCodec
     /// <summary>
     /// PolyPolygon (filled) or PolyPolyline as one path.
     /// </summary>
-    public void uc(NativeGdi.PolyPolyRecord record, bool polygon, RenderContext state)
+    public void PolyPolygon(NativeGdi.PolyPolyRecord record, bool polygon, RenderContext state)
     {
         var figures = new List<PathFigure>();
         int index = 0;
@@ -476,7 +471,7 @@ internal class ColorCodec
     /// <summary>
     /// PolyBezier: a start point followed by control, control and end points.
     /// </summary>
-    public void tw(NativeGdi.PointsRecord record, RenderContext state)
+    public void PolyBezier(NativeGdi.PointsRecord record, RenderContext state)
     {
         if (record.aPts.Length < 4)
             return;
@@ -491,7 +486,7 @@ internal class ColorCodec
     /// <summary>
     /// PolyBezierTo with 16 bit points: beziers from the current position.
     /// </summary>
-    public void tu(NativeGdi.PointsRecord record, RenderContext state)
+    public void PolyBezierTo(NativeGdi.PointsRecord record, RenderContext state)
     {
         var points = new List<Point>();
         foreach (NativeGdi.POINTS point in record.aPts)
@@ -507,7 +502,7 @@ internal class ColorCodec
     /// <summary>
     /// PolyBezierTo with 32 bit points.
     /// </summary>
-    public void tv(NativeGdi.PointLRecord record, RenderContext state)
+    public void PolyBezierTo(NativeGdi.PointLRecord record, RenderContext state)
     {
         var points = new List<Point>();
         foreach (NativeGdi.POINTL point in record.aPts)
@@ -551,7 +546,7 @@ internal class ColorCodec
     /// <summary>
     /// PolyDraw: lines, beziers and moves given by point types.
     /// </summary>
-    public void tz(NativeGdi.BytePointsRecord record, RenderContext state)
+    public void PolyDraw(NativeGdi.BytePointsRecord record, RenderContext state)
     {
         var figures = new List<PathFigure>();
         PathFigure figure = null;
@@ -612,7 +607,7 @@ internal class ColorCodec
     /// <summary>
     /// Rectangle with corners rounded by an ellipse of the given width and height.
     /// </summary>
-    public void uk(Rect rect, int cornerWidth, int cornerHeight, RenderContext state)
+    public void RoundRect(Rect rect, int cornerWidth, int cornerHeight, RenderContext state)
     {
         Matrix matrix = GetMatrix(state);
 
@@ -645,7 +640,7 @@ internal class ColorCodec
     /// <summary>
     /// Ellipse in the rectangle.
     /// </summary>
-    public void ul(Rect rect, RenderContext state)
+    public void Ellipse(Rect rect, RenderContext state)
     {
         Matrix matrix = GetMatrix(state);
         var center = new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
@@ -673,7 +668,7 @@ internal class ColorCodec
     /// Arc of the ellipse in the box, counterclockwise from the radial through start to the radial through end;
     /// a pie adds the lines to the centre, a chord closes the arc. Pies and chords are filled.
     /// </summary>
-    public void um(Rect box, NativeGdi.POINTL start, NativeGdi.POINTL end, bool pie, bool chord, RenderContext state)
+    public void Arc(Rect box, NativeGdi.POINTL start, NativeGdi.POINTL end, bool pie, bool chord, RenderContext state)
     {
         double radiusX = box.Width / 2;
         double radiusY = box.Height / 2;
@@ -712,10 +707,10 @@ internal class ColorCodec
     /// <summary>
     /// SetPixel: one pixel of the record's colour.
     /// </summary>
-    public void up(NativeGdi.EllipseRecord record, RenderContext state)
+    public void SetPixel(NativeGdi.EllipseRecord record, RenderContext state)
     {
         Point point = Transform(state, record.ptlPixel.x, record.ptlPixel.y);
-        var pixel = new Rectangle { Width = 1, Height = 1, Fill = new SolidColorBrush(tl(record.crColor)) };
+        var pixel = new Rectangle { Width = 1, Height = 1, Fill = new SolidColorBrush(FromEmr(record.crColor)) };
         Canvas.SetLeft(pixel, point.X);
         Canvas.SetTop(pixel, point.Y);
         AddElement(pixel);
@@ -729,10 +724,10 @@ internal class ColorCodec
     /// ExtTextOut: the text at the record's reference point with the current font, text colour and alignment;
     /// characterSpacing holds the advance of each character in logical units; rect, the bounds of the record, is not needed.
     /// </summary>
-    public void ue(NativeGdi.ExtTextRecord record, RenderContext state, string text, Rect rect, bool removeEmptyText, int[] characterSpacing)
+    public void ExtTextOut(NativeGdi.ExtTextRecord record, RenderContext state, string text, Rect rect, bool removeEmptyText, int[] characterSpacing)
     {
-        NativeGdi.RECTL opaque = record.bbq.rcl;
-        if ((record.bbq.blr & ETO_OPAQUE) != 0 && opaque.right != opaque.left && opaque.bottom != opaque.top)
+        NativeGdi.RECTL opaque = record.emrtext.rcl;
+        if ((record.emrtext.fOptions & ETO_OPAQUE) != 0 && opaque.right != opaque.left && opaque.bottom != opaque.top)
         {
             Rect background = state.TransformRect(InteropHelper.CreateRect(opaque.left, opaque.top, opaque.right - opaque.left, opaque.bottom - opaque.top));
             var rectangle = new Rectangle { Width = background.Width, Height = background.Height, Fill = new SolidColorBrush(state.BackColor) };
@@ -750,7 +745,7 @@ internal class ColorCodec
 
         Point logicalOrigin = (align & TA_UPDATECP) != 0
             ? state.StartPoint
-            : new Point(record.bbq.ptlReference.x, record.bbq.ptlReference.y);
+            : new Point(record.emrtext.ptlReference.x, record.emrtext.ptlReference.y);
         Point origin = state.TransformPoint(logicalOrigin);
 
         double scale = Math.Sqrt(Math.Abs(matrix.Determinant));
@@ -868,7 +863,7 @@ internal class ColorCodec
     /// <summary>
     /// Image in the logical rectangle; the image is named so that it can be found in the Viewbox.
     /// </summary>
-    public void uj(string name, BitmapSource bitmap, int x, int y, int width, int height, RenderContext state)
+    public void DrawImage(string name, BitmapSource bitmap, int x, int y, int width, int height, RenderContext state)
     {
         Rect bounds = state.TransformRect(InteropHelper.CreateRect(x, y, width, height));
         var image = new Image
@@ -899,7 +894,7 @@ internal class ColorCodec
     /// <summary>
     /// Clips what is drawn next to the current path.
     /// </summary>
-    public void uf(RenderContext state)
+    public void ClipToPath(RenderContext state)
     {
         if (state.Figures == null || state.Figures.Count == 0)
             return;
@@ -912,7 +907,7 @@ internal class ColorCodec
     /// <summary>
     /// Clips what is drawn next to the rectangle, in logical coordinates when isLogical, else already scaled.
     /// </summary>
-    public void uh(RenderContext state, Rect rect, bool isLogical)
+    public void ClipToRect(RenderContext state, Rect rect, bool isLogical)
     {
         Geometry clip;
         if (!isLogical)
@@ -944,7 +939,7 @@ internal class ColorCodec
     /// <summary>
     /// Ends clipping: what is drawn next is not clipped.
     /// </summary>
-    public void ui()
+    public void EndClip()
     {
         if (shapeGrouper != null)
             shapeGrouper.FlushGroup();

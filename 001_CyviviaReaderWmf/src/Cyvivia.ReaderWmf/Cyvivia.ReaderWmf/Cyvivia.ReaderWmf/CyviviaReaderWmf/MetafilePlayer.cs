@@ -143,7 +143,7 @@ internal class MetafilePlayer
 
     public void DispatchRecord(NativeGdi.EmfRecordData record, IntPtr data)
     {
-        uint function = record.awm;
+        uint function = record.iType;
         switch (function)
         {
             default:
@@ -151,8 +151,8 @@ internal class MetafilePlayer
             case 9u:
                 {
                     NativeGdi.WindowExtentRecord windowExtent = (NativeGdi.WindowExtentRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.WindowExtentRecord));
-                    currentState.ActualWidth = windowExtent.bkb.bsg;
-                    currentState.ActualHeight = windowExtent.bkb.bsh;
+                    currentState.ActualWidth = windowExtent.szlExtent.cx;
+                    currentState.ActualHeight = windowExtent.szlExtent.cy;
                     currentState.IsEnabled = true;
                     if (!currentState.IsSmooth)
                     {
@@ -166,15 +166,15 @@ internal class MetafilePlayer
             case 10u:
                 {
                     NativeGdi.WindowOriginRecord windowOrigin = (NativeGdi.WindowOriginRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.WindowOriginRecord));
-                    currentState.Pivot = new Point((double)windowOrigin.bkd.x, (double)windowOrigin.bkd.y);
+                    currentState.Pivot = new Point((double)windowOrigin.ptlOrigin.x, (double)windowOrigin.ptlOrigin.y);
                     currentState.Recalculate();
                     return;
                 }
             case 11u:
                 {
                     NativeGdi.WindowExtentRecord viewportExtent = (NativeGdi.WindowExtentRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.WindowExtentRecord));
-                    currentState.NominalWidth = viewportExtent.bkb.bsg;
-                    currentState.NominalHeight = viewportExtent.bkb.bsh;
+                    currentState.NominalWidth = viewportExtent.szlExtent.cx;
+                    currentState.NominalHeight = viewportExtent.szlExtent.cy;
                     currentState.IsSmooth = true;
                     if (!currentState.IsEnabled)
                     {
@@ -215,7 +215,7 @@ internal class MetafilePlayer
             case 12u:
                 {
                     NativeGdi.WindowOriginRecord viewportOrigin = (NativeGdi.WindowOriginRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.WindowOriginRecord));
-                    currentState.Offset = new Point((double)viewportOrigin.bkd.x, (double)viewportOrigin.bkd.y);
+                    currentState.Offset = new Point((double)viewportOrigin.ptlOrigin.x, (double)viewportOrigin.ptlOrigin.y);
                     currentState.Recalculate();
                     return;
                 }
@@ -231,13 +231,13 @@ internal class MetafilePlayer
             case 18u:
                 {
                     NativeGdi.TextColorRecord textColorRecord = (NativeGdi.TextColorRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.TextColorRecord));
-                    currentState.Quality = textColorRecord.bsx;
+                    currentState.Quality = textColorRecord.iMode;
                     return;
                 }
             case 25u:
                 {
                     NativeGdi.ColorRefRecord backColorRecord = (NativeGdi.ColorRefRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.ColorRefRecord));
-                    currentState.BackColor = ColorCodec.tl(backColorRecord.bin);
+                    currentState.BackColor = ColorCodec.FromEmr(backColorRecord.crColor);
                     return;
                 }
             case 20u:
@@ -272,7 +272,7 @@ internal class MetafilePlayer
                 return;
             case 19u:
                 {
-                    byte[] recordBytes = new byte[(int)record.awn];
+                    byte[] recordBytes = new byte[(int)record.nSize];
                     Marshal.Copy(data, recordBytes, 0, recordBytes.Length);
                     if (recordBytes[8] == Convert.ToInt32(NativeGdi.BackgroundMode.ALTERNATE))
                     {
@@ -288,7 +288,7 @@ internal class MetafilePlayer
             case 58u:
                 {
                     NativeGdi.ScaleRecord scaleRecord = (NativeGdi.ScaleRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.ScaleRecord));
-                    currentState.StrokeWidth = Convert.ToDouble(scaleRecord.bjp);
+                    currentState.StrokeWidth = Convert.ToDouble(scaleRecord.eMiterLimit);
                     return;
                 }
             case 86u:
@@ -309,7 +309,7 @@ internal class MetafilePlayer
             case 27u:
                 {
                     NativeGdi.PointRecord moveTo = (NativeGdi.PointRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.PointRecord));
-                    Renderer.ts(moveTo.bst.x, moveTo.bst.y, currentState);
+                    Renderer.MoveTo(moveTo.ptl.x, moveTo.ptl.y, currentState);
                     return;
                 }
             case 54u:
@@ -369,13 +369,13 @@ internal class MetafilePlayer
             case 22u:
                 {
                     NativeGdi.FontSizeRecord fontSizeRecord = (NativeGdi.FontSizeRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.FontSizeRecord));
-                    currentState.LayerIndex = fontSizeRecord.btu;
+                    currentState.LayerIndex = fontSizeRecord.iMode;
                     return;
                 }
             case 24u:
                 {
                     NativeGdi.ColorRefRecord foreColorRecord = (NativeGdi.ColorRefRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.ColorRefRecord));
-                    currentState.ForeColor = ColorCodec.tl(foreColorRecord.bin);
+                    currentState.ForeColor = ColorCodec.FromEmr(foreColorRecord.crColor);
                     return;
                 }
             case 59u:
@@ -388,15 +388,15 @@ internal class MetafilePlayer
                 currentState.ClosePath();
                 return;
             case 62u:
-                Renderer.tt(true, false, currentState);
+                Renderer.FillAndStrokePath(true, false, currentState);
                 currentState.ResetPath();
                 return;
             case 64u:
-                Renderer.tt(false, true, currentState);
+                Renderer.FillAndStrokePath(false, true, currentState);
                 currentState.ResetPath();
                 return;
             case 63u:
-                Renderer.tt(true, true, currentState);
+                Renderer.FillAndStrokePath(true, true, currentState);
                 currentState.ResetPath();
                 return;
             case 61u:
@@ -410,7 +410,7 @@ internal class MetafilePlayer
                 }
             case 67u:
                 {
-                    _ = (NativeGdi.dj)Marshal.PtrToStructure(data, typeof(NativeGdi.dj));
+                    _ = (NativeGdi.SelectClipPathRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.SelectClipPathRecord));
                     SelectClipPath();
                     return;
                 }
@@ -426,24 +426,24 @@ internal class MetafilePlayer
             case 75u:
                 {
                     NativeGdi.ClipRegionRecord clipRegionRecord = (NativeGdi.ClipRegionRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.ClipRegionRecord));
-                    if (Renderer.cpz)
+                    if (Renderer.IsClipped)
                     {
-                        Renderer.ui();
+                        Renderer.EndClip();
                     }
 
-                    if (clipRegionRecord.bbc != 5u)
+                    if (clipRegionRecord.iMode != 5u)
                     {
                         return;
                     }
 
-                    if (clipRegionRecord.bbb <= 0u)
+                    if (clipRegionRecord.cbRgnData <= 0u)
                     {
                         return;
                     }
 
                     try
                     {
-                        Rect rect = GraphicsConverter.ToWpfRectFromLong(clipRegionRecord.bbd.bbe.bbk);
+                        Rect rect = GraphicsConverter.ToWpfRectFromLong(clipRegionRecord.RgnData.rdh.rcBound);
                         currentState.ScaleRect(ref rect);
                         ApplyClip(rect, outermost: false);
                     }
@@ -462,7 +462,7 @@ internal class MetafilePlayer
             case 81u:
                 {
                     NativeGdi.BitmapConvertRecord convertRecord = (NativeGdi.BitmapConvertRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.BitmapConvertRecord));
-                    NativeGdi.StretchDibRecord stretchRecord = NativeGdi.atd(convertRecord);
+                    NativeGdi.StretchDibRecord stretchRecord = NativeGdi.ToStretchBltRecord(convertRecord);
                     DrawStretchBlt(data, stretchRecord);
                     return;
                 }
@@ -473,7 +473,7 @@ internal class MetafilePlayer
                     return;
                 }
             case 21u:
-                _ = (NativeGdi.fl)Marshal.PtrToStructure(data, typeof(NativeGdi.fl));
+                _ = (NativeGdi.StretchBltModeRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.StretchBltModeRecord));
                 return;
             case 114u:
                 {
@@ -498,31 +498,31 @@ internal class MetafilePlayer
                     double grayLevel = -1.0;
                     try
                     {
-                        IntPtr bitmapInfoPtr = InteropHelper.AddLongOffset(data, transferRecord.azg);
-                        IntPtr bitsPtr = InteropHelper.AddLongOffset(data, transferRecord.azi);
+                        IntPtr bitmapInfoPtr = InteropHelper.AddLongOffset(data, transferRecord.offBmi);
+                        IntPtr bitsPtr = InteropHelper.AddLongOffset(data, transferRecord.offBits);
                         bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(bitmapInfoPtr, typeof(NativeGdi.BitmapInfoRecord));
-                        hdc = ClipboardNative.bzd(IntPtr.Zero);
-                        int height = bitmapInfo.bte;
+                        hdc = ClipboardNative.GetDC(IntPtr.Zero);
+                        int height = bitmapInfo.biHeight;
                         if (height < 0)
                         {
                             height = -height;
                         }
 
-                        int width = bitmapInfo.btd;
+                        int width = bitmapInfo.biWidth;
                         if (width < 0)
                         {
                             width = -width;
                         }
 
-                        hBitmap = NativeGdi.atc(hdc, width, height);
-                        NativeGdi.asx(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), bitsPtr, bitmapInfoPtr, (NativeGdi.RasterOperation)transferRecord.azf);
-                        if (AlphaEnabled && bitmapInfo.btg == 1 && bitmapInfo.bth == 0)
+                        hBitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
+                        NativeGdi.SetDIBits(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), bitsPtr, bitmapInfoPtr, (NativeGdi.RasterOperation)transferRecord.iUsage);
+                        if (AlphaEnabled && bitmapInfo.biBitCount == 1 && bitmapInfo.biCompression == 0)
                         {
                             byte[] palette = new byte[8];
-                            Marshal.Copy(InteropHelper.AddOffset(bitmapInfoPtr, bitmapInfo.btc), palette, 0, 8);
+                            Marshal.Copy(InteropHelper.AddOffset(bitmapInfoPtr, bitmapInfo.biSize), palette, 0, 8);
                             double firstColor = (palette[0] * 65536 + palette[1] * 256 + palette[2]) / 16777215.0;
                             double secondColor = (palette[4] * 65536 + palette[5] * 256 + palette[6]) / 16777215.0;
-                            int byteCount = bitmapInfo.bti;
+                            int byteCount = bitmapInfo.biSizeImage;
                             if (byteCount == 0)
                                 byteCount = (width + 31) / 32 * 4 * height; // the image size may be 0 for an uncompressed bitmap
                             byte[] bits = new byte[byteCount];
@@ -536,7 +536,7 @@ internal class MetafilePlayer
                             grayLevel = (double)setBitCount / (2.0 * (double)byteCount);
                             grayLevel = (1.0 - grayLevel) * firstColor + grayLevel * secondColor;
                             currentState.Tolerance = grayLevel;
-                            currentState.SetTag(Convert.ToInt32(transferRecord.aze), new BrushSpec((Brush)new SolidColorBrush(Color.FromRgb((byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel)))));
+                            currentState.SetTag(Convert.ToInt32(transferRecord.ihBrush), new BrushSpec((Brush)new SolidColorBrush(Color.FromRgb((byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel)))));
                             bitmap = null;
                         }
                         else
@@ -556,12 +556,12 @@ internal class MetafilePlayer
                     {
                         if (hdc != IntPtr.Zero)
                         {
-                            ClipboardNative.bze(IntPtr.Zero, hdc);
+                            ClipboardNative.ReleaseDC(IntPtr.Zero, hdc);
                         }
 
                         if (hBitmap != IntPtr.Zero)
                         {
-                            NativeGdi.aru(hBitmap);
+                            NativeGdi.DeleteObject(hBitmap);
                         }
                     }
 
@@ -584,7 +584,7 @@ internal class MetafilePlayer
                             RenderedImages.Add(bitmapSource);
                         }
 
-                        currentState.SetTag(Convert.ToInt32(transferRecord.aze), brushSpec);
+                        currentState.SetTag(Convert.ToInt32(transferRecord.ihBrush), brushSpec);
                     }
 
                     return;
@@ -601,10 +601,10 @@ internal class MetafilePlayer
                                 try
                                 {
                                     NativeGdi.EmfPlusHeaderRecord emfPlusHeader = (NativeGdi.EmfPlusHeaderRecord)Marshal.PtrToStructure(InteropHelper.AddOffset(data, 16), typeof(NativeGdi.EmfPlusHeaderRecord));
-                                    if (emfPlusHeader.bxp == 16385 && (emfPlusHeader.bxt & 0xFFFFF000L) == 0xDBC01000L)
+                                    if (emfPlusHeader.Type == 16385 && (emfPlusHeader.Version & 0xFFFFF000L) == 0xDBC01000L)
                                     {
                                         HasEmfPlus = true;
-                                        EmfPlusDualMode = emfPlusHeader.bxq == 1;
+                                        EmfPlusDualMode = emfPlusHeader.Flags == 1;
                                     }
                                 }
                                 catch (Exception)
@@ -613,10 +613,10 @@ internal class MetafilePlayer
                             }
                             else
                             {
-                                byte[] commentData = new byte[(int)commentRecord.bcj - 4];
+                                byte[] commentData = new byte[(int)commentRecord.cbData - 4];
                                 try
                                 {
-                                    Marshal.Copy(InteropHelper.AddOffset(data, 16), commentData, 0, Convert.ToInt32(commentRecord.bcj - 4u));
+                                    Marshal.Copy(InteropHelper.AddOffset(data, 16), commentData, 0, Convert.ToInt32(commentRecord.cbData - 4u));
                                     embeddedImageReader.ReadRecords(commentData);
                                 }
                                 catch (Exception)
@@ -637,25 +637,25 @@ internal class MetafilePlayer
     private NativeGdi.BitmapBlitRecord DrawBitBlt(IntPtr data, NativeGdi.BitmapBlitRecord record)
     {
         Brush resolvedBrush = null;
-        Rect rect = InteropHelper.CreateRect(record.axs, record.axt, record.axu, record.axv);
-        if (record.axw != 13369376u && record.axw != 15728673u && record.axw != 66u && record.axw != 16711778u)
+        Rect rect = InteropHelper.CreateRect(record.xDest, record.yDest, record.cxDest, record.cyDest);
+        if (record.dwRop != 13369376u && record.dwRop != 15728673u && record.dwRop != 66u && record.dwRop != 16711778u)
         {
             if (currentState.Tolerance >= 0.0)
             {
                 bool handled = false;
                 double opacity = -1.0;
-                if (record.axw == 5898313u)
+                if (record.dwRop == 5898313u)
                 {
                     opacity = 1.0 - currentState.Tolerance;
                 }
-                else if (record.axw == 10485961u)
+                else if (record.dwRop == 10485961u)
                 {
                     opacity = currentState.Tolerance;
                 }
 
                 if (opacity >= 0.0)
                 {
-                    UIElement lastElement = Renderer.tj();
+                    UIElement lastElement = Renderer.GetLastElement();
                     if (lastElement != null)
                     {
                         System.Windows.Shapes.Shape shape = lastElement as System.Windows.Shapes.Shape;
@@ -702,7 +702,7 @@ internal class MetafilePlayer
 
             if (RasterOpResolver != null)
             {
-                resolvedBrush = RasterOpResolver(record.axw, rect);
+                resolvedBrush = RasterOpResolver(record.dwRop, rect);
             }
 
             if (resolvedBrush == null)
@@ -711,7 +711,7 @@ internal class MetafilePlayer
             }
         }
 
-        if (resolvedBrush != null || record.ayf == 0u || record.axw == 15728673u || record.axw == 66u || record.axw == 16711778u)
+        if (resolvedBrush != null || record.cbBitsSrc == 0u || record.dwRop == 15728673u || record.dwRop == 66u || record.dwRop == 16711778u)
         {
             PenInfo savedPen = currentState.Annotations;
             BrushSpec savedBrush = currentState.Brush;
@@ -720,13 +720,13 @@ internal class MetafilePlayer
             {
                 currentState.Brush = new BrushSpec(resolvedBrush);
             }
-            else if (record.axw == 66u)
+            else if (record.dwRop == 66u)
             {
                 BrushSpec blackBrush = new BrushSpec();
                 blackBrush.Color = Colors.Black;
                 currentState.Brush = blackBrush;
             }
-            else if (record.axw == 16711778u)
+            else if (record.dwRop == 16711778u)
             {
                 BrushSpec whiteBrush = new BrushSpec();
                 whiteBrush.Color = Colors.White;
@@ -748,7 +748,7 @@ internal class MetafilePlayer
             }
 
             currentState.Annotations.StyleFlags = 5u;
-            Renderer.uk(rect, 0, 0, currentState);
+            Renderer.RoundRect(rect, 0, 0, currentState);
             if (isTemporaryPen)
             {
                 currentState.Annotations = null;
@@ -835,7 +835,7 @@ internal class MetafilePlayer
             if (bitmapSource != null)
             {
                 string imageName = "Image_" + imageIndex;
-                Renderer.uj(imageName, bitmapSource, record.axs, record.axt, record.axu, record.axv, currentState);
+                Renderer.DrawImage(imageName, bitmapSource, record.xDest, record.yDest, record.cxDest, record.cyDest, currentState);
                 imageIndex++;
                 if (RenderedImages != null)
                 {
@@ -900,7 +900,7 @@ internal class MetafilePlayer
             {
                 if (BitmapTransform != null)
                 {
-                    bitmap = BitmapTransform(bitmap, record.awv);
+                    bitmap = BitmapTransform(bitmap, record.dwRop);
                 }
 
                 if (bitmap != null)
@@ -925,7 +925,7 @@ internal class MetafilePlayer
         if (bitmapSource != null)
         {
             string imageName = "Image_" + imageIndex;
-            Renderer.uj(imageName, bitmapSource, record.awr, record.aws, record.awt, record.awu, currentState);
+            Renderer.DrawImage(imageName, bitmapSource, record.xDest, record.yDest, record.cxDest, record.cyDest, currentState);
             if (RenderedImages != null)
             {
                 RenderedImages.Add(bitmapSource);
@@ -938,7 +938,7 @@ internal class MetafilePlayer
     private void DrawStretchBlt(IntPtr data, NativeGdi.StretchDibRecord record)
     {
         BitmapSource bitmapSource = null;
-        if (record.bkm == 13369376u || record.bkm == 8913094u)
+        if (record.dwRop == 13369376u || record.dwRop == 8913094u)
         {
             if (HasEmfPlus && embeddedImageReader.Image != null && embeddedImageReader.Image.Data != null)
             {
@@ -1007,7 +1007,7 @@ internal class MetafilePlayer
             if (bitmapSource != null)
             {
                 string imageName = "Image_" + imageIndex;
-                Renderer.uj(imageName, bitmapSource, record.bki, record.bkj, record.bkk, record.bkl, currentState);
+                Renderer.DrawImage(imageName, bitmapSource, record.xDest, record.yDest, record.cxDest, record.cyDest, currentState);
                 if (RenderedImages != null)
                 {
                     RenderedImages.Add(bitmapSource);
@@ -1020,14 +1020,14 @@ internal class MetafilePlayer
 
     private Bitmap CreateMonoBrushBitmap(NativeGdi.DibBitmapRecord record, IntPtr data)
     {
-        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.azn), typeof(NativeGdi.BitmapInfoRecord));
-        int height = bitmapInfo.bte;
+        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.offBmi), typeof(NativeGdi.BitmapInfoRecord));
+        int height = bitmapInfo.biHeight;
         if (height < 0)
         {
             height = -height;
         }
 
-        int width = bitmapInfo.btd;
+        int width = bitmapInfo.biWidth;
         if (width < 0)
         {
             width = -width;
@@ -1037,11 +1037,11 @@ internal class MetafilePlayer
         IntPtr hdc = IntPtr.Zero;
         try
         {
-            hdc = ClipboardNative.bzd(IntPtr.Zero);
-            hBitmap = NativeGdi.atc(hdc, width, height);
+            hdc = ClipboardNative.GetDC(IntPtr.Zero);
+            hBitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
             if (hBitmap != IntPtr.Zero)
             {
-                NativeGdi.asx(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.azp), InteropHelper.AddLongOffset(data, record.azn), NativeGdi.RasterOperation.DIB_PAL_COLORS);
+                NativeGdi.SetDIBits(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.offBits), InteropHelper.AddLongOffset(data, record.offBmi), NativeGdi.RasterOperation.DIB_PAL_COLORS);
                 return Image.FromHbitmap(hBitmap);
             }
 
@@ -1051,26 +1051,26 @@ internal class MetafilePlayer
         {
             if (hdc != IntPtr.Zero)
             {
-                ClipboardNative.bze(IntPtr.Zero, hdc);
+                ClipboardNative.ReleaseDC(IntPtr.Zero, hdc);
             }
 
             if (hBitmap != IntPtr.Zero)
             {
-                NativeGdi.aru(hBitmap);
+                NativeGdi.DeleteObject(hBitmap);
             }
         }
     }
 
     private Bitmap CreateAlphaBlendBitmap(NativeGdi.DibBlitRecord record, IntPtr data)
     {
-        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.axb), typeof(NativeGdi.BitmapInfoRecord));
-        int height = bitmapInfo.bte;
+        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.offBmiSrc), typeof(NativeGdi.BitmapInfoRecord));
+        int height = bitmapInfo.biHeight;
         if (height < 0)
         {
             height = -height;
         }
 
-        int width = bitmapInfo.btd;
+        int width = bitmapInfo.biWidth;
         if (width < 0)
         {
             width = -width;
@@ -1080,40 +1080,40 @@ internal class MetafilePlayer
         IntPtr hdc = IntPtr.Zero;
         try
         {
-            hdc = ClipboardNative.bzd(IntPtr.Zero);
-            hBitmap = NativeGdi.atc(hdc, width, height);
-            NativeGdi.asx(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.axd), InteropHelper.AddLongOffset(data, record.axb), (NativeGdi.RasterOperation)record.axa);
+            hdc = ClipboardNative.GetDC(IntPtr.Zero);
+            hBitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
+            NativeGdi.SetDIBits(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.offBitsSrc), InteropHelper.AddLongOffset(data, record.offBmiSrc), (NativeGdi.RasterOperation)record.iUsageSrc);
             return Image.FromHbitmap(hBitmap);
         }
         finally
         {
             if (hdc != IntPtr.Zero)
             {
-                ClipboardNative.bze(IntPtr.Zero, hdc);
+                ClipboardNative.ReleaseDC(IntPtr.Zero, hdc);
             }
 
             if (hBitmap != IntPtr.Zero)
             {
-                NativeGdi.aru(hBitmap);
+                NativeGdi.DeleteObject(hBitmap);
             }
         }
     }
 
     private Bitmap CreateBitBltBitmap(NativeGdi.BitmapBlitRecord record, IntPtr data)
     {
-        if (record.ayd == 0 || (record.axw != 13369376u && record.axw != 8913094u))
+        if (record.cbBmiSrc == 0 || (record.dwRop != 13369376u && record.dwRop != 8913094u))
         {
             return null;
         }
 
-        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.ayc), typeof(NativeGdi.BitmapInfoRecord));
-        int height = bitmapInfo.bte;
+        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.offBmiSrc), typeof(NativeGdi.BitmapInfoRecord));
+        int height = bitmapInfo.biHeight;
         if (height < 0)
         {
             height = -height;
         }
 
-        int width = bitmapInfo.btd;
+        int width = bitmapInfo.biWidth;
         if (width < 0)
         {
             width = -width;
@@ -1123,40 +1123,40 @@ internal class MetafilePlayer
         IntPtr hdc = IntPtr.Zero;
         try
         {
-            hdc = ClipboardNative.bzd(IntPtr.Zero);
-            hBitmap = NativeGdi.atc(hdc, width, height);
-            NativeGdi.asx(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.aye), InteropHelper.AddLongOffset(data, record.ayc), (NativeGdi.RasterOperation)record.ayb);
+            hdc = ClipboardNative.GetDC(IntPtr.Zero);
+            hBitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
+            NativeGdi.SetDIBits(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.offBitsSrc), InteropHelper.AddLongOffset(data, record.offBmiSrc), (NativeGdi.RasterOperation)record.iUsageSrc);
             return Image.FromHbitmap(hBitmap);
         }
         finally
         {
             if (hdc != IntPtr.Zero)
             {
-                ClipboardNative.bze(IntPtr.Zero, hdc);
+                ClipboardNative.ReleaseDC(IntPtr.Zero, hdc);
             }
 
             if (hBitmap != IntPtr.Zero)
             {
-                NativeGdi.aru(hBitmap);
+                NativeGdi.DeleteObject(hBitmap);
             }
         }
     }
 
     private Bitmap CreateStretchBltBitmap(NativeGdi.StretchDibRecord record, IntPtr data)
     {
-        if (record.bkm != 13369376u && record.bkm != 8913094u)
+        if (record.dwRop != 13369376u && record.dwRop != 8913094u)
         {
             return null;
         }
 
-        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.bks), typeof(NativeGdi.BitmapInfoRecord));
-        int height = bitmapInfo.bte;
+        NativeGdi.BitmapInfoRecord bitmapInfo = (NativeGdi.BitmapInfoRecord)Marshal.PtrToStructure(InteropHelper.AddLongOffset(data, record.offBmiSrc), typeof(NativeGdi.BitmapInfoRecord));
+        int height = bitmapInfo.biHeight;
         if (height < 0)
         {
             height = -height;
         }
 
-        int width = bitmapInfo.btd;
+        int width = bitmapInfo.biWidth;
         if (width < 0)
         {
             width = -width;
@@ -1167,27 +1167,27 @@ internal class MetafilePlayer
         Bitmap bitmap;
         try
         {
-            hdc = ClipboardNative.bzd(IntPtr.Zero);
-            hBitmap = NativeGdi.atc(hdc, width, height);
-            NativeGdi.asx(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.bku), InteropHelper.AddLongOffset(data, record.bks), (NativeGdi.RasterOperation)record.bkr);
+            hdc = ClipboardNative.GetDC(IntPtr.Zero);
+            hBitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
+            NativeGdi.SetDIBits(hdc, hBitmap, Convert.ToUInt32(0), Convert.ToUInt32(height), InteropHelper.AddLongOffset(data, record.offBitsSrc), InteropHelper.AddLongOffset(data, record.offBmiSrc), (NativeGdi.RasterOperation)record.iUsageSrc);
             bitmap = Image.FromHbitmap(hBitmap);
         }
         finally
         {
             if (hdc != IntPtr.Zero)
             {
-                ClipboardNative.bze(IntPtr.Zero, hdc);
+                ClipboardNative.ReleaseDC(IntPtr.Zero, hdc);
             }
 
             if (hBitmap != IntPtr.Zero)
             {
-                NativeGdi.aru(hBitmap);
+                NativeGdi.DeleteObject(hBitmap);
             }
         }
 
-        if (bitmap != null && (record.bkn != record.bki || record.bko != record.bkj || record.bkw != record.bkk || record.bkx != record.bkl))
+        if (bitmap != null && (record.xSrc != record.xDest || record.ySrc != record.yDest || record.cxSrc != record.cxDest || record.cySrc != record.cyDest))
         {
-            Bitmap croppedBitmap = bitmap.Clone(new Rectangle(record.bkn, record.bko, record.bkw, record.bkx), bitmap.PixelFormat);
+            Bitmap croppedBitmap = bitmap.Clone(new Rectangle(record.xSrc, record.ySrc, record.cxSrc, record.cySrc), bitmap.PixelFormat);
             bitmap.Dispose();
             bitmap = croppedBitmap;
         }
@@ -1197,30 +1197,30 @@ internal class MetafilePlayer
 
     private void DrawArc(NativeGdi.PolyDrawRecord record, bool isArcTo)
     {
-        if (record.axo.x == record.axp.x && record.axo.y == record.axp.y)
+        if (record.ptlStart.x == record.ptlEnd.x && record.ptlStart.y == record.ptlEnd.y)
         {
-            Renderer.ul(GraphicsConverter.ToWpfRectOriented(record.axn, currentState), currentState);
+            Renderer.Ellipse(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), currentState);
         }
         else
         {
-            Renderer.um(GraphicsConverter.ToWpfRectOriented(record.axn, currentState), record.axo, record.axp, false, false, currentState);
+            Renderer.Arc(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), record.ptlStart, record.ptlEnd, false, false, currentState);
         }
 
         if (isArcTo)
         {
-            currentState.RecordPoint(record.axp.x, record.axp.y);
+            currentState.RecordPoint(record.ptlEnd.x, record.ptlEnd.y);
         }
     }
 
     private void DrawPieOrChord(NativeGdi.PolyDrawRecord record, bool isChord)
     {
-        if (record.axo.x == record.axp.x && record.axo.y == record.axp.y)
+        if (record.ptlStart.x == record.ptlEnd.x && record.ptlStart.y == record.ptlEnd.y)
         {
-            Renderer.ul(GraphicsConverter.ToWpfRectOriented(record.axn, currentState), currentState);
+            Renderer.Ellipse(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), currentState);
             return;
         }
 
-        Renderer.um(GraphicsConverter.ToWpfRectOriented(record.axn, currentState), record.axo, record.axp, !isChord, isChord, currentState);
+        Renderer.Arc(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), record.ptlStart, record.ptlEnd, !isChord, isChord, currentState);
     }
 
     private void SetMapMode(NativeGdi.MapModeRecord record)
@@ -1228,7 +1228,7 @@ internal class MetafilePlayer
         System.Drawing.Size actualSize = default(System.Drawing.Size);
         System.Drawing.Size nominalSize = default(System.Drawing.Size);
         EnsureReferenceDevice();
-        switch (record.bsz)
+        switch (record.iMode)
         {
             case 1:
                 actualSize.Width = 1;
@@ -1279,7 +1279,7 @@ internal class MetafilePlayer
         currentState.ActualHeight = actualSize.Height;
         currentState.NominalWidth = nominalSize.Width;
         currentState.NominalHeight = nominalSize.Height;
-        currentState.Precision = record.bsz;
+        currentState.Precision = record.iMode;
         currentState.Recalculate();
     }
 
@@ -1289,39 +1289,39 @@ internal class MetafilePlayer
 
     private void DrawRoundRect(NativeGdi.PaintRectRecord record)
     {
-        Renderer.uk(GraphicsConverter.ToWpfRectOriented(record.bhx, currentState), record.bhy.bsg, record.bhy.bsh, currentState);
+        Renderer.RoundRect(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), record.szlCorner.cx, record.szlCorner.cy, currentState);
     }
 
     private void DrawRectangle(NativeGdi.PaintRegionRecord record)
     {
-        Renderer.uk(GraphicsConverter.ToWpfRectOriented(record.bab, currentState), 0, 0, currentState);
+        Renderer.RoundRect(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), 0, 0, currentState);
     }
 
     private void DrawEllipse(NativeGdi.PaintRegionRecord record)
     {
-        Renderer.ul(GraphicsConverter.ToWpfRectOriented(record.bab, currentState), currentState);
+        Renderer.Ellipse(GraphicsConverter.ToWpfRectOriented(record.rclBox, currentState), currentState);
     }
 
     private void SelectClipPath()
     {
-        Renderer.uf(currentState);
+        Renderer.ClipToPath(currentState);
     }
 
     private void IntersectClipRect(NativeGdi.ClipRectRecord record, bool fill)
     {
-        Rect clipRect = GraphicsConverter.ToWpfRectOriented(record.bah, currentState);
+        Rect clipRect = GraphicsConverter.ToWpfRectOriented(record.rclClip, currentState);
         ApplyClip(clipRect, fill);
     }
 
     private void ApplyClip(Rect rect, bool outermost)
     {
-        Renderer.uh(currentState, rect, outermost);
+        Renderer.ClipToRect(currentState, rect, outermost);
     }
 
     private void LineTo(NativeGdi.PointRecord record)
     {
-        Renderer.ud(new NativeGdi.POINT(record.bst), currentState);
-        currentState.RecordPoint(record.bst.x, record.bst.y);
+        Renderer.LineTo(new NativeGdi.POINT(record.ptl), currentState);
+        currentState.RecordPoint(record.ptl.x, record.ptl.y);
     }
 
     private void SaveDc()
@@ -1333,10 +1333,10 @@ internal class MetafilePlayer
 
     private void RestoreDc(NativeGdi.RestoreDcRecord record)
     {
-        int popCount = -record.bhv;
-        if (Renderer.cpz)
+        int popCount = -record.iRelative;
+        if (Renderer.IsClipped)
         {
-            Renderer.ui();
+            Renderer.EndClip();
         }
 
         for (int i = 0; i < popCount; i++)
@@ -1349,30 +1349,30 @@ internal class MetafilePlayer
 
     private void SetWorldTransform(NativeGdi.TransformRecord record, IntPtr data)
     {
-        currentState.Transform = record.bec;
+        currentState.Transform = record.xform;
     }
 
     private void ModifyWorldTransform(NativeGdi.TransformRecord record, IntPtr data)
     {
-        if (record.bed == 1u)
+        if (record.iMode == 1u)
         {
             currentState.Transform = GraphicsConverter.FromWpfMatrix(Matrix.Identity);
             return;
         }
 
-        if (record.bed == 4u)
+        if (record.iMode == 4u)
         {
-            currentState.Transform = record.bec;
+            currentState.Transform = record.xform;
             return;
         }
 
         Matrix currentMatrix = GraphicsConverter.ToWpfMatrix(currentState.Transform);
-        Matrix recordMatrix = GraphicsConverter.ToWpfMatrix(record.bec);
-        if (record.bed == 2u)
+        Matrix recordMatrix = GraphicsConverter.ToWpfMatrix(record.xform);
+        if (record.iMode == 2u)
         {
             currentState.Transform = GraphicsConverter.FromWpfMatrix(recordMatrix * currentMatrix);
         }
-        else if (record.bed == 3u)
+        else if (record.iMode == 3u)
         {
             currentState.Transform = GraphicsConverter.FromWpfMatrix(currentMatrix * recordMatrix);
         }
@@ -1381,23 +1381,23 @@ internal class MetafilePlayer
     private void DrawExtText(NativeGdi.ExtTextRecord record, IntPtr data)
     {
         string text = record.header.recordType == 83u // EMR_EXTTEXTOUTA holds single-byte text
-            ? Marshal.PtrToStringAnsi(InteropHelper.AddLongOffset(data, record.bbq.blq), Convert.ToInt32(record.bbq.blp))
-            : Marshal.PtrToStringAuto(InteropHelper.AddLongOffset(data, record.bbq.blq), Convert.ToInt32(record.bbq.blp));
+            ? Marshal.PtrToStringAnsi(InteropHelper.AddLongOffset(data, record.emrtext.offString), Convert.ToInt32(record.emrtext.nChars))
+            : Marshal.PtrToStringAuto(InteropHelper.AddLongOffset(data, record.emrtext.offString), Convert.ToInt32(record.emrtext.nChars));
         int[] characterSpacing;
-        if (record.bbq.blt != 0)
+        if (record.emrtext.offDx != 0)
         {
-            characterSpacing = new int[record.bbq.blp];
-            Marshal.Copy(InteropHelper.AddLongOffset(data, record.bbq.blt), characterSpacing, 0, (int)record.bbq.blp);
+            characterSpacing = new int[record.emrtext.nChars];
+            Marshal.Copy(InteropHelper.AddLongOffset(data, record.emrtext.offDx), characterSpacing, 0, (int)record.emrtext.nChars);
         }
         else
         {
             characterSpacing = null;
         }
 
-        double width = record.bbm.right - record.bbm.left;
-        double height = record.bbm.bottom - record.bbm.top;
-        Rect rect = InteropHelper.CreateRect(record.bbm.left, record.bbm.top, width, height);
-        if (record.bbq.blr == 16)
+        double width = record.rclBounds.right - record.rclBounds.left;
+        double height = record.rclBounds.bottom - record.rclBounds.top;
+        Rect rect = InteropHelper.CreateRect(record.rclBounds.left, record.rclBounds.top, width, height);
+        if (record.emrtext.fOptions == 16)
         {
             try
             {
@@ -1427,64 +1427,64 @@ internal class MetafilePlayer
         }
 
         if ((!string.IsNullOrEmpty(text) || (!rect.IsEmpty && SizeHelper.IsPositiveFiniteSize(rect.Size))))
-            Renderer.ue(record, currentState, text, rect, RenderTextAsPath, characterSpacing);
+            Renderer.ExtTextOut(record, currentState, text, rect, RenderTextAsPath, characterSpacing);
     }
 
     private void DrawPolyPolyline(NativeGdi.PolyPolyRecord record)
     {
-        Renderer.uc(record, false, currentState);
+        Renderer.PolyPolygon(record, false, currentState);
     }
 
     private void DrawPolyPolygon(NativeGdi.PolyPolyRecord record)
     {
-        Renderer.uc(record, true, currentState);
+        Renderer.PolyPolygon(record, true, currentState);
     }
 
     private void DrawPolygon(NativeGdi.PointsRecord record)
     {
-        Renderer.ua(record, currentState, true, true, true);
+        Renderer.Polygon(record, currentState, true, true, true);
     }
 
     private void DrawPolyBezier(NativeGdi.PointsRecord record)
     {
-        Renderer.tw(record, currentState);
+        Renderer.PolyBezier(record, currentState);
     }
 
     private void DrawPolyBezierTo(NativeGdi.PointsRecord record)
     {
-        Renderer.tu(record, currentState);
+        Renderer.PolyBezierTo(record, currentState);
     }
 
     private void DrawPolyBezierToLong(NativeGdi.PointLRecord record)
     {
-        Renderer.tv(record, currentState);
+        Renderer.PolyBezierTo(record, currentState);
     }
 
     private void DrawPolyDraw(NativeGdi.BytePointsRecord record)
     {
-        Renderer.tz(record, currentState);
+        Renderer.PolyDraw(record, currentState);
     }
 
     private void DrawPolyline(NativeGdi.PointsRecord record)
     {
-        Renderer.ua(record, currentState, false, false, true);
+        Renderer.Polygon(record, currentState, false, false, true);
     }
 
     private void DrawPolylineTo(NativeGdi.PointsRecord record)
     {
-        Renderer.ua(record, currentState, false, false, false);
+        Renderer.Polygon(record, currentState, false, false, false);
     }
 
     private void SetPixel(NativeGdi.EllipseRecord record)
     {
-        Renderer.up(record, currentState);
+        Renderer.SetPixel(record, currentState);
     }
 
     private void SelectObject(NativeGdi.SelectObjectRecord record)
     {
-        if (record.bih <= 2147483647u)
+        if (record.ihObject <= 2147483647u)
         {
-            int index = Convert.ToInt32(record.bih);
+            int index = Convert.ToInt32(record.ihObject);
             object obj = currentState.GetTag(index);
             if (obj == null)
             {
@@ -1507,7 +1507,7 @@ internal class MetafilePlayer
             return;
         }
 
-        int stockObject = Convert.ToInt32(record.bih & 0x7FFFFFFFu);
+        int stockObject = Convert.ToInt32(record.ihObject & 0x7FFFFFFFu);
         switch (stockObject)
         {
             case 0:
@@ -1574,28 +1574,28 @@ internal class MetafilePlayer
 
     private void CreateFont(NativeGdi.CreateFontRecord record)
     {
-        int index = Convert.ToInt32(record.baj);
+        int index = Convert.ToInt32(record.ihFont);
         FontInfo fontInfo = new FontInfo(record);
         currentState.SetTag(index, fontInfo);
     }
 
     private void CreatePen(NativeGdi.CreatePenRecord record)
     {
-        int index = Convert.ToInt32(record.azy);
+        int index = Convert.ToInt32(record.ihPen);
         PenInfo penInfo = new PenInfo(record);
         currentState.SetTag(index, penInfo);
     }
 
     private void CreateExtPen(NativeGdi.CreateBrushRecord record)
     {
-        int index = Convert.ToInt32(record.bam);
+        int index = Convert.ToInt32(record.ihPen);
         PenInfo penInfo = new PenInfo(record);
         currentState.SetTag(index, penInfo);
     }
 
     private void CreateMonoBrush(IntPtr data, NativeGdi.DibBitmapRecord record)
     {
-        int index = Convert.ToInt32(record.azl);
+        int index = Convert.ToInt32(record.ihBrush);
         Bitmap bitmap;
         try
         {
@@ -1625,17 +1625,17 @@ internal class MetafilePlayer
 
     private void CreateBrushIndirect(NativeGdi.CreateSolidBrushRecord record)
     {
-        int index = Convert.ToInt32(record.ays);
-        BrushSpec brushSpec = new BrushSpec(record.ayt);
+        int index = Convert.ToInt32(record.ihBrush);
+        BrushSpec brushSpec = new BrushSpec(record.lb);
         currentState.SetTag(index, brushSpec);
     }
 
     private void DeleteObject(NativeGdi.SelectObjectRecord record)
     {
         int index;
-        if (record.bih <= 2147483647u)
+        if (record.ihObject <= 2147483647u)
         {
-            index = Convert.ToInt32(record.bih);
+            index = Convert.ToInt32(record.ihObject);
             currentState.RemoveTag(index);
         }
     }
@@ -1644,10 +1644,10 @@ internal class MetafilePlayer
     {
         if (!isReferenceDeviceRead)
         {
-            referenceWidthMm = reader.Header.bna.bsg;
-            referenceHeightMm = reader.Header.bna.bsh;
-            referenceWidthPixels = reader.Header.bmz.bsg;
-            referenceHeightPixels = reader.Header.bmz.bsh;
+            referenceWidthMm = reader.Header.szlMillimeters.cx;
+            referenceHeightMm = reader.Header.szlMillimeters.cy;
+            referenceWidthPixels = reader.Header.szlDevice.cx;
+            referenceHeightPixels = reader.Header.szlDevice.cy;
             horizontalScale = referenceWidthMm * 100 / referenceWidthPixels;
             verticalScale = referenceHeightMm * 100 / referenceHeightPixels;
             isReferenceDeviceRead = true;

@@ -51,7 +51,7 @@ internal class MetafileReader
         int fileSize = Marshal.SizeOf(typeof(NativeGdi.MetafileHeader));
         IntPtr destptr = Marshal.AllocHGlobal(fileSize);
 
-        NativeGdi.SafeCopy(src, Convert.ToUInt32(fileSize), destptr);
+        NativeGdi.GetEnhMetaFileHeader(src, Convert.ToUInt32(fileSize), destptr);
         var metafile = (NativeGdi.MetafileHeader)Marshal.PtrToStructure(destptr, typeof(NativeGdi.MetafileHeader));
         Marshal.FreeHGlobal(destptr); // the header is copied, so the block is freed before it is checked
 

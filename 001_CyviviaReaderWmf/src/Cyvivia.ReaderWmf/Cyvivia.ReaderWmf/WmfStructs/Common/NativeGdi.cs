@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 // GDI (gdi32) functions that read and play a metafile, and the EMF structures and records
 // read from the metafile memory with Marshal.PtrToStructure.
 // Each record struct starts with the record type and size and follows the layout of the EMF record
-// ([MS-EMF]); the short field names are the ones used by MetafilePlayer and the GDI object classes.
+// ([MS-EMF]) and its field names.
 internal class NativeGdi
 {
     public delegate int EnhancedMetafileCallback(IntPtr hdc, IntPtr lpht, IntPtr lpmr, int nObj, IntPtr data);
@@ -29,50 +29,46 @@ internal class NativeGdi
     public static extern int EnumEnhMetaFile(IntPtr hdc, IntPtr hemf, EnhancedMetafileCallback lpProc, ref byte[] lpParam, ref RECT lpRect);
 
     // Copies the header of the enhanced metafile into the buffer.
-    [DllImport("gdi32", EntryPoint = "GetEnhMetaFileHeader")]
-    public static extern uint SafeCopy(IntPtr hemf, uint nSize, IntPtr lpEnhMetaHeader);
+    [DllImport("gdi32")]
+    public static extern uint GetEnhMetaFileHeader(IntPtr hemf, uint nSize, IntPtr lpEnhMetaHeader);
 
-    // GetDeviceCaps
-    [DllImport("gdi32", EntryPoint = "GetDeviceCaps")]
-    public static extern int asu(IntPtr hdc, int nIndex);
+    [DllImport("gdi32")]
+    public static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
 
-    // CreateCompatibleBitmap
-    [DllImport("gdi32", EntryPoint = "CreateCompatibleBitmap")]
-    public static extern IntPtr atc(IntPtr hdc, int nWidth, int nHeight);
+    [DllImport("gdi32")]
+    public static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int nWidth, int nHeight);
 
-    // SetDIBits
-    [DllImport("gdi32", EntryPoint = "SetDIBits")]
-    public static extern int asx(IntPtr hdc, IntPtr hbmp, uint uStartScan, uint cScanLines, IntPtr lpvBits, IntPtr lpbmi, RasterOperation fuColorUse);
+    [DllImport("gdi32")]
+    public static extern int SetDIBits(IntPtr hdc, IntPtr hbmp, uint uStartScan, uint cScanLines, IntPtr lpvBits, IntPtr lpbmi, RasterOperation fuColorUse);
 
-    // DeleteObject
-    [DllImport("gdi32", EntryPoint = "DeleteObject")]
-    public static extern bool aru(IntPtr hObject);
+    [DllImport("gdi32")]
+    public static extern bool DeleteObject(IntPtr hObject);
 
     /// <summary>
     /// Converts an EMR_STRETCHDIBITS record to the EMR_STRETCHBLT layout, so that both are drawn by the same code.
     /// The bitmap offsets stay relative to the start of the record.
     /// </summary>
-    public static StretchDibRecord atd(BitmapConvertRecord record)
+    public static StretchDibRecord ToStretchBltRecord(BitmapConvertRecord record)
     {
         StretchDibRecord result = new StretchDibRecord();
         result.header = record.header;
         result.rclBounds = record.rclBounds;
-        result.bki = record.xDest;
-        result.bkj = record.yDest;
-        result.bkk = record.cxDest;
-        result.bkl = record.cyDest;
-        result.bkm = record.dwRop;
-        result.bkn = record.xSrc;
-        result.bko = record.ySrc;
-        result.xformSrc.bry = 1f;
-        result.xformSrc.bsb = 1f;
-        result.bkr = record.iUsageSrc;
-        result.bks = record.offBmiSrc;
+        result.xDest = record.xDest;
+        result.yDest = record.yDest;
+        result.cxDest = record.cxDest;
+        result.cyDest = record.cyDest;
+        result.dwRop = record.dwRop;
+        result.xSrc = record.xSrc;
+        result.ySrc = record.ySrc;
+        result.xformSrc.eM11 = 1f;
+        result.xformSrc.eM22 = 1f;
+        result.iUsageSrc = record.iUsageSrc;
+        result.offBmiSrc = record.offBmiSrc;
         result.cbBmiSrc = record.cbBmiSrc;
-        result.bku = record.offBitsSrc;
+        result.offBitsSrc = record.offBitsSrc;
         result.cbBitsSrc = record.cbBitsSrc;
-        result.bkw = record.cxSrc;
-        result.bkx = record.cySrc;
+        result.cxSrc = record.cxSrc;
+        result.cySrc = record.cySrc;
         return result;
     }
 
@@ -128,22 +124,18 @@ internal class NativeGdi
     {
         public int cx;
         public int cy;
-
-        public int bsg { get { return cx; } }
-
-        public int bsh { get { return cy; } }
     }
 
     // XFORM: eM11, eM12, eM21, eM22, eDx, eDy
     [StructLayout(LayoutKind.Sequential)]
     public struct AffineMatrix
     {
-        public float bry;
-        public float brz;
-        public float bsa;
-        public float bsb;
-        public float bsc;
-        public float bsd;
+        public float eM11;
+        public float eM12;
+        public float eM21;
+        public float eM22;
+        public float eDx;
+        public float eDy;
     }
 
     // COLORREF: 0x00BBGGRR
@@ -167,10 +159,8 @@ internal class NativeGdi
     [StructLayout(LayoutKind.Sequential)]
     public struct EmfRecordData
     {
-        public uint awm;
-        public uint awn;
-
-        public uint Size { get { return awn; } }
+        public uint iType;
+        public uint nSize;
     }
 
     // ENHMETAHEADER
@@ -198,23 +188,19 @@ internal class NativeGdi
         public SIZEL szlMicrometers;
 
         public uint TotalBytes { get { return nBytes; } }
-
-        public SIZEL bmz { get { return szlDevice; } }
-
-        public SIZEL bna { get { return szlMillimeters; } }
     }
 
     // BITMAPINFOHEADER
     [StructLayout(LayoutKind.Sequential)]
     public class BitmapInfoRecord
     {
-        public int btc;
-        public int btd;
-        public int bte;
+        public int biSize;
+        public int biWidth;
+        public int biHeight;
         public short biPlanes;
-        public short btg;
-        public int bth;
-        public int bti;
+        public short biBitCount;
+        public int biCompression;
+        public int biSizeImage;
         public int biXPelsPerMeter;
         public int biYPelsPerMeter;
         public uint biClrUsed;
@@ -337,7 +323,7 @@ internal class NativeGdi
     public struct WindowExtentRecord
     {
         public EmrHeader header;
-        public SIZEL bkb;
+        public SIZEL szlExtent;
     }
 
     // EMR_SETWINDOWORGEX, EMR_SETVIEWPORTORGEX
@@ -345,7 +331,7 @@ internal class NativeGdi
     public struct WindowOriginRecord
     {
         public EmrHeader header;
-        public POINTL bkd;
+        public POINTL ptlOrigin;
     }
 
     // EMR_SETWORLDTRANSFORM, EMR_MODIFYWORLDTRANSFORM
@@ -353,8 +339,8 @@ internal class NativeGdi
     public struct TransformRecord
     {
         public EmrHeader header;
-        public AffineMatrix bec;
-        public uint bed;
+        public AffineMatrix xform;
+        public uint iMode;
     }
 
     // EMR_SETBKMODE
@@ -362,7 +348,7 @@ internal class NativeGdi
     public struct TextColorRecord
     {
         public EmrHeader header;
-        public int bsx;
+        public int iMode;
     }
 
     // EMR_SETTEXTCOLOR, EMR_SETBKCOLOR
@@ -370,7 +356,7 @@ internal class NativeGdi
     public struct ColorRefRecord
     {
         public EmrHeader header;
-        public COLORREF bin;
+        public COLORREF crColor;
     }
 
     // EMR_SETMAPMODE
@@ -378,7 +364,7 @@ internal class NativeGdi
     public struct MapModeRecord
     {
         public EmrHeader header;
-        public int bsz;
+        public int iMode;
     }
 
     // EMR_RESTOREDC
@@ -386,7 +372,7 @@ internal class NativeGdi
     public struct RestoreDcRecord
     {
         public EmrHeader header;
-        public int bhv;
+        public int iRelative;
     }
 
     // EMR_SELECTOBJECT, EMR_DELETEOBJECT
@@ -394,7 +380,7 @@ internal class NativeGdi
     public struct SelectObjectRecord
     {
         public EmrHeader header;
-        public uint bih;
+        public uint ihObject;
     }
 
     // EMR_SETROP2
@@ -415,7 +401,7 @@ internal class NativeGdi
 
     // EMR_SELECTCLIPPATH
     [StructLayout(LayoutKind.Sequential)]
-    public struct dj
+    public struct SelectClipPathRecord
     {
         public EmrHeader header;
         public uint iMode;
@@ -423,7 +409,7 @@ internal class NativeGdi
 
     // EMR_SETSTRETCHBLTMODE
     [StructLayout(LayoutKind.Sequential)]
-    public struct fl
+    public struct StretchBltModeRecord
     {
         public EmrHeader header;
         public uint iMode;
@@ -443,7 +429,7 @@ internal class NativeGdi
     public struct CreatePenRecord
     {
         public EmrHeader header;
-        public uint azy;
+        public uint ihPen;
         public LogPen elp;
     }
 
@@ -464,7 +450,7 @@ internal class NativeGdi
     public struct CreateBrushRecord
     {
         public EmrHeader header;
-        public uint bam;
+        public uint ihPen;
         public uint offBmi;
         public uint cbBmi;
         public uint offBits;
@@ -476,9 +462,9 @@ internal class NativeGdi
     [StructLayout(LayoutKind.Sequential)]
     public struct FillData
     {
-        public int bnx;
-        public COLORREF bny;
-        public int bnz;
+        public int lbStyle;
+        public COLORREF lbColor;
+        public int lbHatch;
     }
 
     // EMR_CREATEBRUSHINDIRECT
@@ -486,8 +472,8 @@ internal class NativeGdi
     public struct CreateSolidBrushRecord
     {
         public EmrHeader header;
-        public uint ays;
-        public FillData ayt;
+        public uint ihBrush;
+        public FillData lb;
     }
 
     // EMR_CREATEMONOBRUSH: ihBrush, iUsage, offBmi, cbBmi, offBits, cbBits
@@ -495,11 +481,11 @@ internal class NativeGdi
     public struct DibBitmapRecord
     {
         public EmrHeader header;
-        public uint azl;
+        public uint ihBrush;
         public uint iUsage;
-        public uint azn;
+        public uint offBmi;
         public uint cbBmi;
-        public uint azp;
+        public uint offBits;
         public uint cbBits;
     }
 
@@ -508,11 +494,11 @@ internal class NativeGdi
     public struct DibTransferRecord
     {
         public EmrHeader header;
-        public uint aze;
-        public uint azf;
-        public uint azg;
+        public uint ihBrush;
+        public uint iUsage;
+        public uint offBmi;
         public uint cbBmi;
-        public uint azi;
+        public uint offBits;
         public uint cbBits;
     }
 
@@ -522,20 +508,20 @@ internal class NativeGdi
     {
         public EmrHeader header;
         public RECTL rclBounds;
-        public int axs;
-        public int axt;
-        public int axu;
-        public int axv;
-        public uint axw;
+        public int xDest;
+        public int yDest;
+        public int cxDest;
+        public int cyDest;
+        public uint dwRop;
         public int xSrc;
         public int ySrc;
         public AffineMatrix xformSrc;
         public COLORREF crBkColorSrc;
-        public uint ayb;
-        public uint ayc;
-        public uint ayd;
-        public uint aye;
-        public uint ayf;
+        public uint iUsageSrc;
+        public uint offBmiSrc;
+        public uint cbBmiSrc;
+        public uint offBitsSrc;
+        public uint cbBitsSrc;
     }
 
     // EMR_STRETCHBLT
@@ -544,22 +530,22 @@ internal class NativeGdi
     {
         public EmrHeader header;
         public RECTL rclBounds;
-        public int bki;
-        public int bkj;
-        public int bkk;
-        public int bkl;
-        public uint bkm;
-        public int bkn;
-        public int bko;
+        public int xDest;
+        public int yDest;
+        public int cxDest;
+        public int cyDest;
+        public uint dwRop;
+        public int xSrc;
+        public int ySrc;
         public AffineMatrix xformSrc;
         public COLORREF crBkColorSrc;
-        public uint bkr;
-        public uint bks;
+        public uint iUsageSrc;
+        public uint offBmiSrc;
         public uint cbBmiSrc;
-        public uint bku;
+        public uint offBitsSrc;
         public uint cbBitsSrc;
-        public int bkw;
-        public int bkx;
+        public int cxSrc;
+        public int cySrc;
     }
 
     // EMR_STRETCHDIBITS
@@ -590,19 +576,19 @@ internal class NativeGdi
     {
         public EmrHeader header;
         public RECTL rclBounds;
-        public int awr;
-        public int aws;
-        public int awt;
-        public int awu;
-        public uint awv;
+        public int xDest;
+        public int yDest;
+        public int cxDest;
+        public int cyDest;
+        public uint dwRop;
         public int xSrc;
         public int ySrc;
         public AffineMatrix xformSrc;
         public COLORREF crBkColorSrc;
-        public uint axa;
-        public uint axb;
+        public uint iUsageSrc;
+        public uint offBmiSrc;
         public uint cbBmiSrc;
-        public uint axd;
+        public uint offBitsSrc;
         public uint cbBitsSrc;
         public int cxSrc;
         public int cySrc;
@@ -613,9 +599,9 @@ internal class NativeGdi
     public struct PolyDrawRecord
     {
         public EmrHeader header;
-        public RECTL axn;
-        public POINTL axo;
-        public POINTL axp;
+        public RECTL rclBox;
+        public POINTL ptlStart;
+        public POINTL ptlEnd;
     }
 
     // EMR_ELLIPSE, EMR_RECTANGLE
@@ -623,7 +609,7 @@ internal class NativeGdi
     public struct PaintRegionRecord
     {
         public EmrHeader header;
-        public RECTL bab;
+        public RECTL rclBox;
     }
 
     // EMR_ROUNDRECT
@@ -631,8 +617,8 @@ internal class NativeGdi
     public struct PaintRectRecord
     {
         public EmrHeader header;
-        public RECTL bhx;
-        public SIZEL bhy;
+        public RECTL rclBox;
+        public SIZEL szlCorner;
     }
 
     // EMR_EXCLUDECLIPRECT, EMR_INTERSECTCLIPRECT
@@ -640,7 +626,7 @@ internal class NativeGdi
     public struct ClipRectRecord
     {
         public EmrHeader header;
-        public RECTL bah;
+        public RECTL rclClip;
     }
 
     // RGNDATAHEADER: dwSize, iType, nCount, nRgnSize, rcBound
@@ -651,14 +637,14 @@ internal class NativeGdi
         public uint iType;
         public uint nCount;
         public uint nRgnSize;
-        public RECTL bbk;
+        public RECTL rcBound;
     }
 
     // RGNDATA without the rectangles that follow the header
     [StructLayout(LayoutKind.Sequential)]
     public struct RegionData
     {
-        public RegionDataHeader bbe;
+        public RegionDataHeader rdh;
     }
 
     // EMR_EXTSELECTCLIPRGN: cbRgnData, iMode, RgnData
@@ -666,9 +652,9 @@ internal class NativeGdi
     public struct ClipRegionRecord
     {
         public EmrHeader header;
-        public uint bbb;
-        public uint bbc;
-        public RegionData bbd;
+        public uint cbRgnData;
+        public uint iMode;
+        public RegionData RgnData;
     }
 
     // EMRTEXT: ptlReference, nChars, offString, fOptions, rcl, offDx
@@ -676,11 +662,11 @@ internal class NativeGdi
     public struct EmrText
     {
         public POINTL ptlReference;
-        public uint blp;
-        public uint blq;
-        public uint blr;
+        public uint nChars;
+        public uint offString;
+        public uint fOptions;
         public RECTL rcl;
-        public uint blt;
+        public uint offDx;
     }
 
     // EMR_EXTTEXTOUTA, EMR_EXTTEXTOUTW
@@ -688,11 +674,11 @@ internal class NativeGdi
     public struct ExtTextRecord
     {
         public EmrHeader header;
-        public RECTL bbm;
+        public RECTL rclBounds;
         public uint iGraphicsMode;
         public float exScale;
         public float eyScale;
-        public EmrText bbq;
+        public EmrText emrtext;
     }
 
     // LOGFONTW
@@ -728,7 +714,7 @@ internal class NativeGdi
     public struct CreateFontRecord
     {
         public EmrHeader header;
-        public uint baj;
+        public uint ihFont;
         public ExtLogFont elfw;
     }
 
@@ -737,7 +723,7 @@ internal class NativeGdi
     public struct FontSizeRecord
     {
         public EmrHeader header;
-        public int btu;
+        public int iMode;
     }
 
     // EMR_SETMITERLIMIT
@@ -745,7 +731,7 @@ internal class NativeGdi
     public struct ScaleRecord
     {
         public EmrHeader header;
-        public uint bjp;
+        public uint eMiterLimit;
     }
 
     // EMR_GDICOMMENT: cbData, then the comment data
@@ -753,18 +739,18 @@ internal class NativeGdi
     public struct GenericRecord
     {
         public EmrHeader header;
-        public uint bcj;
+        public uint cbData;
     }
 
     // EMF+ header record: Type, Flags, Size, DataSize, Version
     [StructLayout(LayoutKind.Sequential)]
     public struct EmfPlusHeaderRecord
     {
-        public ushort bxp;
-        public ushort bxq;
-        public uint bxr;
-        public uint bxs;
-        public uint bxt;
+        public ushort Type;
+        public ushort Flags;
+        public uint Size;
+        public uint DataSize;
+        public uint Version;
     }
 
     // EMR_MOVETOEX, EMR_LINETO
@@ -772,7 +758,7 @@ internal class NativeGdi
     public struct PointRecord
     {
         public EmrHeader header;
-        public POINTL bst;
+        public POINTL ptl;
     }
 
     // EMR_SETPIXELV
@@ -844,11 +830,9 @@ internal class ClipboardNative
     [DllImport("user32")]
     public static extern bool CloseClipboard();
 
-    // GetDC
-    [DllImport("user32", EntryPoint = "GetDC")]
-    public static extern IntPtr bzd(IntPtr hWnd);
+    [DllImport("user32")]
+    public static extern IntPtr GetDC(IntPtr hWnd);
 
-    // ReleaseDC
-    [DllImport("user32", EntryPoint = "ReleaseDC")]
-    public static extern int bze(IntPtr hWnd, IntPtr hDC);
+    [DllImport("user32")]
+    public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
 }

@@ -103,7 +103,7 @@ internal class RenderContext : ICloneable
         {
             transform = value;
 
-            if (value.bsc == 0f && value.bsd == 0f && value.bry == 1f && value.brz == 0f && value.bsa == 0f && value.bsb == 1f)
+            if (value.eDx == 0f && value.eDy == 0f && value.eM11 == 1f && value.eM12 == 0f && value.eM21 == 0f && value.eM22 == 1f)
                 identityTransform = true;
             else
                 identityTransform = false;
@@ -132,12 +132,12 @@ internal class RenderContext : ICloneable
         scaleY = 1;
 
         transform = new NativeGdi.AffineMatrix();
-        transform.bsc = 0f;
-        transform.bsd = 0f;
-        transform.bry = 1f;
-        transform.brz = 0f;
-        transform.bsa = 0f;
-        transform.bsb = 1f;
+        transform.eDx = 0f;
+        transform.eDy = 0f;
+        transform.eM11 = 1f;
+        transform.eM12 = 0f;
+        transform.eM21 = 0f;
+        transform.eM22 = 1f;
         identityTransform = true;
 
         ViewSize = Size.Empty;
@@ -250,7 +250,7 @@ internal class RenderContext : ICloneable
 
     public double ScaleStrokeWidth(double width)
     {
-        return width * (Math.Abs(scaleX * transform.bry) + Math.Abs(scaleY * transform.bsb)) / 2;
+        return width * (Math.Abs(scaleX * transform.eM11) + Math.Abs(scaleY * transform.eM22)) / 2;
     }
 
     public Point TransformPoint(Point p)
@@ -273,11 +273,11 @@ internal class RenderContext : ICloneable
             double sourceX = x;
             double sourceY = y;
 
-            x = transform.bry * sourceX + sourceY * transform.bsa;
-            y = transform.brz * sourceX + sourceY * transform.bsb;
+            x = transform.eM11 * sourceX + sourceY * transform.eM21;
+            y = transform.eM12 * sourceX + sourceY * transform.eM22;
 
-            x += transform.bsc * baseScaleX;
-            y += transform.bsd * baseScaleY;
+            x += transform.eDx * baseScaleX;
+            y += transform.eDy * baseScaleY;
         }
 
         if (!trivialScale)

@@ -75,9 +75,9 @@ internal class BrushSpec
 
     public BrushSpec(NativeGdi.FillData fillData)
     {
-        mode = fillData.bnx;
-        index = fillData.bnz;
-        color = ColorCodec.tl(fillData.bny);
+        mode = fillData.lbStyle;
+        index = fillData.lbHatch;
+        color = ColorCodec.FromEmr(fillData.lbColor);
         image = null;
         isDefault = false;
     }
