@@ -536,7 +536,7 @@ internal class MetafilePlayer
                             grayLevel = (double)setBitCount / (2.0 * (double)byteCount);
                             grayLevel = (1.0 - grayLevel) * firstColor + grayLevel * secondColor;
                             currentState.Tolerance = grayLevel;
-                            currentState.SetTag(Convert.ToInt32(transferRecord.ihBrush), new BrushSpec((Brush)new SolidColorBrush(Color.FromRgb((byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel)))));
+                            currentState.SetTag(Convert.ToInt32(transferRecord.ihBrush), new BrushSpec(new SolidColorBrush(Color.FromRgb((byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel), (byte)(255.0 * grayLevel)))));
                             bitmap = null;
                         }
                         else
