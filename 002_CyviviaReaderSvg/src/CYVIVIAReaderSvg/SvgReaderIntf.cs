@@ -155,7 +155,7 @@ interface IShapeNode : ILocalized, IIdentified, IResourceOwner, ITransformable, 
 	float GetOpacity();
 	IPoint CreatePoint(float distance);
 	int GetPointCount(float distance);
-	dz CreateSegment();
+	ISegment CreateSegment();
 	ISizedShape CreateLine(float x, float y);
 	IPositionedShape CreateQuadraticCurve(float x, float y);
 	IVectorPair CreateArc(float x, float y);
@@ -381,7 +381,7 @@ interface IStringFlags
 interface IResourceOwner
 {
 	INamed Info { get; }
-	cz Resources { get; }
+	IResourceCollection Resources { get; }
 
 	IResourceBase FindResource(string key);
 }
@@ -718,7 +718,7 @@ interface ITextInfo
 	string FontFamily { get; }
 	string Language { get; }
 	string Culture { get; }
-	kt Style { get; }
+	ITextStyle Style { get; }
 	long Start { get; set; }
 	long Length { get; set; }
 }
@@ -805,7 +805,7 @@ interface IPathProvider
 }
 interface IXmlExporter
 {
-	bd Document { get; }
+	IExportDocument Document { get; }
 	ITextInfo Settings { get; }
 	long Width { get; }
 	long Height { get; }
@@ -944,16 +944,16 @@ interface IErrorLogger
 interface du
 {
 }
-interface dz
+interface ISegment
 {
 }
-interface cz
+interface IResourceCollection
 {
 }
-interface kt
+interface ITextStyle
 {
 }
-interface bd
+interface IExportDocument
 {
 }
 interface IResourceBase

@@ -347,21 +347,21 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 
 	private Size GetZoomFactor2D(Size containerSize, Size contentSize, Stretch stretch, StretchDirection stretchDirection)
 	{
-		bool flag = !double.IsPositiveInfinity(containerSize.Width);
-		bool flag2 = !double.IsPositiveInfinity(containerSize.Height);
-		if ((stretch != Stretch.Uniform && stretch != Stretch.UniformToFill && stretch != Stretch.Fill) || (!flag && !flag2))
+		bool hasWidth = !double.IsPositiveInfinity(containerSize.Width);
+		bool hasHeight = !double.IsPositiveInfinity(containerSize.Height);
+		if ((stretch != Stretch.Uniform && stretch != Stretch.UniformToFill && stretch != Stretch.Fill) || (!hasWidth && !hasHeight))
 		{
 			return new Size(1.0, 1.0);
 		}
-		double num = ((contentSize.Width == 0.0) ? 0.0 : (containerSize.Width / contentSize.Width));
-		double num2 = ((contentSize.Height == 0.0) ? 0.0 : (containerSize.Height / contentSize.Height));
-		if (!flag)
+		double scaleX = ((contentSize.Width == 0.0) ? 0.0 : (containerSize.Width / contentSize.Width));
+		double scaleY = ((contentSize.Height == 0.0) ? 0.0 : (containerSize.Height / contentSize.Height));
+		if (!hasWidth)
 		{
-			num = num2;
+			scaleX = scaleY;
 		}
-		else if (!flag2)
+		else if (!hasHeight)
 		{
-			num2 = num;
+			scaleY = scaleX;
 		}
 		else
 		{
@@ -370,45 +370,39 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 			case Stretch.Fill:
 				break;
 			case Stretch.Uniform:
-			{
-				double num4 = (num2 = ((num < num2) ? num : num2));
-				num = num4;
+				scaleX = scaleY = (scaleX < scaleY) ? scaleX : scaleY;
 				break;
-			}
 			default:
-			{
-				double num3 = (num2 = ((!(num > num2)) ? num2 : num));
-				num = num3;
+				scaleX = scaleY = (!(scaleX > scaleY)) ? scaleY : scaleX;
 				break;
-			}
 			}
 		}
 		switch (stretchDirection)
 		{
 		case StretchDirection.UpOnly:
-			if (num < 1.0)
+			if (scaleX < 1.0)
 			{
-				num = 1.0;
+				scaleX = 1.0;
 			}
-			if (num2 < 1.0)
+			if (scaleY < 1.0)
 			{
-				num2 = 1.0;
+				scaleY = 1.0;
 			}
 			break;
 		case StretchDirection.DownOnly:
-			if (num > 1.0)
+			if (scaleX > 1.0)
 			{
-				num = 1.0;
+				scaleX = 1.0;
 			}
-			if (num2 > 1.0)
+			if (scaleY > 1.0)
 			{
-				num2 = 1.0;
+				scaleY = 1.0;
 			}
 			break;
 		case StretchDirection.Both:
 			break;
 		}
-		return new Size(num, num2);
+		return new Size(scaleX, scaleY);
 	}
 
 	void System.ComponentModel.ISupportInitialize.BeginInit()
