@@ -171,7 +171,7 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 	static SvgDrawing()
 	{
 		FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(SvgDrawing), new FrameworkPropertyMetadata(typeof(SvgDrawing)));
-		SourceProperty = DependencyProperty.Register("Source", typeof(Uri), typeof(SvgDrawing), new FrameworkPropertyMetadata((object?)null, FrameworkPropertyMetadataOptions.AffectsMeasure, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		SourceProperty = DependencyProperty.Register("Source", typeof(Uri), typeof(SvgDrawing), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsMeasure, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			SvgDrawing svgDrawing = (SvgDrawing)d;
 			if (svgDrawing.isInitializing)
@@ -184,44 +184,44 @@ public class SvgDrawing : FrameworkElement, System.Windows.Markup.IUriContext, S
 				svgDrawing.ReadSvg(uri, svgDrawing.SourceStream, svgDrawing.OptimizationPercent);
 			}
 		}));
-		SourceStreamProperty = DependencyProperty.Register("SourceStream", typeof(Stream), typeof(SvgDrawing), new FrameworkPropertyMetadata((object?)null, FrameworkPropertyMetadataOptions.AffectsMeasure, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		SourceStreamProperty = DependencyProperty.Register("SourceStream", typeof(Stream), typeof(SvgDrawing), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsMeasure, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			SvgDrawing svgDrawing2 = (SvgDrawing)d;
-			if (svgDrawing2.isInitializing)
+			SvgDrawing svgDrawing = (SvgDrawing)d;
+			if (svgDrawing.isInitializing)
 			{
-				svgDrawing2.isReadPending = true;
+				svgDrawing.isReadPending = true;
 			}
 			else
 			{
 				Stream stream = e.NewValue as Stream;
-				svgDrawing2.ReadSvg(svgDrawing2.Source, stream, svgDrawing2.OptimizationPercent);
+				svgDrawing.ReadSvg(svgDrawing.Source, stream, svgDrawing.OptimizationPercent);
 			}
 		}));
-		OptimizationPercentProperty = DependencyProperty.Register("OptimizationPercent", typeof(int), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)0, FrameworkPropertyMetadataOptions.AffectsRender, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		OptimizationPercentProperty = DependencyProperty.Register("OptimizationPercent", typeof(int), typeof(SvgDrawing), new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.AffectsRender, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			SvgDrawing svgDrawing3 = (SvgDrawing)d;
-			if (svgDrawing3.isInitializing)
+			SvgDrawing svgDrawing = (SvgDrawing)d;
+			if (svgDrawing.isInitializing)
 			{
-				svgDrawing3.isReadPending = true;
+				svgDrawing.isReadPending = true;
 			}
 			else
 			{
 				int optimizationPercent = (int)e.NewValue;
-				svgDrawing3.ReadSvg(svgDrawing3.Source, svgDrawing3.SourceStream, optimizationPercent);
+				svgDrawing.ReadSvg(svgDrawing.Source, svgDrawing.SourceStream, optimizationPercent);
 			}
 		}));
-		StretchDirectionProperty = DependencyProperty.Register("StretchDirection", typeof(StretchDirection), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)StretchDirection.Both, FrameworkPropertyMetadataOptions.AffectsMeasure));
-		StretchProperty = DependencyProperty.Register("Stretch", typeof(Stretch), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)Stretch.Uniform, FrameworkPropertyMetadataOptions.AffectsMeasure));
-		AutoSizeProperty = DependencyProperty.Register("AutoSize", typeof(bool), typeof(SvgDrawing), new FrameworkPropertyMetadata((object)true, FrameworkPropertyMetadataOptions.AffectsRender, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		StretchDirectionProperty = DependencyProperty.Register("StretchDirection", typeof(StretchDirection), typeof(SvgDrawing), new FrameworkPropertyMetadata(StretchDirection.Both, FrameworkPropertyMetadataOptions.AffectsMeasure));
+		StretchProperty = DependencyProperty.Register("Stretch", typeof(Stretch), typeof(SvgDrawing), new FrameworkPropertyMetadata(Stretch.Uniform, FrameworkPropertyMetadataOptions.AffectsMeasure));
+		AutoSizeProperty = DependencyProperty.Register("AutoSize", typeof(bool), typeof(SvgDrawing), new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsRender, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			SvgDrawing svgDrawing4 = (SvgDrawing)d;
-			if (svgDrawing4.isInitializing)
+			SvgDrawing svgDrawing = (SvgDrawing)d;
+			if (svgDrawing.isInitializing)
 			{
-				svgDrawing4.isReadPending = true;
+				svgDrawing.isReadPending = true;
 			}
 			else
 			{
-				svgDrawing4.ReadSvg(svgDrawing4.Source, svgDrawing4.SourceStream, svgDrawing4.OptimizationPercent);
+				svgDrawing.ReadSvg(svgDrawing.Source, svgDrawing.SourceStream, svgDrawing.OptimizationPercent);
 			}
 		}));
 	}

@@ -106,7 +106,7 @@ public class SvgViewbox : Viewbox, System.Windows.Markup.IUriContext, System.Com
 
 	static SvgViewbox()
 	{
-		SourceProperty = DependencyProperty.Register("Source", typeof(Uri), typeof(SvgViewbox), new FrameworkPropertyMetadata((object?)null, FrameworkPropertyMetadataOptions.AffectsMeasure, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		SourceProperty = DependencyProperty.Register("Source", typeof(Uri), typeof(SvgViewbox), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsMeasure, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			SvgViewbox svgViewbox = (SvgViewbox)d;
 			if (svgViewbox.isInitializing)
@@ -119,29 +119,29 @@ public class SvgViewbox : Viewbox, System.Windows.Markup.IUriContext, System.Com
 				svgViewbox.ReadSvg(uri, svgViewbox.SourceStream);
 			}
 		}));
-		SourceStreamProperty = DependencyProperty.Register("SourceStream", typeof(Stream), typeof(SvgViewbox), new FrameworkPropertyMetadata((object?)null, FrameworkPropertyMetadataOptions.AffectsMeasure, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		SourceStreamProperty = DependencyProperty.Register("SourceStream", typeof(Stream), typeof(SvgViewbox), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsMeasure, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			SvgViewbox svgViewbox2 = (SvgViewbox)d;
-			if (svgViewbox2.isInitializing)
+			SvgViewbox svgViewbox = (SvgViewbox)d;
+			if (svgViewbox.isInitializing)
 			{
-				svgViewbox2.isReadPending = true;
+				svgViewbox.isReadPending = true;
 			}
 			else
 			{
 				Stream stream = e.NewValue as Stream;
-				svgViewbox2.ReadSvg(svgViewbox2.Source, stream);
+				svgViewbox.ReadSvg(svgViewbox.Source, stream);
 			}
 		}));
-		AutoSizeProperty = DependencyProperty.Register("AutoSize", typeof(bool), typeof(SvgViewbox), new FrameworkPropertyMetadata((object)true, FrameworkPropertyMetadataOptions.AffectsRender, (PropertyChangedCallback?)delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		AutoSizeProperty = DependencyProperty.Register("AutoSize", typeof(bool), typeof(SvgViewbox), new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsRender, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			SvgViewbox svgViewbox3 = (SvgViewbox)d;
-			if (svgViewbox3.isInitializing)
+			SvgViewbox svgViewbox = (SvgViewbox)d;
+			if (svgViewbox.isInitializing)
 			{
-				svgViewbox3.isReadPending = true;
+				svgViewbox.isReadPending = true;
 			}
 			else
 			{
-				svgViewbox3.ReadSvg(svgViewbox3.Source, svgViewbox3.SourceStream);
+				svgViewbox.ReadSvg(svgViewbox.Source, svgViewbox.SourceStream);
 			}
 		}));
 	}
