@@ -153,7 +153,7 @@ internal class DoubleUtil
 {
     public static bool IsOne(double value)
     {
-        return Math.Abs((double)(value - 1d)) < 2.220446049250313e-15;
+        return Math.Abs(value - 1d) < 2.220446049250313e-15;
     }
 
     public static bool IsZero(double value)

@@ -166,7 +166,7 @@ internal class MetafilePlayer
             case 10u:
                 {
                     NativeGdi.WindowOriginRecord windowOrigin = (NativeGdi.WindowOriginRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.WindowOriginRecord));
-                    currentState.Pivot = new Point((double)windowOrigin.ptlOrigin.x, (double)windowOrigin.ptlOrigin.y);
+                    currentState.Pivot = new Point(windowOrigin.ptlOrigin.x, windowOrigin.ptlOrigin.y);
                     currentState.Recalculate();
                     return;
                 }
@@ -215,7 +215,7 @@ internal class MetafilePlayer
             case 12u:
                 {
                     NativeGdi.WindowOriginRecord viewportOrigin = (NativeGdi.WindowOriginRecord)Marshal.PtrToStructure(data, typeof(NativeGdi.WindowOriginRecord));
-                    currentState.Offset = new Point((double)viewportOrigin.ptlOrigin.x, (double)viewportOrigin.ptlOrigin.y);
+                    currentState.Offset = new Point(viewportOrigin.ptlOrigin.x, viewportOrigin.ptlOrigin.y);
                     currentState.Recalculate();
                     return;
                 }

@@ -245,7 +245,7 @@ internal class RenderContext : ICloneable
 
     public Point ConvertPoint(System.Drawing.PointF p)
     {
-        return TransformPoint(new Point((double)p.X, (double)p.Y));
+        return TransformPoint(new Point(p.X, p.Y));
     }
 
     public double ScaleStrokeWidth(double width)
