@@ -50,7 +50,7 @@ namespace Cyvivia.Controls
                         new FrameworkPropertyMetadata(Stretch.Uniform, FrameworkPropertyMetadataOptions.AffectsMeasure));
 
 
-        private ReaderWmf InnerReaderWmf1;
+        private ReaderWmf innerReaderWmf;
 
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -184,12 +184,12 @@ namespace Cyvivia.Controls
         {
             get
             {
-                return InnerReaderWmf1;
+                return innerReaderWmf;
             }
 
             protected set
             {
-                InnerReaderWmf1 = value;
+                innerReaderWmf = value;
             }
         }
 

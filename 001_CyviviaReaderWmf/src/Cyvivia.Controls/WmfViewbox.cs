@@ -34,7 +34,7 @@ namespace Cyvivia.Controls
 
 
 
-        private ReaderWmf InnerReaderWmf1;
+        private ReaderWmf innerReaderWmf;
 
 
         /// <summary>
@@ -103,12 +103,12 @@ namespace Cyvivia.Controls
         {
             get
             {
-                return InnerReaderWmf1;
+                return innerReaderWmf;
             }
 
             protected set
             {
-                InnerReaderWmf1 = value;
+                innerReaderWmf = value;
             }
         }
 
