@@ -19,11 +19,11 @@ internal class BrushTransformer
         Matrix matrix = transform.Value;
         matrix.OffsetX = 0.0;
         matrix.OffsetY = 0.0;
-        MatrixTransform transform2 = new MatrixTransform(matrix);
-        Transform brush2;
+        MatrixTransform linearTransform = new MatrixTransform(matrix);
+        Transform brushTransform;
         if (resetTransform)
         {
-            brush2 = transform;
+            brushTransform = transform;
         }
         else if ((shape is Ellipse) || (shape is System.Windows.Shapes.Rectangle))
         {
@@ -31,59 +31,59 @@ internal class BrushTransformer
             {
                 return brush.Clone();
             }
-            brush2 = transform2;
+            brushTransform = linearTransform;
         }
         else
         {
-            brush2 = transform;
+            brushTransform = transform;
         }
-        Brush brushB;
+        Brush result;
         if (brush is LinearGradientBrush)
         {
             LinearGradientBrush linearGradientBrush = (LinearGradientBrush)brush;
-            Transform transform3 = linearGradientBrush.Transform;
-            if ((transform3 != null) && !transform3.Value.IsIdentity)
+            Transform brushOwnTransform = linearGradientBrush.Transform;
+            if ((brushOwnTransform != null) && !brushOwnTransform.Value.IsIdentity)
             {
-                LinearGradientBrush brush4 = linearGradientBrush.Clone();
-                if (TransformHelper.IsAxisAligned(transform3))
+                LinearGradientBrush clone = linearGradientBrush.Clone();
+                if (TransformHelper.IsAxisAligned(brushOwnTransform))
                 {
-                    brush4.Transform = null;
-                    linearGradientBrush = (LinearGradientBrush)TransformBrush(brush4, transform3, shape, true);
+                    clone.Transform = null;
+                    linearGradientBrush = (LinearGradientBrush)TransformBrush(clone, brushOwnTransform, shape, true);
                 }
                 else
                 {
-                    brush4.Transform = new MatrixTransform(transform3.Value * brush2.Value);
-                    return brush4;
+                    clone.Transform = new MatrixTransform(brushOwnTransform.Value * brushTransform.Value);
+                    return clone;
                 }
             }
             if (linearGradientBrush.MappingMode == BrushMappingMode.Absolute)
             {
                 LinearGradientBrush absoluteLinearBrush = linearGradientBrush.Clone();
-                absoluteLinearBrush.StartPoint = brush2.Transform(linearGradientBrush.StartPoint);
-                absoluteLinearBrush.EndPoint = brush2.Transform(linearGradientBrush.EndPoint);
-                brushB = absoluteLinearBrush;
+                absoluteLinearBrush.StartPoint = brushTransform.Transform(linearGradientBrush.StartPoint);
+                absoluteLinearBrush.EndPoint = brushTransform.Transform(linearGradientBrush.EndPoint);
+                result = absoluteLinearBrush;
             }
             else
             {
-                brushB = brush;
+                result = brush;
             }
         }
         else if (brush is RadialGradientBrush)
         {
             RadialGradientBrush radialGradientBrush = (RadialGradientBrush)brush;
-            Transform transform4 = radialGradientBrush.Transform;
-            if ((transform4 != null) && !transform4.Value.IsIdentity)
+            Transform brushOwnTransform = radialGradientBrush.Transform;
+            if ((brushOwnTransform != null) && !brushOwnTransform.Value.IsIdentity)
             {
-                RadialGradientBrush brush5 = radialGradientBrush.Clone();
-                if (TransformHelper.IsAxisAligned(transform4))
+                RadialGradientBrush clone = radialGradientBrush.Clone();
+                if (TransformHelper.IsAxisAligned(brushOwnTransform))
                 {
-                    brush5.Transform = null;
-                    radialGradientBrush = (RadialGradientBrush)TransformBrush(brush5, transform4, shape, true);
+                    clone.Transform = null;
+                    radialGradientBrush = (RadialGradientBrush)TransformBrush(clone, brushOwnTransform, shape, true);
                 }
                 else
                 {
-                    brush5.Transform = new MatrixTransform(transform4.Value * brush2.Value);
-                    return brush5;
+                    clone.Transform = new MatrixTransform(brushOwnTransform.Value * brushTransform.Value);
+                    return clone;
                 }
             }
             if (radialGradientBrush.MappingMode == BrushMappingMode.Absolute)
@@ -91,60 +91,60 @@ internal class BrushTransformer
                 RadialGradientBrush absoluteRadialBrush = radialGradientBrush.Clone();
                 if ((radialGradientBrush.GradientOrigin.X != 0.0) || (radialGradientBrush.GradientOrigin.Y != 0.0))
                 {
-                    absoluteRadialBrush.GradientOrigin = brush2.Transform(radialGradientBrush.GradientOrigin);
+                    absoluteRadialBrush.GradientOrigin = brushTransform.Transform(radialGradientBrush.GradientOrigin);
                 }
-                absoluteRadialBrush.Center = brush2.Transform(absoluteRadialBrush.Center);
+                absoluteRadialBrush.Center = brushTransform.Transform(absoluteRadialBrush.Center);
                 Point point = new Point(absoluteRadialBrush.RadiusX, absoluteRadialBrush.RadiusY);
-                point = transform2.Transform(point);
+                point = linearTransform.Transform(point);
                 absoluteRadialBrush.RadiusX = point.X;
                 absoluteRadialBrush.RadiusY = point.Y;
-                brushB = absoluteRadialBrush;
+                result = absoluteRadialBrush;
             }
             else
             {
-                brushB = brush;
+                result = brush;
             }
         }
         else if (brush is TileBrush)
         {
-            TileBrush brush6 = (TileBrush)brush;
-            Transform transform5 = brush6.Transform;
-            if ((transform5 != null) && !transform5.Value.IsIdentity)
+            TileBrush tileBrush = (TileBrush)brush;
+            Transform brushOwnTransform = tileBrush.Transform;
+            if ((brushOwnTransform != null) && !brushOwnTransform.Value.IsIdentity)
             {
-                TileBrush brush7 = brush6.Clone();
-                if (TransformHelper.IsAxisAligned(transform5))
+                TileBrush clone = tileBrush.Clone();
+                if (TransformHelper.IsAxisAligned(brushOwnTransform))
                 {
-                    brush7.Transform = null;
-                    brush6 = (TileBrush)TransformBrush(brush7, transform5, shape, true);
+                    clone.Transform = null;
+                    tileBrush = (TileBrush)TransformBrush(clone, brushOwnTransform, shape, true);
                 }
                 else
                 {
-                    brush7.Transform = new MatrixTransform(transform5.Value * brush2.Value);
-                    return brush7;
+                    clone.Transform = new MatrixTransform(brushOwnTransform.Value * brushTransform.Value);
+                    return clone;
                 }
             }
-            if ((brush6.ViewportUnits == BrushMappingMode.Absolute) || TransformHelper.HasNonIdentityTransform(brush6.Transform))
+            if ((tileBrush.ViewportUnits == BrushMappingMode.Absolute) || TransformHelper.HasNonIdentityTransform(tileBrush.Transform))
             {
-                TileBrush absoluteTileBrush = brush6.Clone();
-                if (brush6.ViewportUnits == BrushMappingMode.Absolute)
+                TileBrush absoluteTileBrush = tileBrush.Clone();
+                if (tileBrush.ViewportUnits == BrushMappingMode.Absolute)
                 {
-                    absoluteTileBrush.Viewport = brush2.TransformBounds(absoluteTileBrush.Viewport);
-                    if (brush6.Stretch == Stretch.None)
+                    absoluteTileBrush.Viewport = brushTransform.TransformBounds(absoluteTileBrush.Viewport);
+                    if (tileBrush.Stretch == Stretch.None)
                     {
                         absoluteTileBrush.Stretch = Stretch.Uniform;
                     }
                 }
-                brushB = absoluteTileBrush;
+                result = absoluteTileBrush;
             }
             else
             {
-                brushB = brush;
+                result = brush;
             }
         }
         else
         {
-            brushB = brush;
+            result = brush;
         }
-        return brushB;
+        return result;
     }
 }

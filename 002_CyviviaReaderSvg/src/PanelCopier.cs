@@ -22,13 +22,13 @@ internal class PanelCopier
         {
             if (child is Canvas)
             {
-                PanelCopier panelCopier     = new PanelCopier((Canvas)child);
-                FrameworkElement uiElement1 = panelCopier.CreateCopy(transform);
-                copy.Children.Add(uiElement1);
+                PanelCopier panelCopier = new PanelCopier((Canvas)child);
+                FrameworkElement convertedPanel = panelCopier.CreateCopy(transform);
+                copy.Children.Add(convertedPanel);
             }
             else if (child is Shape)
             {
-                ShapeCopier shapeCopier         = new ShapeCopier((Shape)child);
+                ShapeCopier shapeCopier = new ShapeCopier((Shape)child);
                 Shape convertedShape = shapeCopier.CreateCopy(transform);
                 copy.Children.Add(convertedShape);
             }
@@ -40,21 +40,21 @@ internal class PanelCopier
             }
             else if (child is Image)
             {
-                ImageCopier imageConverter1 = new ImageCopier((Image)child);
-                Image convertedImage = imageConverter1.CreateCopy(transform);
+                ImageCopier imageCopier = new ImageCopier((Image)child);
+                Image convertedImage = imageCopier.CreateCopy(transform);
                 copy.Children.Add(convertedImage);
             }
             else if (child is TextBox)
             {
-                TextBoxCopier textBoxConverter1   = new TextBoxCopier((TextBox)child);
-                TextBox convertedTextBox = textBoxConverter1.CreateCopy(transform);
+                TextBoxCopier textBoxCopier = new TextBoxCopier((TextBox)child);
+                TextBox convertedTextBox = textBoxCopier.CreateCopy(transform);
                 copy.Children.Add(convertedTextBox);
             }
             else if (child is ComboBox)
             {
-                ComboBoxCopier comboBoxConverter1  = new ComboBoxCopier((ComboBox)child);
-                ComboBox convertedComu = comboBoxConverter1.CreateCopy(transform);
-                copy.Children.Add(convertedComu);
+                ComboBoxCopier comboBoxCopier = new ComboBoxCopier((ComboBox)child);
+                ComboBox convertedComboBox = comboBoxCopier.CreateCopy(transform);
+                copy.Children.Add(convertedComboBox);
             }
         }
         return copy;

@@ -57,16 +57,16 @@ internal class ShapeCopier
         else if (original is Rectangle)
         {
             var rectangle = (Rectangle)original;
-            var rectangle1   = new Rectangle();
+            var rectangleCopy = new Rectangle();
             if (rectangle.RadiusX != 0 && !double.IsNaN(rectangle.RadiusX))
             {
-                rectangle1.RadiusX = rectangle.RadiusX;
+                rectangleCopy.RadiusX = rectangle.RadiusX;
             }
             if (rectangle.RadiusY != 0 && !double.IsNaN(rectangle.RadiusY))
             {
-                rectangle1.RadiusY = rectangle.RadiusY;
+                rectangleCopy.RadiusY = rectangle.RadiusY;
             }
-            copy = rectangle1;
+            copy = rectangleCopy;
         }
         else if (original is Ellipse)
         {
