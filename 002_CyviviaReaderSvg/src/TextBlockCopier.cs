@@ -80,12 +80,12 @@ internal class TextBlockCopier
         }
         if (!double.IsNaN(original.FontSize))
         {
-            var latestTotalLineThicknessAdjustInv = original.FontSize * latestTotalLineThicknessAdjust;
-            if (latestTotalLineThicknessAdjustInv < 0.004)
+            var fontSize = original.FontSize * latestTotalLineThicknessAdjust;
+            if (fontSize < 0.004)
             {
-                latestTotalLineThicknessAdjustInv = 0.004;
+                fontSize = 0.004;
             }
-            copy.FontSize = latestTotalLineThicknessAdjustInv;
+            copy.FontSize = fontSize;
         }
         ElementCopier.CopyWithTransform(transform, copy);
         TransformHelper.ApplyTransformToCanvasPosition(transform, copy);

@@ -66,19 +66,19 @@ internal class TextBoxCopier
         {
             copy.TextDecorations = original.TextDecorations;
         }
-        bool ghIsSetFontSize = false;
+        bool isFontSizeSet = false;
         if (original.RenderTransform != null)
         {
             if (!original.RenderTransform.Value.IsIdentity)
             {
-                ScaleTransform imScaleTransform    = null;
-                var whTransform   = original.RenderTransform.Clone();
-                imScaleTransform    = TransformHelper.GetScaleTransform(transform);
-                var scaleTransform = TransformHelper.GetScaleTransform(whTransform);
-                if (imScaleTransform != null && scaleTransform != null && !(whTransform is MatrixTransform))
+                ScaleTransform scale = null;
+                var renderTransform = original.RenderTransform.Clone();
+                scale = TransformHelper.GetScaleTransform(transform);
+                var scaleTransform = TransformHelper.GetScaleTransform(renderTransform);
+                if (scale != null && scaleTransform != null && !(renderTransform is MatrixTransform))
                 {
-                    scaleTransform.ScaleX *= imScaleTransform.ScaleX;
-                    scaleTransform.ScaleY *= imScaleTransform.ScaleY;
+                    scaleTransform.ScaleX *= scale.ScaleX;
+                    scaleTransform.ScaleY *= scale.ScaleY;
                     if (!double.IsNaN(scaleTransform.CenterX) && !double.IsNaN(scaleTransform.CenterY) && (scaleTransform.CenterX != 0 || scaleTransform.CenterY != 0))
                     {
                         Point centerPoint = new Point(scaleTransform.CenterX, scaleTransform.CenterY);
@@ -86,13 +86,13 @@ internal class TextBoxCopier
                         scaleTransform.CenterX = point.X;
                         scaleTransform.CenterY = point.Y;
                     }
-                    copy.RenderTransform    = whTransform;
-                    ghIsSetFontSize    = true;
+                    copy.RenderTransform = renderTransform;
+                    isFontSizeSet = true;
                     copy.FontSize = original.FontSize;
                 }
             }
         }
-        if (!ghIsSetFontSize)
+        if (!isFontSizeSet)
         {
             if (!double.IsNaN(original.FontSize))
             {
