@@ -69,11 +69,11 @@ internal class MetafilePlayer
 
     private bool alphaEnabled;
 
-    private bool firstOption;
+    private bool autoSize;
 
     private MetafileUnits units;
 
-    private bool secondOption;
+    private bool isScaleCorrection;
     
     public ResolveRasterOperationHandler RasterOpResolver;
     
@@ -126,11 +126,11 @@ internal class MetafilePlayer
         set { alphaEnabled = value; }
     }
 
-    public MetafilePlayer(IntPtr metafileHandle, MetafileReader reader, bool firstOption, MetafileUnits units, bool secondOption)
+    public MetafilePlayer(IntPtr metafileHandle, MetafileReader reader, bool autoSize, MetafileUnits units, bool isScaleCorrection)
     {
-        this.firstOption = firstOption;
+        this.autoSize = autoSize;
         this.units = units;
-        this.secondOption = secondOption;
+        this.isScaleCorrection = isScaleCorrection;
         this.metafileHandle = metafileHandle;
         this.reader = reader;
         isReferenceDeviceRead = false;

@@ -64,7 +64,7 @@ namespace Cyvivia
         private long _previousRecordNumber;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool _useItof;
+        private bool _isScaleCorrection;
 
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -495,7 +495,7 @@ namespace Cyvivia
             _recordEngine = null;
             _emfFile = null;
             _canvasWithGeometry = null;
-            _useItof = false;
+            _isScaleCorrection = false;
             _metafileFileContent = null;
             LastReadViewbox = null;
             LastReadImage = null;
@@ -1127,8 +1127,8 @@ namespace Cyvivia
                 }
                 else if (_fileType == MetafileFormat.Placeable) // Placeable metafile
                 {
-                    int localSigneture = Marshal.SizeOf(typeof(NativeGdi.PlaceableMetafileHeader));
-                    byte[] placeableHeaderBytes = new byte[localSigneture];
+                    int placeableHeaderSize = Marshal.SizeOf(typeof(NativeGdi.PlaceableMetafileHeader));
+                    byte[] placeableHeaderBytes = new byte[placeableHeaderSize];
                     placeableHeaderBytes[0] = header[0];
                     placeableHeaderBytes[1] = header[1];
                     placeableHeaderBytes[2] = header[2];
@@ -1143,7 +1143,7 @@ namespace Cyvivia
                     placeableHeader = (NativeGdi.PlaceableMetafileHeader)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(NativeGdi.PlaceableMetafileHeader));
                     handle.Free();
 
-                    content = new byte[length - localSigneture];
+                    content = new byte[length - placeableHeaderSize];
 
                     if (stream != null)
                         stream.Read(content, 0, content.Length);
@@ -1196,7 +1196,7 @@ namespace Cyvivia
             if (_hEmf == System.IntPtr.Zero)
                 throw new FileFormatException("Unknown file format!");
 
-            _emfFile = new MetafileReader(_hEmf, _useItof);
+            _emfFile = new MetafileReader(_hEmf, _isScaleCorrection);
         }
 
         private IntPtr InnerCreateEmfFromPlaceableMetafile(byte[] content, NativeGdi.PlaceableMetafileHeader placeableHeader)
@@ -1205,11 +1205,11 @@ namespace Cyvivia
 
             if (content != null)
             {
-                NativeGdi.MetafileCreateParams signature = new NativeGdi.MetafileCreateParams();
-                signature.MappingMode = MmAnisotropic;
-                signature.MetafileHandle = System.IntPtr.Zero;
-                signature.XExtent = placeableHeader.BoundingBox.Right - placeableHeader.BoundingBox.Left;
-                signature.YExtent = placeableHeader.BoundingBox.Bottom - placeableHeader.BoundingBox.Top;
+                NativeGdi.MetafileCreateParams metafilePict = new NativeGdi.MetafileCreateParams();
+                metafilePict.MappingMode = MmAnisotropic;
+                metafilePict.MetafileHandle = System.IntPtr.Zero;
+                metafilePict.XExtent = placeableHeader.BoundingBox.Right - placeableHeader.BoundingBox.Left;
+                metafilePict.YExtent = placeableHeader.BoundingBox.Bottom - placeableHeader.BoundingBox.Top;
 
                 Size systemOneInchSize;
                 Size metafileOneInchSize;
@@ -1219,19 +1219,19 @@ namespace Cyvivia
                 var xMultiplier = metafileOneInchSize.Width / systemOneInchSize.Width;
                 var yMultiplier = metafileOneInchSize.Height / systemOneInchSize.Height;
 
-                signature.XExtent = Convert.ToInt32(signature.XExtent * xMultiplier * 100);
-                signature.YExtent = Convert.ToInt32(signature.YExtent * yMultiplier * 100);
+                metafilePict.XExtent = Convert.ToInt32(metafilePict.XExtent * xMultiplier * 100);
+                metafilePict.YExtent = Convert.ToInt32(metafilePict.YExtent * yMultiplier * 100);
 
-                if ((signature.XExtent < 20000)
-                   && (signature.YExtent < 20000))
+                if ((metafilePict.XExtent < 20000)
+                   && (metafilePict.YExtent < 20000))
                 {
-                    signature.XExtent *= 10;
-                    signature.YExtent *= 10;
+                    metafilePict.XExtent *= 10;
+                    metafilePict.YExtent *= 10;
 
-                    _useItof = true;
+                    _isScaleCorrection = true;
                 }
 
-                emf = NativeGdi.SetWinMetaFileBits(Convert.ToInt32(content.Length), content, System.IntPtr.Zero, ref signature);
+                emf = NativeGdi.SetWinMetaFileBits(Convert.ToInt32(content.Length), content, System.IntPtr.Zero, ref metafilePict);
 
                 if (emf == System.IntPtr.Zero)
                 {
@@ -1251,7 +1251,7 @@ namespace Cyvivia
                 return;
 
             byte[] buffer = new byte[4];
-            _recordEngine = new MetafilePlayer(_hEmf, _emfFile, AutoSize, MetafileUnits, _useItof);
+            _recordEngine = new MetafilePlayer(_hEmf, _emfFile, AutoSize, MetafileUnits, _isScaleCorrection);
 
             if (CheckProVersion(false))
             {
@@ -1287,7 +1287,7 @@ namespace Cyvivia
                 scaleToPixels = 1d;
             }
 
-            _recordEngine.CurrentState.UseMillimeters = _useItof;
+            _recordEngine.CurrentState.UseMillimeters = _isScaleCorrection;
             _recordEngine.CurrentState.Zoom = scaleToPixels;
 
             Size systemOneInchSize;
@@ -1344,7 +1344,7 @@ namespace Cyvivia
                 }
 
                 Rect geometryBounds;
-                if (_useItof)
+                if (_isScaleCorrection)
                     geometryBounds = new Rect(xMinValue / 10, yMinValue / 10, xMaxValue / 10, yMaxValue / 10);
                 else
                     geometryBounds = new Rect(xMinValue, yMinValue, xMaxValue, yMaxValue);
@@ -1379,7 +1379,7 @@ namespace Cyvivia
             else
                 minLineWidthFactor = 1f;
 
-            if (_useItof)
+            if (_isScaleCorrection)
                 minLineWidthFactor = minLineWidthFactor / 10f;
 
 
