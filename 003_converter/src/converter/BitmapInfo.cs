@@ -50,10 +50,10 @@ namespace ImageConvertor {
 
 		public PixelFormat Format {
 			get	{
-				var c = new PixelFormatConverter();
+				var converter = new PixelFormatConverter();
 				if (m_format == null || m_format == string.Empty)
 					return PixelFormats.Bgr32;
-				return (PixelFormat)c.ConvertFrom(m_format);
+				return (PixelFormat)converter.ConvertFrom(m_format);
 			}
 			set	{ m_format = value.ToString();}
 		}
@@ -61,11 +61,11 @@ namespace ImageConvertor {
 		public BitmapPalette Palette {
 
             get{ 
-				BitmapPalette c=null;
+				BitmapPalette palette=null;
 				if (m_colors!=null){
-					c = new BitmapPalette(m_colors);
+					palette = new BitmapPalette(m_colors);
 				}
-				return c;
+				return palette;
 			}
 			set{
 				if (value ==null){ 

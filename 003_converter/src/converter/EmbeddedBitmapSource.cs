@@ -91,10 +91,10 @@ namespace ImageConvertor
 		{
 			var w = m_bitmap.PixelWidth;
 			var h = m_bitmap.PixelHeight;
-			var r = (w * m_bitmap.Format.BitsPerPixel + 7) / 8;
+			var stride = (w * m_bitmap.Format.BitsPerPixel + 7) / 8;
 
-			var p = new byte[r * h];
-			m_bitmap.CopyPixels(p, r, 0);
+			var pixels = new byte[stride * h];
+			m_bitmap.CopyPixels(pixels, stride, 0);
 
 			m_bitmapInfo=new BitmapInfo();
 			m_bitmapInfo.PixelWidth = m_bitmap.PixelWidth;
@@ -103,8 +103,8 @@ namespace ImageConvertor
 			m_bitmapInfo.Format = m_bitmap.Format;
 			m_bitmapInfo.DpiX = m_bitmap.DpiX;
 			m_bitmapInfo.DpiY = m_bitmap.DpiY;
-			m_bitmapInfo.RawStride = r;
-			m_bitmapInfo.Bytes= p;
+			m_bitmapInfo.RawStride = stride;
+			m_bitmapInfo.Bytes= pixels;
 		}
 
 		void BeginInit()
