@@ -26,7 +26,7 @@ namespace StripeReg
                     errorFilePath = args[8].Trim();
                     type = args[9].Trim();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     fullName = "";
                     enrollmentNumber = "";
@@ -98,7 +98,7 @@ namespace StripeReg
                 {
                     System.IO.File.WriteAllText(errorFilePath, error);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     
                 }     
